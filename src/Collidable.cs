@@ -1,0 +1,12 @@
+using UnityEngine;
+
+using Brameren;
+
+public class Collidable : Effector {
+    public Collidable() {
+    }
+
+    protected void OnCollisionEnter(Collision c) {
+        OnCollisionEffect(c);
+    }
+}

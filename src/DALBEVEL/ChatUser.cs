@@ -1,0 +1,10 @@
+namespace DALBEVEL {
+
+  /// <summary>
+  /// A default ChatUser has a null userID.
+  /// </summary>
+  public struct ChatUser {
+    public string userID;
+  }
+
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Editor-side objects refresh their displayed text through UpdateText.
+/// </summary>
+public interface ITextBibleChangeAware {
+
+  void UpdateText();
+
+}
