@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Brameren;
-using Brameren.IAP;
 using Debug = Brameren.Debug;
 
 /// Load and maintain the game meta data.
@@ -3289,10 +3288,10 @@ public static class Constants {
                         // Re-read the row into the existing definition.
                         Meta.Instance.LoadCsv(csvFile,
                             (c1) => {
-                                MetaCsvTuner.Reset(c1.input, c.header, c.decode);
+                                ((MetaCsvTuner)c1.modifier).SetCookie(c);
                                 *c1.end = cur;
                                 *c1.start = start;
-                                Meta.result = res;
+                                c1.result = res;
 
                                 oldDef.Load(c1);
 
@@ -3505,6 +3504,7 @@ public static class Constants {
     public static readonly float minRifleRecoil;
     public static readonly float maxRifleZoom = 100.0f;
     public static readonly float maxFireRate = 10;
+    public const int MillisecondsInSecond = 1000;
     public static readonly PlayerProfile.SalesInfo NO_SALE = new PlayerProfile.SalesInfo();
 
     // Weapon Data: Product Bundles

@@ -1,5 +1,4 @@
 using Brameren;
-using Brameren.Events;
 using UnityEngine;
 using System;
 using System.Collections.Generic;

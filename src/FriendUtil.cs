@@ -15,7 +15,6 @@ using Vallara;
 
 public class FriendUtil
 {
-#if BRAMEREN
 	public static PlayerPublicProfile ParseUser(ParseNode user)
 	{
 		IList<ParseNode> attrs = user.value as IList<ParseNode>;
@@ -160,5 +159,4 @@ public class FriendUtil
 		}
 		return info;
 	}
-#endif
 }

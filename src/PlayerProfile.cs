@@ -5119,7 +5119,7 @@ public class PlayerProfile : MonoBehaviour {
 
 			if (this._ready)
 			{
-				if (Constants.HaveGachaKeyFor(Constants.Rarity.Any) || Constants.HaveGachaKeyFor(Constants.Rarity.Legendary) || Constants.HaveGachaKeyFor(Constants.Rarity.Legend))
+				if (Constants.HaveGachaKeyFor(0) || Constants.HaveGachaKeyFor(1) || Constants.HaveGachaKeyFor(2))
 				{
 					DeviceHelper.LocalNotificationParams lootcaseNotify = new DeviceHelper.LocalNotificationParams(
 						Constants.GameGlobals.lootcaseNotifyTime,

@@ -228,3 +228,23 @@ namespace Brameren {
 		}
 	}
 }
+
+namespace Brameren {
+	/// <summary>
+	/// What ObjectPoolAux keeps for a pool owner: each live instance with its prefab, the sleeping
+	/// instances of each prefab, and the instances due to go back to sleep.
+	/// </summary>
+	public interface ObjectPool {
+		Dictionary<UnityEngine.Object, UnityEngine.Object> lively { get; set; }
+		Dictionary<UnityEngine.Object, Stack<WeakReference>> sleepers { get; set; }
+		List<ObjectReaper> reapers { get; set; }
+	}
+
+	/// <summary>
+	/// An instance that goes back to sleep when its timer (seconds) runs out.
+	/// </summary>
+	public struct ObjectReaper {
+		public float timer;
+		public UnityEngine.Object instance;
+	}
+}

@@ -26,7 +26,9 @@ namespace Brameren {
 
 		public override void Connect() {
 			if(async) {
-				ws.ConnectAsync();
+				// The package's ConnectAsync and CloseAsync use delegate BeginInvoke, which .NET
+				// does not support, so the blocking calls run on a pool thread instead.
+				System.Threading.Tasks.Task.Run(() => ws.Connect());
 			} else {
 				ws.Connect();
 			}
@@ -34,10 +36,10 @@ namespace Brameren {
 
 		public override void Close() {
 			if(async) {
-				// Set before CloseAsync so IsClosing reports true even while ReadyState has not
+				// Set before the close starts so IsClosing reports true even while ReadyState has not
 				// yet moved to Closing.
 				asyncIsClosing = true;
-				ws.CloseAsync();
+				System.Threading.Tasks.Task.Run(() => ws.Close());
 			} else {
 				ws.Close();
 			}

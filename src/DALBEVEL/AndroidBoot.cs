@@ -1,4 +1,3 @@
-using Rennevel;
 using Brameren;
 using System.Collections;
 using UnityEngine;

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using Constants = FE.Constants;
-using PlayerProfile = FE.PlayerProfile;
 using Debug = Brameren.Debug;
 using Facebook.Unity;
 

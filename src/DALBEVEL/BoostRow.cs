@@ -1,8 +1,9 @@
-using DailyRewards;
+using static DailyRewards;
 using Brameren;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
+using Debug = UnityEngine.Debug;
 
 namespace DALBEVEL {
   /// <summary>

@@ -1,5 +1,5 @@
 using Brameren;
-using Brameren.Dataset;
+using static Brameren.Dataset;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;

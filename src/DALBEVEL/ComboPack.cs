@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using TextBible = Brameren.BagOText;
 using Debug = Brameren.Debug;
 
 namespace DALBEVEL {

@@ -7,8 +7,6 @@ using UnityEngine.Rendering;
 using Tutorial;
 
 using GUI= UnityEngine.GUI;
-using TextBible= Brameren.BagOText;
-using Noteable = MetaAnalytics.Noteable;
 using Debug = Brameren.Debug;
 
 namespace DALBEVEL {

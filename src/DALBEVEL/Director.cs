@@ -1031,7 +1031,7 @@ namespace DALBEVEL
 
       if (null != OnRewardedAdState)
       {
-        OnRewardedAdState(completed ? AdState.Complete : AdState.Close, _currentAdTag);
+        OnRewardedAdState(completed ? AdState.RewardResultComplete : AdState.RewardResultIncomplete, _currentAdTag);
         OnRewardedAdState(AdState.Hide, _currentAdTag);
       }
     }

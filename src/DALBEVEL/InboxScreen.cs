@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-using FE.Tutorial;
+using Tutorial;
 
 namespace DALBEVEL
 {

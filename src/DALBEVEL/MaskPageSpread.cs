@@ -1,4 +1,4 @@
-using static Easing;
+using static DALBEVEL.Easing;
 using Brameren;
 using System;
 using System.Collections;

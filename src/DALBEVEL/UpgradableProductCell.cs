@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Constants;
+using static Constants;
 
 namespace DALBEVEL
 {

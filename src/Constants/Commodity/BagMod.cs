@@ -1,7 +1,7 @@
 using UnityEngine;
 using Brameren;
 
-namespace Constants.Commodity {
+using static Constants;
 	/// <summary>
 	/// Every multiplier defaults to 1.0, so a field missing from the CSV leaves that bag stat
 	/// unchanged.
@@ -107,4 +107,3 @@ namespace Constants.Commodity {
 		}
 	
 	}
-}

@@ -3,12 +3,12 @@ using System;
 using Brameren;
 
 #region Name Space
-namespace Constants.Commodity {
+using static Constants;
     /// <summary>
     /// Base for CSV-loaded mods. Numeric stats live in _data slots that subclasses reserve in Load
     /// through BeginRead and _data.Add.
     /// </summary>
-    public abstract class ModBase : Commodity.Abstract.Mod, Constants.ConstantsDef.Loadable {
+    public abstract class ModBase : Constants.Commodity, Constants.ConstantsDef {
         private CommodityQuality _quality;
         protected string _productID;
         private bool _available;
@@ -80,5 +80,4 @@ namespace Constants.Commodity {
         }
         #endregion
     }
-}
 #endregion

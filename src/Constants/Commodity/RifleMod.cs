@@ -1,7 +1,7 @@
 using UnityEngine;
 using Brameren;
 
-namespace Constants.Commodity {
+using static Constants;
     /// <summary>
     /// Int bonuses default to 0 and multipliers to 1.0; zoom starts at 0 and the laser is off.
     /// </summary>
@@ -83,4 +83,3 @@ namespace Constants.Commodity {
         }
         #endregion
     }
-}

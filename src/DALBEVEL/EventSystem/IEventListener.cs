@@ -1,4 +1,4 @@
-namespace DALBEVEL.EventSystem {
+namespace DALBEVEL {
   /// <summary>
   /// Receives notes through OnEvent and string actions through DoAction.
   /// </summary>

@@ -1,4 +1,4 @@
-namespace DALBEVEL.EventSystem {
+namespace DALBEVEL {
 
   // There's a maximum of 64 notes. Why? Cause... we're stingy? It's a nice magic number?
   public enum Noteable {
@@ -81,6 +81,19 @@ namespace DALBEVEL.EventSystem {
     /// Paired notes for one popup's shown and hidden states.
     /// </summary>
     ShowingMainScreenPopup,
-    HiddenMainScreenPopup
+    HiddenMainScreenPopup,
+
+    /// <summary>
+    /// Other names that callers use for the notes above. Each takes the value of the note it names,
+    /// so none uses up a number under the limit of 64.
+    /// </summary>
+    ExaminingMods = ExaminingBagMods,
+    ExaminingGunMods = ExaminingRifleMods,
+    Leaderboard = RequestLeaderboards,
+    RankSeason = RequestRankSeasons,
+    ShowThiefEOR = PlayedThiefRound,
+    ShowSniperEOR = PlayedSniperRound,
+    ThiefMatchEnd = PlayedThiefRound,
+    SnipingRecapMenu = PlayedSniperRound
   }
 }
