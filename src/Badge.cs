@@ -17,7 +17,7 @@ public class Badge : MonoBehaviour
     bool waitingToShow;
     bool showing;
 
-    public void Show(int delayIndex)
+    public void Show(int delayIndex = 0)
     {
         // Don't want to show if we are no longer enabled
         if (!this.isActiveAndEnabled) return;
@@ -49,7 +49,7 @@ public class Badge : MonoBehaviour
         showing = true;
     }
 
-    public void Hide(bool quick)
+    public void Hide(bool quick = false)
     {
         // Don't want to hide if we are no longer enabled
         if (!this.isActiveAndEnabled) return;

@@ -2,6 +2,7 @@ using Brameren;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Debug = Brameren.Debug;
 
 //Actually handles the ticking and beeping of the bomb. Is completely driven through RPCs.
 public class BombDetonator : GameAgent

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Brameren.Platform;
 
 public class BuildVersion
 { 

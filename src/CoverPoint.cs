@@ -259,7 +259,7 @@ public class CoverPoint : MonoBehaviour {
 		return false;
 	}
 
-	public Vector3 GetTauntPosition(int floorLayers, float time)
+	public Vector3 GetTauntPosition(int floorLayers, float time = 1f)
 	{
 		Vector3 start = transform.position;
 		RaycastHit hit;

@@ -6,5 +6,6 @@ public enum CoverType
     Normal,
     Start,
     Gate,
-    FinalDestination
+    FinalDestination,
+    Cover = Normal
 }

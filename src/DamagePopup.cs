@@ -14,7 +14,13 @@ public class DamagePopup : MonoBehaviour {
 		Stunned,
 		timeBombed,
 		motionBombed,
-		trapAvoid
+		trapAvoid,
+		Detonating2m = timeBombed,
+		Detonating13m = motionBombed,
+		BagShooting = trapAvoid + 1,
+		BagSmack,
+		Caltrops,
+		HammerHit
 	}
 
 	public CanvasGroup group;

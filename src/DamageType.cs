@@ -12,5 +12,6 @@ public enum DamageType : byte
     PoisonDOT,
     DiseaseDOT,
     DOT,
-    UndergroundExplosion
+    UndergroundExplosion,
+    Fall
 }

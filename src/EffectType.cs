@@ -1,5 +1,5 @@
 /// <summary>
-/// Byte-backed with Heal pinned at zero; values count up to MoneyExplode at 13.
+/// Byte-backed with Heal pinned at zero; values count up to ExhaustStamina at 14.
 /// </summary>
 public enum EffectType : byte
 {
@@ -16,5 +16,6 @@ public enum EffectType : byte
     Button,
     EMP,
     Disguise,
-    MoneyExplode
+    MoneyExplode,
+    ExhaustStamina
 }

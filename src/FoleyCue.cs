@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 /// <summary>
 /// One cue of a FoleySequence. Each getter adds the variation times a PlusMinusOne draw on the

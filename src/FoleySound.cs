@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 public class FoleySound : FoleyAsset
 {

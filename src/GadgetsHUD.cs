@@ -1,4 +1,3 @@
-using Photon;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
@@ -145,7 +144,7 @@ internal class GadgetBtn : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
                             // When no area effect is registered for the hash, the radius falls
                             // back to the trap asset's trigger collider.
                             if(effect == null)
-                                _gameController.localSniper.trapPlacementRadius = gadget.asset.GetComponent<SniperTrap>().areaTrigger.collider.radius;
+                                _gameController.localSniper.trapPlacementRadius = ((GameObject)gadget.asset).GetComponent<SniperTrap>().areaTrigger.collider.radius;
                             else
                                 _gameController.localSniper.trapPlacementRadius = effect.triggerRadius;
                             _gameController.localSniper.sniperUI.ShowToggledGadget(gadget.constData);
@@ -186,7 +185,7 @@ internal class GadgetBtn : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
             Destroy(_gameController.localSniper.trapPlacementObject);
             _gameController.localSniper.trapPlacementObject = null;
         }
-        _gameController.localSniper.sniperUI.ShowToggledGadget((Constants.GadgetData)null);
+        _gameController.localSniper.sniperUI.ShowToggledGadget((GadgetData)null);
         selected = false;
         // With no uses left, the Disabled animation stays.
         if(!justUsed && !busy && gadget.numRemaining != 0) mainAnimator.SetTrigger("Normal");

@@ -26,6 +26,17 @@ public abstract class GameAgent : Photon.MonoBehaviour {
     public const int kLink = 13;
     public const int kWhence = 14;
 
+    /// <summary>
+    /// The flag word at the head of the agent param block: each flag says that its slot holds a
+    /// value (ID is the area effect hash slot).
+    /// </summary>
+    [Flags]
+    public enum Param {
+        NetID = 1 << kNetID,
+        Duration = 1 << kDuration,
+        ID = 1 << kAreaEffectHash
+    }
+
     public static unsafe int* agentParam;
     public static GameAgent agentLink;
     public static Vector4 agentWhence;

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 
 using Brameren;
-using Brameren.Extensions;
 
 /// <summary>
 /// Shared effect, material and sprite references for the match, edited as a ScriptableObject asset

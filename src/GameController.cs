@@ -942,7 +942,7 @@ public class GameController : Photon.MonoBehaviour, NetworkHandler, Brameren.Obj
 	{
 		float fadeDelay = gameOverTimer * 0.9f;
 		float fadeDuration = gameOverTimer * 0.05f;
-		gameCamera.screenFader.Fade(1, 0, fadeDelay, fadeDuration);
+		gameCamera.screenFader.Fade(1, 0, fadeDelay, fadeDuration, null);
     }
     #endregion
 

@@ -651,7 +651,7 @@ public abstract partial class Shooter : GameAgent, GadgetAgent, GadgetController
 
     protected abstract void OnGadgetDeactivated(int index);
 
-    public void ActivateGadget(int index, GadgetActivationFlags flags) {
+    public void ActivateGadget(int index, GadgetActivationFlags flags = GadgetActivationFlags.None) {
         // Every activation advances the shared game seed, so all peers must activate in the same
         // order to keep their seeds the same.
         var activation = new GadgetActivationData(index, true, flags, (byte)PRandom.Next(ref gameController.gameSeed));

@@ -1,5 +1,4 @@
 using UnityEngine;
-using FE.Extensions;
 
 /// <summary>
 /// Tunable match values that can be read and written by snake_case name. Because this is a struct,

@@ -1,8 +1,10 @@
 /// <summary>
-/// Stored as a short: Jammer is 0 and Laser is 1.
+/// The low 16 bits name the state (Jammer is 0 and Laser is 1); bits 16 and up carry its argument,
+/// so ThiefCloak is Jammer switched on.
 /// </summary>
-public enum GamePlayState : short
+public enum GamePlayState
 {
     Jammer,
-    Laser
+    Laser,
+    ThiefCloak = Jammer | 0x10000
 }

@@ -8,4 +8,6 @@ public enum GamePlayerEndState
     Killed,
     Escaped,
     Headshot,
+    FledBySelf,
+    FledBySniper,
 }

@@ -5,5 +5,6 @@ public enum GamePlayerWho
 {
     AI,
     Human,
-    You
+    You,
+    Other = Human
 }

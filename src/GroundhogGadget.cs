@@ -27,7 +27,7 @@ public class GroundhogGadget : Effector {
         }
 
         // agentLink must be a Thief; the cast throws otherwise.
-        _thief = (Thief)this.agentLink;
+        _thief = (Thief)agentLink;
         _blobShadow = _thief.GetComponent<BlobShadow>();
         // Reset on every enable so a re-enabled object runs Dig again from the start.
         _despawnTimer = 0.0f;
@@ -55,7 +55,7 @@ public class GroundhogGadget : Effector {
                     // Flag bit 17 moves Dig on to Travel.
                     if (((1 << 17) & (int)thiefFlags) != 0) {
                         StartEffect(EffectType.Travel); 
-                    } else if (_thief.isGroundHoggin == false || _thief.knockoutState != Player.KnockoutState.Conscious) {
+                    } else if (_thief.isGroundHoggin == false || _thief.knockoutState != Thief.KNOCKOUT_NONE) {
                         StartEffect(EffectType.Emerge);
                     } 
                 }
@@ -65,7 +65,7 @@ public class GroundhogGadget : Effector {
                 // consciousness ends it too.
                 if (((1 << 18) & (int)thiefFlags) != 0 || _thief.inGame == false) {
                     StartEffect(EffectType.Emerge);
-                } else if (_thief.isGroundHoggin == false || _thief.knockoutState != Player.KnockoutState.Conscious) {
+                } else if (_thief.isGroundHoggin == false || _thief.knockoutState != Thief.KNOCKOUT_NONE) {
                     StartEffect(EffectType.Emerge);
                 }
                 break;

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Brameren;
 using DALBEVEL;
-using FE.Events;
 
 public class MMVanHonk : MonoBehaviour
 {

@@ -15,6 +15,21 @@ public class Matchmaking : MonoBehaviour, NetworkHandler
 {
   public delegate void BotMatchResponse(string err, MatchResponse response);
 
+  /// <summary>
+  /// The difficulty the front end asks for; its value goes into request.difficultyLevel.
+  /// </summary>
+  public enum Difficulty { Easy, Medium, Hard }
+
+  /// <summary>
+  /// The front end's names for the span of status in which a match is being sought or has been
+  /// found: from InitiatingMatch to Ready.
+  /// </summary>
+  public static class Status
+  {
+    public const MatchmakingStatus Matched = MatchmakingStatus.InitiatingMatch;
+    public const MatchmakingStatus Matched2 = MatchmakingStatus.Ready;
+  }
+
   #region Globals
 
   public static GameRole matchRole;
@@ -409,19 +424,19 @@ public class Matchmaking : MonoBehaviour, NetworkHandler
   }
   public void OnConnectionFail()
   {
-    // This relies on enum order. Any state from CreatingOrJoiningRoom onward retries through
+    // This relies on enum order. Any state from WaitingForJoin onward retries through
     // Joining, which waits for ConnectedAndReady.
-    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
+    if (status >= MatchmakingStatus.WaitingForJoin)
       status = MatchmakingStatus.Joining;
   }
   public void OnFailedToConnect()
   {
-    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
+    if (status >= MatchmakingStatus.WaitingForJoin)
       status = MatchmakingStatus.Joining;
   }
   public void OnDisconnected()
   {
-    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
+    if (status >= MatchmakingStatus.WaitingForJoin)
       status = MatchmakingStatus.Joining;
   }
   public void OnConnectedToMaster()

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 /// <summary>
 /// Maps each MusicTag to a Resources path. The fields hold paths rather than assets, so a track
@@ -19,6 +18,8 @@ public class MusicList : ScriptableObject
     public string highscore;
     public string gameOver;
     public string credits;
+    public string vangame;
+    public string vansniper;
 
     /// <summary>
     /// Returns null for a tag without a case, or when no MusicTrack exists at the stored path.
@@ -50,6 +51,10 @@ public class MusicList : ScriptableObject
                 return Resources.Load<MusicTrack>(this.gameOver);
             case MusicTag.Credits:
                 return Resources.Load<MusicTrack>(this.credits);
+            case MusicTag.Vangame:
+                return Resources.Load<MusicTrack>(this.vangame);
+            case MusicTag.Vansniper:
+                return Resources.Load<MusicTrack>(this.vansniper);
             default:
                 return null;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 /// <summary>
 /// Schedules music on the audio DSP clock. reqs is the queue of pending requests, and playing is

@@ -13,5 +13,7 @@ public enum MusicTag {
   Splash,
   Start,
   Menus2,
-  Prologue2
+  Prologue2,
+  Vangame, // the lobby van, thief side
+  Vansniper // the lobby van, sniper side
 }

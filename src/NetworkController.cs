@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using ExitGames.Client.Photon;
 using Brameren;
-using Brameren.Extensions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -120,7 +119,7 @@ public class NetworkController : Photon.PunBehaviour
     #region load levels
 
 
-    public void LoadAdditiveScenes(SceneDesc[] requested)
+    public void LoadAdditiveScenes(params SceneDesc[] requested)
     {
         StartCoroutine(DoLoadAdditiveScenes(requested));
     }
@@ -396,7 +395,7 @@ public class NetworkController : Photon.PunBehaviour
 
     #region room lifecycle
 
-    public void CreateRoom( string name, byte maxPlayers, bool visible, ExitGames.Client.Photon.Hashtable properties=null )
+    public void CreateRoom( string name, byte maxPlayers, bool visible=true, ExitGames.Client.Photon.Hashtable properties=null )
     {
         // In offline mode any current room is left first, before a new one is entered.
         if (PhotonNetwork.offlineMode && PhotonNetwork.inRoom)
@@ -412,7 +411,7 @@ public class NetworkController : Photon.PunBehaviour
         PhotonNetwork.CreateRoom( name, options, null );
     }
 
-    public void JoinOrCreateRoom( string name, byte maxPlayers, bool visible, ExitGames.Client.Photon.Hashtable properties=null )
+    public void JoinOrCreateRoom( string name, byte maxPlayers, bool visible=true, ExitGames.Client.Photon.Hashtable properties=null )
     {
         if (PhotonNetwork.offlineMode && PhotonNetwork.inRoom)
             LeaveRoom();

@@ -11,5 +11,7 @@ public enum OffMeshLinkCurvesType
   JumpAcross,
   SpringJump,
   Jump2m,
-  ExitLevelDive
+  ExitLevelDive,
+  CURVED_TYPE_NONE = Auto,
+  CURVED_TYPE_ZIPLINE = Zipline
 }

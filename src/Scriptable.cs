@@ -1118,7 +1118,7 @@ public class Scriptable : GameAgent, Signals {
 				}
 				break;
 			case LatentOp.WaitForGamePlay:
-				while ((int) gameController.state < (int) GameState.GameConS.GamePlay) {
+				while ((int) gameController.state < (int) GameState.Play) {
 					yield return null;
 				}
 				break;

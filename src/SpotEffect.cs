@@ -1,6 +1,5 @@
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 public class SpotEffect : SpotEffectOnCue
 {

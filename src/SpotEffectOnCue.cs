@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 public class SpotEffectOnCue : GameAgent
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 /// <summary>
 /// Named cues fade toward maxVolume when cued in and toward minVolume when cued out, and stop once

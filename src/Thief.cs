@@ -9,7 +9,7 @@ using BF = System.Reflection.BindingFlags;
 using Debug = Brameren.Debug;
 
 [SelectionBase]
-public class Thief : Pawn, GadgetAgent, Signals, Movable
+public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 {
 	public const  int kMaxGadgets 	          = 3;
 	public const  int kMaxAdditionalGadgets   = 9;

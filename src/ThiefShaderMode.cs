@@ -10,5 +10,8 @@ public enum ThiefShaderMode
     Heat,
 
     /// <summary>Stunned out or otherwise disabled state.</summary>
-    Frozen
+    Frozen,
+
+    /// <summary>Whatever the thief's state calls for (same value as Base).</summary>
+    Default = Base
 }

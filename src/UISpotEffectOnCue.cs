@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using Brameren;
-using Brameren.Audio;
 
 public class UISpotEffectOnCue : MonoBehaviour
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Brameren;
-using Brameren.Audio;
 
 /// <summary>
 /// Forwards one UI event to several effects. Null entries are skipped, and each effect applies its

@@ -77,7 +77,8 @@ namespace Brameren
 		{
 			get
 			{
-				if (currentActivity != null)
+				// Without a Java VM (not on Android) there is no activity to fetch, and it stays null.
+				if (currentActivity != null || !RunningOnAndroid())
 					return currentActivity;
 				using (var localMainClass = new AndroidJavaClass("se.brameren.shared.Gu3Activity"))
 				{
@@ -126,6 +127,8 @@ namespace Brameren
         {
             if (androidId != null)
                 return androidId;
+            if (activity == null)
+                return androidId = SystemInfo.deviceName; // not on Android: the machine's name
             using (var contentResolver = activity.Call<AndroidJavaObject>("getContentResolver"))
             {
                 using (var localSecure = new AndroidJavaClass("android.provider.Settings$Secure"))
@@ -159,6 +162,8 @@ namespace Brameren
 		{
 			if (!string.IsNullOrEmpty(advertId))
 				return advertId;
+			if (currentActivity == null)
+				return string.Empty; // not on Android: no advertising id
 			// Uses currentActivity rather than the activity property, so it needs the activity to
 			// have been fetched earlier.
 			advertId = currentActivity.GetStatic<string>("advertisingId");

@@ -6,14 +6,14 @@ using System.Text;
 namespace Brameren {
 	/// <summary>
 	/// Reads the JSON-like text the server sends, scripts and CSV tables. Text is turned into
-	/// zero-terminated UTF-8 and read in place; Token reads one token at a time and Tree builds
-	/// nested ParseNode lists.
+	/// zero-terminated UTF-8, which is read but never changed; Token reads one token at a time and
+	/// Tree builds nested ParseNode lists.
 	///
 	/// Tokens: { [ ( open a group and } ] ) close it; a comma is a token of its own; a number is
 	/// Int or Float (a fraction or exponent makes it Float); "text" with JSON escapes is Str; a
 	/// bare word (up to white space or one of {}[](),:") is Sym; a Str or bare word followed by
-	/// ':' is Let (a name), and the ':' is taken with it. Text values live in a buffer that the
-	/// next Token call reuses.
+	/// ':' is Let (a name), and the ':' is taken with it. Text values (ParseValue.s) are copied,
+	/// zero-terminated, into a per-thread buffer that the next token or CSV field reuses.
 	/// </summary>
 	public static class Parse {
 		public unsafe delegate void ParseMethod(sbyte* str, ParsePos* end);

@@ -184,7 +184,7 @@ namespace DALBEVEL
 
                     // HACK: We only want to show basic achievements until we decide whether it's OK to hijack the
                     // rarity and achievement types on the back-end.
-                    if (Constants.AchievementRarity.A != achievement.quality)
+                    if (Constants.CommodityQuality.Bronze != achievement.quality)
                     {
                         continue;
                     }

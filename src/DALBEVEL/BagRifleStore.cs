@@ -475,7 +475,7 @@ namespace DALBEVEL
                         cell.gameObject.SetActive(true);
                     }
 
-                    cell.Configure(commodity, kvp.Value, level, OnCellDown, null, OnProductClick);
+                    cell.Configure(commodity, kvp.Value, level, OnCellDown, null, OnProductClick, null, null);
                     cell.SetEquipped(equipped);
 
                     // Configure the quantity together with a flag to ensure that only 1 is shown if the item

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Brameren;
-using UIExtensions;
 using Debug = Brameren.Debug;
 
 namespace DALBEVEL
@@ -583,7 +582,7 @@ namespace DALBEVEL
 				if (null != gachaContainer)
 				{
 					gachaContainer.ShowApparatus();
-					gachaContainer.ResetContainer();
+					gachaContainer.ResetContainer(false);
 					AttemptToBeginGachaSequence();
 				}
 			}
@@ -675,7 +674,7 @@ namespace DALBEVEL
 						}
 					}
 					gachaContainer.BeginContainer(quality);
-					AudioController.FindOrLoad().SetMusicFade(0.1f);
+					AudioController.FindOrLoad().SetMusicFade(0.1f, 1);
 				}
 			}
 		}
@@ -700,7 +699,7 @@ namespace DALBEVEL
 			if (null != gachaContainer)
 			{
 				gachaContainer.HideApparatus();
-				gachaContainer.ResetContainer();
+				gachaContainer.ResetContainer(false);
 			}
 			_endGachaRoot.SetActive(false);
 			StartCoroutine(DoGachaReturnFade(true));
@@ -731,7 +730,7 @@ namespace DALBEVEL
 			if (null != gachaContainer)
 			{
 				gachaContainer.HideApparatus();
-				gachaContainer.ResetContainer();
+				gachaContainer.ResetContainer(false);
 			}
 			StartCoroutine(DoGachaReturnFade(false));
 		}
@@ -740,12 +739,12 @@ namespace DALBEVEL
 		{
 			if (null != screenFader)
 			{
-				screenFader.FadeOut();
+				screenFader.FadeOut(1.0f);
 				while (screenFader.IsFading)
 				{
 					yield return null;
 				}
-				Director.instance.ReturnFromCut(true);
+				Director.instance.ReturnFromCut(true, null, null);
 				mainAnimator.SetBool(_animIdGacha, false);
 				if (success)
 				{
@@ -770,7 +769,7 @@ namespace DALBEVEL
 				{
 					yield return new WaitForSeconds(additionalWait);
 				}
-				screenFader.FadeIn();
+				screenFader.FadeIn(1.0f);
 				while (screenFader.IsFading)
 				{
 					yield return null;

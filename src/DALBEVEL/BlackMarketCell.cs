@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Brameren;
-using UIExtensions;
 
 namespace DALBEVEL
 {

@@ -408,7 +408,7 @@ namespace DALBEVEL
 					var row = memberContent.transform.GetChild(iter).gameObject.GetComponent<ClanMemberRow>();
 					row.gameObject.SetActive(true);
 					PlayerPublicProfile p = pp.clanMemberProfiles[member];
-					row.Configure(p, p.PlayerID.ToString() == pp.clanLeader, leaveClanButton_onclick: null, postStatus_cb:null,  onClick:OnMemberClick);
+					row.Configure(p, p.PlayerID.ToString() == pp.clanLeader, onDown: null, onUp:null,  onClick:OnMemberClick);
 
 					if(p.PlayerID == selectedMemberProfile.PlayerID)
 					{

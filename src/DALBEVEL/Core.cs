@@ -90,7 +90,7 @@ namespace DALBEVEL {
                     PlayerProfile.profileChangeCallback += OnPlayerProfileUpdated;
                 }
             } else {
-                Debug.LogError("Too many FE.Core instances", this);
+                Debug.LogError(this, "Too many FE.Core instances");
             }
 
             Switchboard = GetComponent<ChatSwitchboard>();

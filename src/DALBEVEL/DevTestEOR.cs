@@ -201,6 +201,7 @@ namespace DALBEVEL
 
             for (int i = 0, count = _thiefInfo.Count; i < count; i++)
                 players.Add(_thiefInfo[i].Resolve());
+            GamePlayer.players = players;
 
             // Begin EOR
             if (eventListener != null)

@@ -61,8 +61,8 @@ namespace DALBEVEL
                 role     = GameRole.Thief,
                 publicID = _publicId,
             };
-            // A row with an id becomes Other, never You, even when it is the local player's row.
-            who = string.IsNullOrEmpty(_publicId) ? GamePlayerWho.AI : GamePlayerWho.Other;
+            // A row with an id becomes Human, never You, even when it is the local player's row.
+            who = string.IsNullOrEmpty(_publicId) ? GamePlayerWho.AI : GamePlayerWho.Human;
             
             player = new GamePlayer(persona, 0, who);
             

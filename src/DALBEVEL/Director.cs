@@ -14,7 +14,7 @@ using System.Collections.Generic;
 namespace DALBEVEL
 {
   public class Director : MonoBehaviour, IEventListener, IScreenFader, IAdService,
-    Touchable
+    global::Touchable
   {
     public const string bootScene = "bank";
     private const string _coreScene = "fecore";
@@ -1204,6 +1204,19 @@ namespace DALBEVEL
 
         case Noteable.Achievements:
           RequestChangeFeState(_feDefinition._achievements, null);
+          break;
+
+        case Noteable.DevOptions:
+          RequestChangeFeState(_feDefinition._devScreen, null);
+          break;
+
+        case Noteable.DevTestEOR:
+          RequestChangeFeState(_feDefinition._devTestEOR, null);
+          break;
+
+        case Noteable.PlayedThiefRound:
+        case Noteable.PlayedSniperRound:
+          RequestChangeFeState(_feDefinition._endOfRound, null);
           break;
 
         case Noteable.Inbox:

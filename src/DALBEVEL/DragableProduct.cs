@@ -30,7 +30,7 @@ namespace DALBEVEL {
     public DragEvent onDragEnd { get; set; }
     public bool isDragging { get; private set; }
 
-    public void Configure(Constants.Commodity c, DragIcon dragIcon, ScrollRect parentScroll) {
+    public void Configure(Constants.Commodity c, DragIcon dragIcon, ScrollRect parentScroll = null) {
       commodity = c;
 
       _icon = dragIcon;

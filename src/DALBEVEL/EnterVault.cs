@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Brameren;
-using Brameren.Extensions;
 
 using UnityEngine;
 using UnityEngine.UI;
@@ -1364,7 +1363,7 @@ namespace DALBEVEL
 		
 		private void CheckAchievementNotifications()
 		{
-			Core.instance._notifications.ShowNotification( Notification.Id.Achievements );
+			Core.instance._notifications.ShowNotification();
 		}
 		
 		private void HandleReviewRequest()

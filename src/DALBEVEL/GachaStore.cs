@@ -893,7 +893,7 @@ namespace DALBEVEL
                     switch (tier)
                     {
                         case "common":
-                            if (Constants.CommodityQuality.Normal == q) { idx = ourIndex; }
+                            if (Constants.CommodityQuality.Bronze == q) { idx = ourIndex; }
                             break;
                         case "deluxe":
                             if (Constants.CommodityQuality.Silver == q) { idx = ourIndex; }

@@ -477,8 +477,8 @@ namespace DALBEVEL
 			var emission = goldParticle[spIndex].emission;
 			emission.enabled = false;
 			goldSpline[spIndex].Reset();
-			Core.instance._navBars.UpdateCurrency();
-			Core.instance._navBars.ShakeYourMoneyMaker();
+			Core.instance._navBars.UpdateCurrency(true);
+			Core.instance._navBars.ShakeYourMoneyMaker(false);
             if (!watchedVideo)
             {
                 HideGoldStore();

@@ -1,4 +1,3 @@
-using Smooth;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

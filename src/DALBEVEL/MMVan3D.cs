@@ -211,7 +211,7 @@ namespace DALBEVEL {
 		/// ResetThieves cleared every seat. Members without a human seat (-1) are skipped.
 		/// </summary>
 		void RefreshPartySeating() {
-			DALBEVEL.Party party = (null == PlayerProfile.instance) ? null : PlayerProfile.instance.Party;
+			Party party = (null == PlayerProfile.instance) ? null : PlayerProfile.instance.Party;
 			if (party != null && party.inParty) {
 				Dictionary<string, Dictionary<string, string>> members = PlayerProfile.instance.Party.Members;
 				foreach (var member in members) {

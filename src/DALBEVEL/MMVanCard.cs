@@ -3,9 +3,7 @@ using UnityEngine.UI;
 
 
 using DALBEVEL;
-using FE.UI;
-using FE.Tutorial;
-using Brameren.Extensions;
+using Tutorial;
 
 namespace DALBEVEL {
 	public class MMVanCard : MonoBehaviour {

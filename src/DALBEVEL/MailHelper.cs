@@ -3,7 +3,6 @@ using UnityEngine;
 
 using DeltaDNA;
 using Brameren;
-using Brameren.Localization;
 
 namespace DALBEVEL {
 	public static class MailHelper {

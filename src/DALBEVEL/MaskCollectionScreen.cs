@@ -905,7 +905,7 @@ namespace DALBEVEL
 					if(1 == bundle.GetQuantity(commodity))
 					{
 						sellValue = Mathf.RoundToInt(bundle.baseCost * Constants.GameGlobals.resaleValue);
-						if(default(Constants.Currency) != bundle.paymentModel)
+						if(default(Constants.PaymentModel) != bundle.paymentModel)
 						{
 							break;
 						}

@@ -46,6 +46,16 @@ namespace DALBEVEL {
     /// <summary>
     /// TitleAny covers bits 11 to 13, which is 0x3800.
     /// </summary>
-    TitleAny = TitleError | TitlePleaseWait | TitleConfirm
+    TitleAny = TitleError | TitlePleaseWait | TitleConfirm,
+    // The names ModalDialog reads for the same flags (its labels: OK, YES, NO; its titles:
+    // error, please wait, confirm; ServerWarning asks Core for the spinner).
+    None = 0,
+    DefaultPositiveLabel = Ok,
+    Affirmative = Yes,
+    Negative = No,
+    Error = TitleError,
+    Message = TitlePleaseWait,
+    Confirmation = TitleConfirm,
+    ServerWarning = Spinner
   }
 }

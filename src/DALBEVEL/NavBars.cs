@@ -321,7 +321,7 @@ namespace DALBEVEL
         {
             if (null != mask)
             {
-                Commodity commodity = mask.commodity;
+                Constants.Commodity commodity = mask.commodity;
                 Core.instance.LoadSprite(commodity.icon, (string sname, Sprite sprite) =>
                     {
                         _maskIcon.enabled = true;

@@ -31,6 +31,9 @@ namespace DALBEVEL
         void Update()
         {
             TimeShown += Time.deltaTime;
+            // The panel takes itself down once its time is up.
+            if (TimeShown >= TimeToShowSeconds)
+                Hide();
         }
 
         public void Hide()

@@ -27,10 +27,38 @@ namespace DALBEVEL
 
         public void AddNotificationToQueue(NotificationData data)
         {
+            if (null == Queue)
+            {
+                Queue = new Queue<NotificationData>();
+            }
+            Queue.Enqueue(data);
         }
 
+        /// <summary>
+        /// Takes notifications off the queue until maxToShow panels are up. Each one is reported
+        /// to OnNotificationShown (the chat ticker); only the types with a prefab get a panel, so
+        /// the others pass straight through. Hiding a panel shows the next one.
+        /// </summary>
         public void ShowNotification(int maxToShow = 1)
         {
+            int shown = 0;
+            while (shown < maxToShow && null != Queue && 0 < Queue.Count)
+            {
+                NotificationData data = Queue.Dequeue();
+                NotificationPanel prefab = GetPrefab(data.Type);
+                if (null != prefab)
+                {
+                    NotificationPanel panel = Instantiate(prefab);
+                    panel.transform.SetParent(transform, false);
+                    panel.Init(data);
+                    panel.OnHidden += OnNotificationHidden;
+                    ++shown;
+                }
+                if (null != OnNotificationShown)
+                {
+                    OnNotificationShown(data);
+                }
+            }
         }
 
         void OnNotificationHidden(NotificationPanel notification)

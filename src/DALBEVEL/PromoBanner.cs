@@ -490,7 +490,7 @@ namespace DALBEVEL
         bool CanAffordOption(PriceOptionBtn button)
         {
             Constants.ProductBundle bundle = button.bundle;
-            bool sufficient = Constants.HasSufficientFundsFor(bundle, this.isBlackMarket ? Constants.PurchaseType.BlackMarket : Constants.PurchaseType.Gated, Constants.NO_SALE);
+            bool sufficient = Constants.HasSufficientFundsFor(bundle, this.isBlackMarket ? Constants.PurchaseType.BlackMarket : Constants.PurchaseType.Default, Constants.NO_SALE);
             return sufficient;
         }
 

@@ -41,7 +41,7 @@ namespace DALBEVEL
             customers.text       = Constants.FormatCurrency(score);
 
 			// Highlights the local player's row by comparing public IDs.
-			background.color = user.PlayerID.ToString() != DALBEVEL.PlayerProfile.instance.publicID ? otherColor : myColor;
+			background.color = user.PlayerID.ToString() != PlayerProfile.instance.publicID ? otherColor : myColor;
 		}
 		
 		public void Disable()
@@ -93,7 +93,7 @@ namespace DALBEVEL
         
         private static string GetText(string key)
         {
-            return DALBEVEL.TextBible.instance.GetText("general_text", key);
+            return TextBible.instance.GetText("general_text", key);
         }
 
         private void ConfigureCommon(int rank, bool earned)
@@ -208,7 +208,7 @@ namespace DALBEVEL
 
         private static string GetText(string key)
         {
-            return DALBEVEL.TextBible.instance.GetText("rank_season_rewards_text", key);
+            return TextBible.instance.GetText("rank_season_rewards_text", key);
         }
 
         /// <summary>

@@ -278,7 +278,7 @@ public abstract class RoundResolution : UiScreen
             {
                 teaseTitle.text = TextBible.instance.GetText("eor_text", "tease_title_rifle");
             }
-            else if (com.productType == Constants.ProductType.Amulet || com.productType == Constants.ProductType.ThiefGadget)
+            else if (com.productType == Constants.ProductType.SniperGadget || com.productType == Constants.ProductType.ThiefGadget)
             {
                 teaseTitle.text = TextBible.instance.GetText("eor_text", "tease_title_gadget");
             }

@@ -4,6 +4,7 @@ namespace DALBEVEL {
   /// </summary>
   public enum ThiefHUDMarkerType {
     Attention,
-    Trap
+    Trap,
+    Bloodhound
   }
 }

@@ -1,4 +1,3 @@
-using Rennevel;
 using UnityEngine;
 
 namespace DALBEVEL

@@ -4,7 +4,6 @@ using Ads;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using GameStateMachine;
 using Tutorial;
 
 namespace DALBEVEL

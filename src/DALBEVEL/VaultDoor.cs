@@ -1,4 +1,3 @@
-using Rennevel;
 using System.Collections;
 using UnityEngine;
 using System;

@@ -41,7 +41,7 @@ namespace Torrorex {
 			Application.logMessageReceived += HandleLog;
 		}
 
-		void Destroy()
+		void OnDestroy()
 		{
 			instance = null;
 			Application.logMessageReceived -= HandleLog;

@@ -130,7 +130,7 @@ namespace Tutorial
 			}
 		}
 
-		public void ClearGate(TutorialGate gate, Action<bool> onComplete)
+		public void ClearGate(TutorialGate gate, Action<bool> onComplete = null)
 		{
 			if (gate < 0)
 			{

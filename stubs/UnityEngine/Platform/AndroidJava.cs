@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine's Android bridge (AndroidJavaObject, AndroidJavaClass). This is not an
-// Android player: there is no Java VM to call into, so, as in a desktop player, calls do nothing and
-// answer the default of their type (null, 0, false) and a class has no raw JNI handle.
+// Stand-in for the Unity engine's Android bridge (AndroidJavaObject, AndroidJavaClass, AndroidJNIHelper).
+// This is not an Android player: there is no Java VM to call into, so, as in a desktop player, calls do
+// nothing and answer the default of their type (null, 0, false), a class has no raw JNI handle, and the
+// bridge's debug switch is only held.
 using System;
 
 namespace UnityEngine
@@ -54,5 +55,10 @@ namespace UnityEngine
 		public AndroidJavaClass(string className) : base(className)
 		{
 		}
+	}
+
+	public static class AndroidJNIHelper
+	{
+		public static bool debug { get; set; }
 	}
 }
