@@ -1,4 +1,3 @@
-using Brameren.Extensions;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -148,9 +148,9 @@ namespace DALBEVEL {
 
             ToggleRequests( pp.FriendRequestIDs.Count > 0 );
 
-            // Height is sized from the inbox message count at 70 per row, e.g. 3 messages gives
+            // Height is sized from the friend request count at 70 per row, e.g. 3 requests gives
             // 210.
-            UIHelpers.SetHeight( FriendRequestTransform, pp.InboxMessages.Keys.Count * 70);
+            UIHelpers.SetHeight( FriendRequestTransform, pp.FriendRequestIDs.Count * 70);
 
             foreach ( KeyValuePair<int , string> msg in pp.FriendRequestIDs ) {
                 FriendRequestCard friendRequest;

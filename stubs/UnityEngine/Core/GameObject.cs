@@ -91,6 +91,7 @@ namespace UnityEngine
 				return ReplaceTransform(componentType);
 			Component c = (Component)Activator.CreateInstance(componentType, true);
 			c.m_GameObject = this;
+			Host.CreateSavedEvents(c);
 			m_Components.Add(c);
 			Host.ComponentAdded(c);
 			return c;

@@ -120,6 +120,16 @@ namespace UnityEngine
 			return t.Namespace != null && t.Namespace.StartsWith("UnityEngine", StringComparison.Ordinal);
 		}
 
+		// A scene holds an event object for each saved event field of a script, so one added in
+		// code starts with an empty event rather than null.
+		internal static void CreateSavedEvents(Component c)
+		{
+			for (Type t = c.GetType(); t != null && !IsEngineType(t); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (typeof(UnityEngine.Events.UnityEvent).IsAssignableFrom(f.FieldType) && IsSaved(f, false) && f.GetValue(c) == null)
+						f.SetValue(c, Activator.CreateInstance(f.FieldType));
+		}
+
 		// The engine keeps public fields and [SerializeField] ones of a script, never static,
 		// read-only or [NonSerialized] ones; its own components keep all their state.
 		static bool IsSaved(FieldInfo f, bool engineOwned)

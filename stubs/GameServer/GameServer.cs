@@ -1,0 +1,175 @@
+// Stand-in for the game's server, the one ServerMessenger talks to over a websocket: a websocket
+// server on loopback (WebSocketSharp.Server) at a free port. It answers the raw keep-alive "gu3ping"
+// with "gu3pong" and each request (except one sent with "noreply") in the reply form that
+// ServerMessenger.ReplyHeader reads: the request's id and index, no error, the server's clock and a
+// payload. For the framework's own data commands it is a data store, through the framework's
+// StubContext: "gu3session" makes the session ready; "gu3new" gives a new unique id and token;
+// "gu3sync" keeps the sections sent and, the first time a connection names an id, returns all that
+// is stored for it (a full sync); "gu3close" keeps the sections sent and ends the id's use on the
+// connection. Every other command gets an empty payload and no error: the game's own server logic is
+// not rebuilt (the sections that a dataset sends with one are still kept once the id is in use on
+// the connection). ServerMessenger.serverAddress points the client at the address that Start returns.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Brameren;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+
+public static class GameServer
+{
+	static WebSocketServer server;
+	static string address;
+
+	// The stored data lives in the engine's PlayerPrefs (StubContext keeps it there), which is not
+	// made for several threads: every connection's store work runs under this lock.
+	static readonly object storeLock = new object();
+
+	// Starts the server (once) and returns its ws:// address.
+	public static string Start()
+	{
+		if (server != null)
+			return address;
+		// WebSocketServer takes no port 0, so a free port is found first.
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		server = new WebSocketServer(IPAddress.Loopback, port);
+		server.AddWebSocketService<Connection>("/");
+		server.Start();
+		address = "ws://127.0.0.1:" + port + "/";
+		return address;
+	}
+
+	public static void Stop()
+	{
+		if (server == null)
+			return;
+		server.Stop();
+		server = null;
+		address = null;
+	}
+
+	// The data of one model's id, as seen by one connection. Nothing is stored for a new id and no
+	// command changes data beyond what StubContext does.
+	class Store : StubContext
+	{
+		public override void InitData()
+		{
+		}
+
+		public override void Execute(string msgId)
+		{
+		}
+	}
+
+	// One client connection.
+	class Connection : WebSocketBehavior
+	{
+		// Open stores by model and id.
+		readonly Dictionary<string, Store> stores = new Dictionary<string, Store>();
+
+		protected override void OnMessage(MessageEventArgs e)
+		{
+			if (e.Data == "gu3ping")
+			{
+				Send("gu3pong");
+				return;
+			}
+
+			List<ParseNode> tree = Parse.Tree(e.Data);
+			if (tree.Count == 0 || tree[0].token != ParseToken.Brace)
+				return;
+			Dictionary<string, ParseNode> request = Fields((List<ParseNode>)tree[0].value);
+			ParseNode node;
+			string id = request.TryGetValue("id", out node) ? node.value as string : null;
+			if (id == null || !request.TryGetValue("index", out node) || node.token != ParseToken.Int)
+				return;
+			int index = (int)(long)node.value;
+			List<ParseNode> payload = request.TryGetValue("payload", out node) ? node.value as List<ParseNode> : null;
+
+			string reply;
+			lock (storeLock)
+			{
+				reply = Answer(id, payload);
+			}
+
+			if (request.ContainsKey("noreply"))
+				return;
+			Send(new Json().BeginObject()
+				.Name("id").EscapedValue(id)
+				.Name("index").Value((long)index)
+				.Name("error").Value((string)null)
+				.Name("timestamp").Value(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())
+				.Name("payload").Verbatim(reply)
+				.EndObject().ToString());
+		}
+
+		// The reply's payload for one command.
+		string Answer(string id, List<ParseNode> payload)
+		{
+			Dictionary<string, ParseNode> fields = payload != null ? Fields(payload) : new Dictionary<string, ParseNode>();
+			ParseNode node;
+			string uid = fields.TryGetValue("uid", out node) ? node.value as string : null;
+			string model = fields.TryGetValue("model", out node) ? node.value as string : null;
+			string key = model + "/" + uid;
+			Store store;
+
+			switch (id)
+			{
+			case "gu3new":
+				uid = Guid.NewGuid().ToString("N");
+				string token = Guid.NewGuid().ToString("N");
+				store = Open(model + "/" + uid);
+				string stored = store.Execute(id, payload);
+				// The id and token go at the top of the payload, before what the store returns.
+				var json = new Json().BeginObject().Name("uid").Value(uid).Name("token").Value(token);
+				if (stored.Length > 2)
+					json.Verbatim(stored.Substring(1, stored.Length - 2));
+				return json.EndObject().ToString();
+			case "gu3sync":
+				if (string.IsNullOrEmpty(uid))
+					return "{}";
+				return Open(key).Execute(id, payload);
+			case "gu3close":
+				if (string.IsNullOrEmpty(uid))
+					return "{}";
+				Open(key).Execute(id, payload);
+				stores.Remove(key);
+				return "{}";
+			default:
+				// gu3session and the game's own commands; a dataset's command keeps its sections once
+				// the id is open on this connection (opening it here would spend its full sync).
+				if (!string.IsNullOrEmpty(uid) && stores.TryGetValue(key, out store))
+					store.Execute(id, payload);
+				return "{}";
+			}
+		}
+
+		Store Open(string key)
+		{
+			Store store;
+			if (!stores.TryGetValue(key, out store))
+			{
+				store = new Store();
+				store.SetUid(key);
+				stores[key] = store;
+			}
+			return store;
+		}
+
+		// An object's names and their values.
+		static Dictionary<string, ParseNode> Fields(List<ParseNode> nodes)
+		{
+			var fields = new Dictionary<string, ParseNode>();
+			for (int i = 0; i + 1 < nodes.Count; ++i)
+			{
+				if (nodes[i].token == ParseToken.Let)
+					fields[(string)nodes[i].value] = nodes[i + 1];
+			}
+			return fields;
+		}
+	}
+}
