@@ -92,6 +92,8 @@ namespace Brameren
         public static string GetUserLanguage()
         {
             string lang = "UNKNOWN";
+            if (activity == null)
+                return System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; // not on Android: the system's language
             lang = activity.Call<string>("getUserLanguage");
             return lang;
         }

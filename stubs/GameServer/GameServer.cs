@@ -9,6 +9,8 @@
 // connection. Every other command gets an empty payload and no error: the game's own server logic is
 // not rebuilt (the sections that a dataset sends with one are still kept once the id is in use on
 // the connection). ServerMessenger.serverAddress points the client at the address that Start returns.
+// The same port answers plain HTTP too: a GET with the header "brameren-request: get-ip" gets the
+// caller's IP address, the answer that ServerMessenger.serverForPublicIp expects.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -19,14 +21,15 @@ using WebSocketSharp.Server;
 
 public static class GameServer
 {
-	static WebSocketServer server;
+	static HttpServer server;
 	static string address;
 
 	// The stored data lives in the engine's PlayerPrefs (StubContext keeps it there), which is not
 	// made for several threads: every connection's store work runs under this lock.
 	static readonly object storeLock = new object();
 
-	// Starts the server (once) and returns its ws:// address.
+	// Starts the server (once) and returns its ws:// address; http:// at the same host and port
+	// reaches it too.
 	public static string Start()
 	{
 		if (server != null)
@@ -36,11 +39,22 @@ public static class GameServer
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		server = new WebSocketServer(IPAddress.Loopback, port);
+		server = new HttpServer(IPAddress.Loopback, port);
+		server.OnGet += AnswerGet;
 		server.AddWebSocketService<Connection>("/");
 		server.Start();
 		address = "ws://127.0.0.1:" + port + "/";
 		return address;
+	}
+
+	static void AnswerGet(object sender, HttpRequestEventArgs e)
+	{
+		if (e.Request.Headers["brameren-request"] != "get-ip")
+		{
+			e.Response.StatusCode = 404;
+			return;
+		}
+		e.Response.WriteContent(System.Text.Encoding.UTF8.GetBytes(e.Request.RemoteEndPoint.Address.ToString()));
 	}
 
 	public static void Stop()
