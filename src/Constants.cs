@@ -51,6 +51,11 @@ public static class Constants {
         Double,
     }
 
+    /// Emote wheel entries that are not an emote sprite (emote sprites are indices from 0).
+    public enum Emote {
+        OPEN_CHAT = -1,
+    }
+
     /// A definition that loads itself from one CSV row.
     public interface ConstantsDef {
         void Load(ParseCsv csv);

@@ -161,8 +161,18 @@ namespace UnityEngine
 		static bool CopyValue(object v, bool engineOwned, Dictionary<Object, Object> map, int depth, out object copy)
 		{
 			copy = v;
-			if (v == null || v is string || v.GetType().IsValueType)
+			if (v == null || v is string)
 				return true;
+			Type valueType = v.GetType();
+			if (valueType.IsValueType)
+			{
+				// A saved struct of a script keeps its references into the copied tree pointed at the
+				// copy; v is a boxed copy of its own, so it is mended in place.
+				if (!valueType.IsPrimitive && !valueType.IsEnum && !IsEngineType(valueType) && depth < MaxCopyDepth
+					&& valueType.IsDefined(typeof(SerializableAttribute), false))
+					CopyFields(v, v, map, depth + 1);
+				return true;
+			}
 			Object o = v as Object;
 			if (!ReferenceEquals(o, null))
 			{
