@@ -1029,10 +1029,12 @@ public class PlayerProfile : MonoBehaviour {
 
 	private void LoadDailyRewards(DataSection ds)
 	{
+		this.DailyReward.Update(ds);
 	}
 
 	private void LoadDailyBoost(DataSection ds)
 	{
+		this.DailyReward.UpdateBoostSection(ds);
 	}
 
 	#endregion

@@ -194,6 +194,8 @@ namespace Brameren
 
 		public static string GetExternalStorageState()
 		{
+			if (!RunningOnAndroid())
+				return "mounted"; // not on Android: the machine's own storage is always there
 			return environment.CallStatic<string>("getExternalStorageState");
 		}
 
@@ -311,23 +313,30 @@ namespace Brameren
 
 		public static bool IsSilentOn()
 		{
+			if (activity == null)
+				return false; // not on Android: no silent mode
 			var silent = activity.Call<bool>("isSilentOn");
 			return silent;
 		}
 
 		public static bool IsVibrateOn()
 		{
+			if (activity == null)
+				return false; // not on Android: nothing to vibrate
 			var vibrate = activity.Call<bool>("isVibrateOn");
 			return vibrate;
 		}
 
 		public static void Vibrate(int msec)
 		{
-			activity.Call("vibrate", msec);
+			if (activity != null)
+				activity.Call("vibrate", msec);
 		}
 
 		public static bool IsOtherAudioPlaying()
 		{
+			if (activity == null)
+				return false; // not on Android: no other app's audio is known
 			var playing = activity.Get<bool>("isOtherAudioPlaying");
 			return playing;
 		}

@@ -954,9 +954,9 @@ namespace DALBEVEL
                 int index = 0;
 
                 // Free loot
-                if (Constants.HaveGachaKeyFor(Constants.PlayerRole.Thief) ||
-                    Constants.HaveGachaKeyFor(Constants.PlayerRole.Sniper) ||
-                    Constants.HaveGachaKeyFor(Constants.PlayerRole.Free))
+                if (Constants.HaveGachaKeyFor(0) ||
+                    Constants.HaveGachaKeyFor(1) ||
+                    Constants.HaveGachaKeyFor(2))
                 {
                     freeLootBadge.Show(index++);
                 }
@@ -1153,10 +1153,10 @@ namespace DALBEVEL
 			lockedCartelsLevel.text = Constants.GameGlobals.clanDefaultMinLevel.ToString("00");
 			
             // The loot button stays usable when no tutorial manager exists, once the gacha
-            // tutorial gate is cleared, or when a thief gacha key is held.
+            // tutorial gate is cleared, or when a key for the first gacha token is held.
             lootButton.interactable = Tutorial.TutorialManager.instance == null ||
 									  Tutorial.TutorialManager.instance.IsGateCleared(Tutorial.TutorialGate.GachaTutorialComplete) || // GachaTutorialComplete
-									  Constants.HaveGachaKeyFor(Constants.PlayerRole.Thief);
+									  Constants.HaveGachaKeyFor(0);
             _devPlayerId.text = pp.publicID;
 
             // Badges are refreshed only after Start has finished, because the first call comes

@@ -96,10 +96,10 @@ public static class PhotonNetwork
 		}
 	}
 
-	/// <summary>The players in the room, this one included; empty outside a room.</summary>
+	/// <summary>The players in the room, this one included; outside a room, this one alone.</summary>
 	public static PhotonPlayer[] playerList
 	{
-		get { return current == null ? new PhotonPlayer[0] : current.players.ToArray(); }
+		get { return current == null ? new PhotonPlayer[] { localPlayer } : current.players.ToArray(); }
 	}
 
 	/// <summary>The players in the room other than this one.</summary>
