@@ -85,6 +85,12 @@ public class ThiefPlayer : ThiefController, Touchable
 		{
 			roots[i].SetActive(true);
 		}
+		// The HUD's gadget buttons show the thief's gadget slots, in order, as the sniper's HUD does.
+		GadgetBtn[] buttons = DALBEVEL.ThiefHUD.instance != null ? DALBEVEL.ThiefHUD.instance.gameObject.GetComponentsInChildren<GadgetBtn>(true) : new GadgetBtn[0];
+		for (int i = 0; i < buttons.Length && i < thief.gadgetWheel.slots.Length; i++)
+		{
+			buttons[i].SetUpButton(thief.gadgetWheel.slots[i], false, i, GameController.assets.gadgetSpriteBank);
+		}
 		isLoading = false;
 	}
 

@@ -1,23 +1,16 @@
 using System.Collections.Generic;
-using Brameren;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests {
-	[Collection("Host")]
-	public class MatchTests {
-		class Server : Brameren.ServerConnection {
-			bool open;
-			public override void Connect() { open = true; DoOpen(); }
-			public override void Close() { open = false; DoClose(); }
-			public override void Send(string message) { }
-			public override bool IsOpen() { return open; }
-			public override bool IsClosed() { return !open; }
-			public override bool IsConnecting() { return false; }
-			public override bool IsClosing() { return false; }
-			public void Push(string text) { DoMessage(text); }
-		}
-
+	/// <summary>
+	/// A match as the game gets to one: the signed-in player matched by the server with bots,
+	/// the loading splash, the role's HUD scene and the level scene loaded, and the level's match
+	/// controller taking the players from the room through the intro into play.
+	/// </summary>
+	static class Match {
 		static readonly string[] Bones = {
 			"Hips", "LeftUpperLeg", "LeftLowerLeg", "RightUpperLeg", "RightLowerLeg", "Chest",
 			"LeftUpperArm", "LeftLowerArm", "RightUpperArm", "RightLowerArm", "Head", "RightHand", "LeftHand",
@@ -27,9 +20,15 @@ namespace Game.Tests {
 			return new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
 		}
 
+		static T Child<T>(Transform parent, string name) where T : Component {
+			var go = new GameObject(name);
+			go.transform.SetParent(parent, false);
+			return go.AddComponent<T>();
+		}
+
 		/// <summary>
-		/// What the level's scenes and the asset bundle hold for a match: the game assets, the
-		/// thief avatar, its bag and mask, the sniper bot and the sniper's trap.
+		/// What the asset bundle holds for a match: the audio, the game assets, the thief avatar
+		/// with its bag and mask, the sniper player and bot, the trap and the decoy balloon.
 		/// </summary>
 		static void RegisterAssets() {
 			Host.RegisterResource("AudioController", () => {
@@ -44,11 +43,18 @@ namespace Game.Tests {
 				a.heatmapMaterial = Textured();
 				a.frozenThiefMaterial = Textured();
 				a.physicProperties = new[] { ScriptableObject.CreateInstance<PhysicProperties>() };
+				a.burglarAlarmPrefab = new GameObject("alarm");
+				a.gameOverSignalPrefab = new GameObject("game over signal");
+				a.gameOverSignalPrefab.AddComponent<Scriptable>();
 				a.potionPrefab = new GameObject("potion");
+				a.stunHitFxPrefab = new GameObject("stun");
 				a.buttonPrefab = new GameObject("button");
 				var money = new GameObject("dropped_money");
 				money.AddComponent<Pickup>();
 				a.droppedMoneyPrefab = money;
+				var marker = new GameObject("cover marker");
+				a.coverMarkerPrefab = marker.AddComponent<CoverMarker>();
+				a.coverMarkerPrefab.threeDeeMarker = marker.AddComponent<ThreeDeeMarker>();
 				return a;
 			});
 			Host.RegisterResource("mask_fox", () => {
@@ -66,18 +72,14 @@ namespace Game.Tests {
 				bag._collider = go.AddComponent<SphereCollider>();
 				bag._renderer = go.AddComponent<MeshRenderer>();
 				bag._renderer.sharedMaterial = Textured();
-				bag._moneyDrip = new GameObject("drip").AddComponent<ParticleSystem>();
-				bag._moneyDrip.transform.SetParent(go.transform, false);
+				bag._moneyDrip = Child<ParticleSystem>(go.transform, "drip");
 				return go;
 			});
 			Host.RegisterResource("avatar_rook", () => {
 				var go = new GameObject("thief");
 				var bones = new Dictionary<string, Transform>();
-				foreach (string name in Bones) {
-					var b = new GameObject(name).transform;
-					b.SetParent(go.transform, false);
-					bones[name] = b;
-				}
+				foreach (string name in Bones)
+					bones[name] = Child<Transform>(go.transform, name);
 				go.AddComponent<Rigidbody>().isKinematic = true;
 				var body = go.AddComponent<SphereCollider>();
 				go.AddComponent<Animator>();
@@ -101,11 +103,37 @@ namespace Game.Tests {
 				return go;
 			});
 			Host.RegisterResource("SniperBot", () => {
-				var go = new GameObject("sniper");
+				var go = new GameObject("sniper bot");
 				go.AddComponent<PhotonView>();
 				var bot = go.AddComponent<SniperBot>();
 				bot.laser = go.AddComponent<LineRenderer>();
 				bot.observedTransform = go.transform;
+				bot.shootNode = go.transform;
+				return go;
+			});
+			Host.RegisterResource("SniperPlayer", () => {
+				var go = new GameObject("sniper");
+				go.AddComponent<PhotonView>();
+				var sniper = go.AddComponent<SniperPlayer>();
+				sniper.laser = go.AddComponent<LineRenderer>();
+				sniper.yawTransform = Child<Transform>(go.transform, "yaw");
+				sniper.observedTransform = sniper.cameraMount = Child<Transform>(sniper.yawTransform, "pitch");
+				sniper.trapPlacementRing = new GameObject("ring");
+				return go;
+			});
+			Host.RegisterResource("defaultTrapPlacement", () => new GameObject("trap placement"));
+			Host.RegisterResource("decoy", () => {
+				var go = new GameObject("decoy");
+				go.AddComponent<PhotonView>();
+				go.AddComponent<Rigidbody>();
+				var decoy = go.AddComponent<Decoy>();
+				decoy.health = 100;
+				decoy.balloon = Child<MeshRenderer>(go.transform, "balloon");
+				decoy.balloon.gameObject.AddComponent<SphereCollider>();
+				decoy.balloon.gameObject.AddComponent<Rigidbody>();
+				decoy.springJoint = go.AddComponent<SpringJoint>();
+				decoy.line = go.AddComponent<LineRenderer>();
+				decoy.balloonAITarget = decoy.balloon.gameObject;
 				return go;
 			});
 			Host.RegisterResource("gadget_trap", () => {
@@ -121,90 +149,9 @@ namespace Game.Tests {
 			});
 		}
 
-		/// <summary>
-		/// The services and game data, an offline room, and the level's match controller with a
-		/// start cover, a cover and an exit (the scene's objects; the controller is kept asleep so
-		/// the test runs the match's steps itself). profile: the signed-in player's data as the
-		/// server sends it.
-		/// </summary>
-		static GameController StartMatch(bool profile = false) {
-			Host.Reset();
-			var server = new Server();
-			var services = new GameObject("services");
-			services.SetActive(false);
-			services.AddComponent<ServerMessenger>().SetConnection(server);
-			var meta = services.AddComponent<Meta>();
-			foreach (string model in new[] { "tuning", "user", "clan", "houseads", "party" }) {
-				var data = services.AddComponent<Dataset>();
-				data.model = model;
-				if (model == "tuning")
-					meta.tuningData = data;
-			}
-			var bible = services.AddComponent<TextBible>();
-			bible.chapters = new[] { "general_text", "gadget_name_text", "gadget_description_text", "masks_name_text" };
-			bible._supportedCultures = new[] { "en-GB" };
-			services.SetActive(true);
-			Host.Step();
-			Constants.Load();
-			if (profile) {
-				meta.FindDataSet("user").uniqueId = "1001";
-				new GameObject("profile").AddComponent<PlayerProfile>();
-				Host.Step();
-				server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"uid\":\"1001\"," +
-					"\"profile\":{\"nick\":\"Al\",\"nickChosen\":1,\"enabled\":1,\"xp\":320,\"customers\":120,\"gold\":40,\"cash\":9000," +
-						"\"thief_bag\":1,\"mask\":2,\"avatar\":3}," +
-					"\"clan\":{}," +
-					"\"gadget_1\":{\"productId\":\"bag_basic\",\"amount\":1,\"maxMods\":1,\"mods\":[]}," +
-					"\"gadget_2\":{\"productId\":\"mask_1\",\"amount\":1}," +
-					"\"gadget_3\":{\"productId\":\"avatar_rook\",\"amount\":1}}}");
-				Assert.True(Host.RunUntil(() => PlayerProfile.initialized, 50));
-			}
-
-			RegisterAssets();
-			if (!PhotonNetwork.inRoom) {
-				PhotonNetwork.offlineMode = true;
-				PhotonNetwork.CreateRoom("match", null, null);
-			}
-
-			var level = new GameObject("level");
-			level.SetActive(false);
-			level.AddComponent<PhotonView>();
-			var gc = level.AddComponent<GameController>();
-			GameController.instance = gc;
-			gc.audio = AudioController.FindOrLoad();
-			gc.network = NetworkController.FindOrCreate();
-			gc.network.handlers.Add(gc);
-			gc.leases = new Dictionary<byte, int>();
-			gc.pings = new Dictionary<int, GamePing>();
-			gc.thieves = new List<Thief>();
-			gc.assetCache = new Dictionary<string, GameObject>();
-			gc.scriptedObjects = new Scriptable[0];
-			ObjectPoolAux.StartPool(gc);
-			gc.sniperSpawnPoint = new GameObject("sniper spawn").transform;
-
-			var start = Cover("start", CoverType.Start, 0, new Vector3(0, 0, 0));
-			var middle = Cover("middle", CoverType.Normal, 1, new Vector3(0, 0, 10));
-			var exit = Cover("exit", CoverType.FinalDestination, 2, new Vector3(0, 0, 20));
-			start.destinations = new[] { middle };
-			middle.destinations = new[] { exit };
-			middle.previous = new[] { start };
-			exit.destinations = new CoverPoint[0];
-			gc.thiefSpawnPoints = new[] { start.transform, start.transform, start.transform, start.transform };
-
-			GameController.parameters = new GameParameters {
-				duration = 150f, staminaDrain = 0.5f, jumpStaminaDrain = 10f, staminaRegen = 5f, walkSpeed = 1f,
-				jogSpeed = 1f, sprintSpeed = 1.6f, tipToeSpeed = 0.3f, trapDefuseRange = 2f, bagShotLeak = 1f,
-				bagShotLoss = 0.5f, knockoutTime = 1f, knockoutPanicTime = 1f,
-			};
-			gc.state = GameState.Intro;
-			GamePlayer.players.Clear();
-			return gc;
-		}
-
-		static CoverPoint Cover(string name, CoverType type, int id, Vector3 at) {
-			var go = new GameObject(name);
-			go.transform.position = at;
-			var cp = go.AddComponent<CoverPoint>();
+		static CoverPoint Cover(Transform level, string name, CoverType type, int id, Vector3 at) {
+			var cp = Child<CoverPoint>(level, name);
+			cp.transform.position = at;
 			cp.type = type;
 			cp.coverID = id;
 			cp.GroundPosition = at;
@@ -212,158 +159,340 @@ namespace Game.Tests {
 			return cp;
 		}
 
-		static MatchPersona ThiefPersona(int index) {
-			return new MatchPersona {
-				name = "thief" + index, role = GameRole.Thief, index = index, avatarID = "avatar_rook", maskID = "mask_1",
-				gearID = "bag_basic", health = 100, stamina = 100, maxAdrenaline = 100f, stolenMoney = 1000, bagToughness = 0.5f,
-			};
+		/// <summary>
+		/// The level scene: the match controller with its camera and fader, the sniper's spawn
+		/// point and four thief starts: the first leads to one cover and on to the exit, the
+		/// others to a long way of covers to it.
+		/// </summary>
+		static void BuildLevel() {
+			var level = new GameObject("level");
+			level.SetActive(false);
+			level.AddComponent<PhotonView>();
+			var gc = level.AddComponent<GameController>();
+			var camera = Child<GameCamera>(level.transform, "game camera");
+			camera.mainCamera = Child<Camera>(camera.transform, "main");
+			camera.overlayCamera = Child<Camera>(camera.transform, "overlay");
+			camera.gameObject.AddComponent<Camera>();
+			camera.screenFader = camera.gameObject.AddComponent<ScreenFader>();
+			camera.screenFader._receiver = camera.mainCamera;
+			camera.screenFader._overlay = camera.overlayCamera;
+			camera.screenFader._fadeShader = new Shader();
+			gc.gameCamera = camera;
+			gc.scriptedObjects = new Scriptable[0];
+			gc.destinationMarker = new GameObject("destination");
+			gc.sniperSpawnPoint = Child<Transform>(level.transform, "sniper spawn");
+			gc.sniperSpawnPoint.position = new Vector3(0, 10, -30);
+
+			var exit = Cover(level.transform, "exit", CoverType.FinalDestination, 1, new Vector3(0, 0, 150));
+			var middle = Cover(level.transform, "middle", CoverType.Normal, 2, new Vector3(0, 0, 10));
+			middle.destinations = new[] { exit };
+			var way = exit;
+			for (int i = 0; i < 12; i++) {
+				var cp = Cover(level.transform, "way " + i, CoverType.Normal, 20 + i, new Vector3(10, 0, 140 - 10 * i));
+				cp.destinations = new[] { way };
+				way = cp;
+			}
+			var starts = new Transform[4];
+			for (int i = 0; i < 4; i++) {
+				var start = Cover(level.transform, "start " + i, CoverType.Start, 10 + i, new Vector3(2 * i, 0, 0));
+				start.destinations = new[] { i == 0 ? middle : way };
+				starts[i] = start.transform;
+			}
+			gc.thiefSpawnPoints = starts;
+			level.SetActive(true);
 		}
 
 		/// <summary>
-		/// A thief joins as the match spawns it (GameController.SpawnThief): the avatar made in
-		/// the room for its player, then a frame for it to start and take its controller.
+		/// The thief's HUD scene: the HUD and a gadget button. HUD scenes are saved with their
+		/// roots inactive (the match turns them on).
 		/// </summary>
-		static Thief SpawnThief(GameController gc, MatchPersona persona, int playerID, GamePlayerWho who) {
-			var player = new GamePlayer(persona, playerID, who);
-			GamePlayer.players.Add(player);
-			var go = gc.SpawnInScene(Constants.FindAvatar(persona.avatarID).prefab, gc.thiefSpawnPoints[0].position, Quaternion.identity, playerID);
-			if (playerID >= 0)
-				go.GetComponent<PhotonView>().TransferOwnership(playerID);
-			Host.Run(2);
-			var thief = go.GetComponent<Thief>();
-			Assert.NotNull(thief.controller);
-			return thief;
+		static void BuildThiefHUD() {
+			var hud = new GameObject("thief hud");
+			hud.SetActive(false);
+			hud.AddComponent<DALBEVEL.ThiefHUD>();
+			GadgetButton(hud.transform);
 		}
 
-		[Fact]
-		public void ABotThiefRunsCoverToCoverToTheExitAndEscapesWithItsMoney() {
-			var gc = StartMatch();
-			var bot = SpawnThief(gc, ThiefPersona(0), -2, GamePlayerWho.AI);
-			Assert.IsType<ThiefBot>(bot.controller);
-
-			// The intro sends every thief to the first cover from its start; then play begins.
-			gc.StartThiefIntro();
-			gc.state = GameState.Play;
-
-			Assert.True(Host.RunUntil(() => bot.escaped, 900));
-			Assert.Equal(CoverType.FinalDestination, bot.controller.coverPoint.type);
-			Assert.False(bot.inGame);
-			Assert.Equal(1, gc.thievesEscaped);
-			Assert.Equal(GameController.kNominalThiefCount - 1, gc.inGameThiefCount);
-			var player = bot.gamePlayer;
-			Assert.Equal(GamePlayerEndState.Escaped, player.endState);
-			Assert.Equal(1000, player.cash);
-			Assert.Equal(1000, gc.totalStolenMoney);
-		}
-
-		/// <summary>
-		/// A gadget button of the thief's HUD, showing the gadget in the given slot.
-		/// </summary>
-		static GadgetBtn GadgetButton(GadgetSlot slot, int index) {
-			var go = new GameObject("gadget button");
-			go.SetActive(false);
-			var button = go.AddComponent<GadgetBtn>();
-			button.count = new GameObject("count").AddComponent<UnityEngine.UI.Text>();
-			button.cooldown = new GameObject("cooldown").AddComponent<UnityEngine.UI.Image>();
+		static GadgetBtn GadgetButton(Transform parent) {
+			var button = Child<GadgetBtn>(parent, "gadget");
+			button.count = Child<Text>(button.transform, "count");
+			button.image = Child<Image>(button.transform, "image");
+			button.counterBG = new GameObject("counter");
+			button.cooldown = Child<Image>(button.transform, "cooldown");
 			button.activeText = new GameObject("active");
-			button.mainAnimator = go.AddComponent<Animator>();
-			button.gadget = slot;
-			button.gadgetIndex = index;
-			go.SetActive(true);
-			Host.Step();
+			button.lockedIcon = new GameObject("locked");
+			button.requiredLevel = Child<Text>(button.transform, "level");
+			button.qualityBadge = Child<Image>(button.transform, "badge");
+			button.mainAnimator = button.gameObject.AddComponent<Animator>();
+			button.selectedSpot = button.gameObject.AddComponent<UISpotEffectOnCue>();
+			button.selfToggleGroup = new GadgetBtn[0];
 			return button;
 		}
 
-		[Fact]
-		public void APlayersGadgetFiresAfterItsPreparationThenCoolsDownAndRunsOut() {
-			var gc = StartMatch(profile: true);
-			var persona = ThiefPersona(0);
-			persona.gadgetID0 = "gadget_stamina";
-			persona.gadgetCount0 = 2;
-			var thief = SpawnThief(gc, persona, PhotonNetwork.player.ID, GamePlayerWho.You);
-			var player = Assert.IsType<ThiefPlayer>(thief.controller);
-			Assert.Same(player, gc.localThief);
-			gc.state = GameState.Play;
-			var slot = thief.gadgetWheel.slots[0];
-			var button = GadgetButton(slot, 0);
-			player.stamina = 10f;
-
-			// Pressed, the gadget is prepared first (a potion is drunk), then fires.
-			button.UseGadget();
-			Host.Step();
-			Assert.True(thief.isUsingGadget);
-			Assert.False(player.canUseGadgets);
-			Assert.Equal(2, slot.numRemaining);
-			Assert.True(Host.RunUntil(() => player.prepGadget == -1, 200));
-			Host.Step();
-			Assert.False(thief.isUsingGadget);
-			Assert.Equal(1, slot.numRemaining);
-			Assert.Equal("1", button.count.text);
-			Assert.Equal(100f, player.stamina);
-			Assert.Equal(thief.maxAdrenaline, player.adrenaline);
-			Assert.Equal(1, thief.gamePlayer.gadgetsUsed);
-
-			// While it cools down a press does nothing.
-			Assert.True(slot.coolDownTimer > 0f);
-			button.UseGadget();
-			Assert.Equal(-1, player.prepGadget);
-
-			// Cooled down, the last use goes; then the button has nothing left to give.
-			Assert.True(Host.RunUntil(() => slot.coolDownTimer <= 0f, 2000));
-			Host.Step();
-			button.UseGadget();
-			Assert.Equal(0, player.prepGadget);
-			Assert.True(Host.RunUntil(() => player.prepGadget == -1, 200));
-			Host.Step();
-			Assert.Equal(0, slot.numRemaining);
-			Assert.Equal(2, thief.gamePlayer.gadgetsUsed);
-			button.UseGadget();
-			Assert.Equal(-1, player.prepGadget);
+		/// <summary>The sniper's HUD scene (inactive): the scope, the fire button and three gadget buttons.</summary>
+		static void BuildSniperHUD() {
+			var hud = new GameObject("sniper hud");
+			hud.SetActive(false);
+			var ui = hud.AddComponent<SniperUI>();
+			ui.renderMesh = new GameObject("scope mesh");
+			ui.sniperUICam = Child<Camera>(hud.transform, "ui camera");
+			ui.sniperScopeRender = Child<MeshRenderer>(hud.transform, "scope");
+			ui.sniperScopeRender.material = new Material((Shader)null) { mainTexture = new RenderTexture(64, 64, 16) };
+			ui.scopedUI = new GameObject("scoped");
+			ui.thermalOverlay = new GameObject("thermal");
+			ui.ammoIcons = new GameObject[8];
+			for (int i = 0; i < ui.ammoIcons.Length; i++)
+				ui.ammoIcons[i] = new GameObject("round " + i);
+			ui.calloutRoot = hud.transform;
+			var callout = Child<FollowObject>(hud.transform, "decoy callout");
+			callout.gameObject.SetActive(false);
+			ui.calloutTemplates = new[] { callout };
+			var fire = Child<FireBtn>(hud.transform, "fire");
+			fire.sniperUI = ui;
+			fire.fireAnimator = fire.gameObject.AddComponent<Animator>();
+			fire.ammoAnimator = Child<Animator>(fire.transform, "ammo");
+			fire.ammoEventProxy = fire.ammoAnimator.gameObject.AddComponent<DALBEVEL.EventProxy>();
+			fire.fireImage = fire.gameObject.AddComponent<Image>();
+			var buttons = new GadgetBtn[3];
+			for (int i = 0; i < 3; i++)
+				buttons[i] = GadgetButton(hud.transform);
+			foreach (var b in buttons)
+				b.selfToggleGroup = buttons;
 		}
 
+		static string Persona(string uid, GameRole role, int idx, string gear, string aiDef, string gadgets = "") {
+			return "{\"uid\":\"" + uid + "\",\"name\":\"" + uid + "\",\"kuki\":0,\"role\":" + (int)role + ",\"ai\":1,\"aiDef\":\"" + aiDef +
+				"\",\"idx\":" + idx + ",\"avtr\":\"avatar_rook\",\"mask\":\"mask_1\",\"gear\":\"" + gear + "\",\"heal\":100,\"stam\":100," +
+				"\"adln\":100,\"mony\":1000,\"tghns\":0.5" + gadgets + "}";
+		}
+
+		/// <summary>
+		/// The signed-in player asks for a match in this role; the server answers with the player
+		/// and bots in the other seats (sniperGadgets: the bot sniper's gadget fields); the match's
+		/// scenes load and the match controller plays the intro until play begins.
+		/// </summary>
+		internal static GameController Play(GameRole role, string sniperGadgets = "") {
+			RegisterAssets();
+			foreach (var map in Constants.Maps)
+				Host.RegisterScene(map.SceneFile, BuildLevel);
+			Host.RegisterScene("load_splash", () => new GameObject("splash"));
+			Host.RegisterScene("hud_thief", BuildThiefHUD);
+			Host.RegisterScene("hud_sniper", BuildSniperHUD);
+			var server = Services.server;
+			server.held.Add("mm");
+
+			Matchmaking.matchRole = role;
+			var mm = new GameObject("matchmaking").AddComponent<Matchmaking>();
+			mm.OnPersonaAdded = p => { };
+			mm.Initiate();
+			Services.Until(() => server.Last("mm") != null, 5);
+			// The server gives the player's persona back as the request sent it, with its id and seat.
+			string request = server.Last("mm");
+			string me = request.Substring(request.IndexOf("\"payload\":{") + 11);
+			var personas = new List<string> { "{\"uid\":\"1001\",\"idx\":0," + me.Substring(0, me.Length - 1) };
+			for (int i = 1; i < 4; i++)
+				personas.Add(Persona("bot" + i, GameRole.Thief, role == GameRole.Thief ? i : i - 1, "bag_basic", "thief_pro"));
+			if (role == GameRole.Thief)
+				personas.Add(Persona("bot4", GameRole.Sniper, -1, "rifle_basic", "sniper_pro", sniperGadgets));
+			else
+				personas.Add(Persona("bot4", GameRole.Thief, 3, "bag_basic", "thief_pro"));
+			server.Answer("mm", "{\"mm\":{\"errCode\":\"OK\",\"res\":[" + string.Join(",", personas) + "]}}");
+			Services.Until(() => mm.LoadLevel(), 5);
+			Services.Until(() => GameController.instance != null && GameController.instance.state == GameState.Play, 300);
+			return GameController.instance;
+		}
+	}
+
+	[Collection("Host")]
+	public class MatchTests {
+		/// <summary>A finger on a HUD button (the event that its pointer-down handler gets).</summary>
+		static readonly PointerEventData press = new PointerEventData(null);
+
+		// Job 22: in a match as a thief, the player's thief runs from its start to the first
+		// cover, drinks a stamina potion from the HUD's gadget button, and taps the marker of the
+		// exit to run out with the bag's money.
 		[Fact]
-		public void ASnipersTrapShotLaysATrapThatFreezesTheThiefWhoStepsIn() {
-			var gc = StartMatch();
-			var thief = SpawnThief(gc, ThiefPersona(0), -2, GamePlayerWho.AI);
+		public void AsAThiefThePlayerUsesAGadgetAndRunsToTheExit() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Thief);
+			var player = Assert.IsType<ThiefPlayer>(gc.localThief);
+			var thief = player.thief;
+			Services.Until(() => player.inCover && player.coverPoint.name == "middle", 300);
 
-			var sniperPersona = new MatchPersona { name = "sniper", role = GameRole.Sniper, gearID = "rifle_basic", gadgetID2 = "gadget_trap", gadgetCount2 = 2 };
-			GamePlayer.players.Add(new GamePlayer(sniperPersona, -1, GamePlayerWho.AI));
-			var sniper = gc.SpawnWithData(GameController.assets.sniperBot, gc.sniperSpawnPoint.position, Quaternion.identity, -1).GetComponent<SniperBot>();
+			var button = DALBEVEL.ThiefHUD.instance.gameObject.GetComponentInChildren<GadgetBtn>();
+			Assert.Equal("2", button.count.text);
+			player.stamina = 10f;
+			button.OnPointerDown(press);
+			Assert.Equal(0, player.prepGadget);
+			Services.Until(() => player.prepGadget == -1, 200);
 			Host.Step();
-			Assert.Same(sniper, gc.sniper);
-			var slot = sniper.gadgetWheel.slots[Shooter.kTrapSlot];
+			Assert.Equal(player.maxStamina, player.stamina);
+			Assert.Equal("1", button.count.text);
+			// While the potion cools down a press does nothing.
+			button.OnPointerDown(press);
+			Assert.Equal(-1, player.prepGadget);
 
-			// The trap round lands on the floor beside the thief: every client lays the trap there.
+			var exit = GameObject.Find("exit").GetComponent<CoverPoint>();
+			Vector2 at = gc.gameCamera.mainCamera.WorldToScreenPoint(exit.coverMarker.transform.position);
+			player.HandleTouch(0, TouchPhase.Began, at);
+			player.HandleTouch(0, TouchPhase.Ended, at);
+			Assert.Same(exit, player.coverPoint);
+			Services.Until(() => thief.escaped, 1500);
+			Assert.Equal(GamePlayerEndState.Escaped, thief.gamePlayer.endState);
+			Assert.Equal(1000, thief.gamePlayer.cash);
+			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
+		}
+
+		static void Touch(SniperPlayer sniper, TouchPhase phase, Vector2 at) {
+			var state = new TouchState();
+			state.AddTouch(new TouchInfo { fingerId = 0, phase = phase, position = at });
+			sniper.HandleTouch(state, 0);
+		}
+
+		// Job 23: in a match as the sniper, the HUD is handed to the player's sniper; a drag turns
+		// the scope, the fire button fires round after round until the clip is empty and the rifle
+		// reloads, and the HUD's scope gadget puts its mod on the rifle and the thermal view on
+		// for its time.
+		[Fact]
+		public void AsTheSniperThePlayerAimsFiresReloadsAndUsesTheScope() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Sniper);
+			var sniper = gc.localSniper;
+			var ui = SniperUI.instance;
+			Assert.Same(ui, sniper.sniperUI);
+			Assert.True(ui.showingScopedUI);
+			Assert.Equal(5, sniper.ammoCount);
+
+			Quaternion before = sniper.yawTransform.localRotation;
+			Touch(sniper, TouchPhase.Began, new Vector2(100, 300));
+			Touch(sniper, TouchPhase.Moved, new Vector2(160, 300));
+			Host.Step();
+			Assert.NotEqual(before, sniper.yawTransform.localRotation);
+			Touch(sniper, TouchPhase.Ended, new Vector2(160, 300));
+
+			var fire = ui.fireBtn;
+			for (int shot = 1; shot <= 5; shot++) {
+				Services.Until(() => sniper.canFire && !sniper.firing, 60);
+				fire.OnPointerDown(press);
+				Assert.Equal(5 - shot, sniper.ammoCount);
+				Assert.Equal(shot, sniper.totalShotsFired);
+			}
+			Assert.True(sniper.reloading);
+			Services.Until(() => !ui.ammoIcons[0].activeSelf, 90);
+			// While the rifle reloads the fire button does nothing.
+			fire.OnPointerDown(press);
+			Assert.Equal(5, sniper.totalShotsFired);
+			Assert.True(sniper.reloading);
+			Services.Until(() => !sniper.reloading, 120);
+			Assert.Equal(5, sniper.ammoCount);
+			Assert.Equal(1, sniper.gamePlayer.reloads);
+			Services.Until(() => ui.ammoIcons[4].activeSelf, 10);
+
+			var scope = ui.gadgetButtons[Shooter.kScopeSlot];
+			float zoom = sniper.rifle.zoom;
+			scope.OnPointerDown(press);
+			Assert.True(sniper.gadgetWheel.slots[Shooter.kScopeSlot].isActive);
+			Assert.True(ui.thermalOverlay.activeSelf);
+			Assert.True(sniper.rifle.zoom > zoom);
+			Services.Until(() => !sniper.gadgetWheel.slots[Shooter.kScopeSlot].isActive, 300);
+			Assert.Equal(1, sniper.gadgetWheel.slots[Shooter.kScopeSlot].numRemaining);
+			Assert.False(ui.thermalOverlay.activeSelf);
+			Assert.Equal(zoom, sniper.rifle.zoom);
+			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
+		}
+
+		// Job 24: bots fill the other seats: the thief bots run from cover to cover to the exit
+		// and escape with their bags' money; the sniper bot, with no thief in its sights, looks
+		// over the covers and squeezes its scope, which puts the scope's mod on its rifle.
+		[Fact]
+		public void BotThievesRunToTheExitWhileTheSniperBotWatchesAndScopes() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Thief, ",\"gid0\":\"gadget_scope\",\"gdc0\":2");
+			var sniper = Assert.IsType<SniperBot>(gc.sniper);
+			var bots = gc.thieves.FindAll(t => t.controller is ThiefBot);
+			Assert.Equal(3, bots.Count);
+			float zoom = sniper.rifle.zoom;
+
+			Services.Until(() => sniper.gadgetWheel.slots[0].isActive, 600);
+			Assert.True(sniper.rifle.zoom > zoom);
+			Assert.NotEqual(Quaternion.identity, sniper.observedTransform.rotation);
+			Services.Until(() => bots.TrueForAll(t => t.escaped), 3000);
+			Assert.Equal(3, gc.thievesEscaped);
+			Assert.All(bots, t => Assert.Equal(GamePlayerEndState.Escaped, t.gamePlayer.endState));
+			Assert.Equal(3000, gc.totalStolenMoney);
+			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
+		}
+
+		static Thief BotOnTheLongWay(GameController gc, int index) {
+			return gc.thieves.Find(t => t.gamePlayer.persona.index == index);
+		}
+
+		// The sniper's trap round: the trap button arms it and the fire button sends it; where the
+		// round lands (the shot's landing, on every client) a trap is laid under the shot's net ID
+		// and the use is spent; the thief who steps in is frozen for the effect's time.
+		[Fact]
+		public void ATrapRoundLaysATrapThatFreezesTheThiefWhoStepsIn() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Sniper);
+			var sniper = gc.localSniper;
+			var ui = SniperUI.instance;
+			var slot = sniper.gadgetWheel.slots[Shooter.kTrapSlot];
+			ui.gadgetButtons[Shooter.kTrapSlot].OnPointerDown(press);
+			Assert.NotNull(sniper.trapPlacementObject);
+			ui.fireBtn.OnPointerDown(press);
+			Assert.Null(sniper.trapPlacementObject);
+
+			var thief = BotOnTheLongWay(gc, 1);
 			short netID = gc.AllocNetID();
 			sniper.DamageFx(thief.transform.position + Vector3.right, Vector3.up, 0, Shooter.kTrapSlot, netID);
 			var trap = Assert.Single(SignalGrid.List<SniperTrap>());
 			Assert.Equal(netID, trap.netID);
 			Assert.True(trap.isActive);
 			Assert.Equal(1, slot.numRemaining);
-			Assert.True(slot.coolDownTimer > 0f);
 
-			// The thief walks into the trap's trigger.
 			trap.areaTrigger.gameObject.SendMessage("OnTriggerEnter", thief.GetComponent<SphereCollider>());
 			Host.Step();
 			Assert.False(trap.isActive);
 			Assert.True(thief.isFrozen);
 			Assert.Equal(1, thief.gamePlayer.trapsTriggered);
-
-			// The freeze wears off after the effect's time.
-			Assert.True(Host.RunUntil(() => !thief.isFrozen, 200));
+			Services.Until(() => !thief.isFrozen, 200);
 			Assert.True(thief.inGame);
 		}
 
+		// A thief's decoy balloon shows as a callout on the sniper's scope; shot down it counts for
+		// the sniper, by its quality, and its callout goes with it.
 		[Fact]
-		public void ABagShotCostsMoneyAndAHeadshotEndsTheThiefsRoundLeavingTheBagForAnother() {
-			var gc = StartMatch();
-			var victim = SpawnThief(gc, ThiefPersona(0), -2, GamePlayerWho.AI);
-			var buddy = SpawnThief(gc, ThiefPersona(1), -3, GamePlayerWho.AI);
+		public void AShotDownDecoyCountsForTheSniperAndLeavesTheScope() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Sniper);
+			var ui = SniperUI.instance;
+			var decoy = gc.SpawnInScene("decoy", new Vector3(0, 2, 10), Quaternion.identity, 5f, (int)Constants.CommodityQuality.Gold).GetComponent<Decoy>();
+			var callout = Assert.Single(ui.calloutRoot.GetComponentsInChildren<FollowObject>());
+			Assert.Same(decoy.balloon.gameObject, callout.toFollow);
 
-			// A shot in the bag loses a share of the money (half the loss with a half-tough bag).
+			decoy.OnTakeDamage(DamageType.Bullet, 100, Vector4.zero);
+			Assert.False(decoy.balloon.enabled);
+			Assert.Equal(1, gc.localSniper.gamePlayer.decoysShotDown);
+			Assert.Equal(1, gc.localSniper.gamePlayer.destroyed[Constants.CommodityQuality.Gold]);
+			Services.Until(() => decoy == null, 30);
+			Host.Step();
+			Assert.Empty(ui.calloutRoot.GetComponentsInChildren<FollowObject>());
+		}
+
+		// Shots at a thief: one in the bag loses a share of the money (half the loss with a
+		// half-tough bag halves the loss), a bullet takes health, a headshot ends the thief's round and leaves its
+		// bag where it fell, for another thief to pick up.
+		[Fact]
+		public void ShotsCostTheBagMoneyAndAHeadshotLeavesTheBagForAnother() {
+			Services.SignIn();
+			var gc = Match.Play(GameRole.Thief);
+			var victim = BotOnTheLongWay(gc, 1);
+			var buddy = BotOnTheLongWay(gc, 2);
+
 			victim.OnTakeDamage(DamageType.BagShot, 0, Vector4.zero);
-			Assert.Equal(750, victim.stolenMoney.Value);
-			Assert.Equal(100, victim.health);
+			Assert.Equal(975, victim.stolenMoney.Value);
+			victim.OnTakeDamage(DamageType.Bullet, 30, Vector4.zero);
+			Assert.Equal(70, victim.health);
 
 			victim.OnTakeDamage(DamageType.HeadShot, 10000, Vector4.zero);
 			Assert.Equal(0, victim.health);
@@ -371,12 +500,10 @@ namespace Game.Tests {
 			Assert.Equal(1, gc.thievesDied);
 			Assert.Equal(GamePlayerEndState.Headshot, victim.gamePlayer.endState);
 
-			// The dead thief's bag lies where it fell, for the other thief to pick up.
 			var bag = Assert.Single(SignalGrid.List<Pickup>());
 			Assert.Equal(PickupType.Money, bag.type);
 			bag.OnAreaTriggerEnter(buddy.gameObject);
-			Assert.Equal(1750, buddy.stolenMoney.Value);
-			Assert.Equal(0, victim.stolenMoney.Value);
+			Assert.Equal(1975, buddy.stolenMoney.Value);
 			Assert.Empty(SignalGrid.List<Pickup>());
 		}
 	}

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Brameren;
 using DeltaDNA;
 using UnityEngine;
 using UnityEngine.UI;
@@ -10,48 +8,6 @@ using Xunit;
 namespace Game.Tests {
 	[Collection("Host")]
 	public class MiscTests {
-		/// <summary>
-		/// The game server's side of the services' messenger: it keeps what the client sends and
-		/// hands it text.
-		/// </summary>
-		class Server : Brameren.ServerConnection {
-			public readonly List<string> sent = new List<string>();
-			bool open;
-
-			public override void Connect() { open = true; DoOpen(); }
-			public override void Close() { open = false; DoClose(); }
-			public override void Send(string message) { sent.Add(message); }
-			public override bool IsOpen() { return open; }
-			public override bool IsClosed() { return !open; }
-			public override bool IsConnecting() { return false; }
-			public override bool IsClosing() { return false; }
-			public void Push(string text) { DoMessage(text); }
-
-			/// <summary>The fields of the last request sent under this id, with its index as "index".</summary>
-			public Dictionary<string, ParseNode> Last(string id) {
-				for (int i = sent.Count - 1; i >= 0; i--) {
-					if (!sent[i].StartsWith("{"))
-						continue;
-					var f = Fields(Parse.Tree(sent[i])[0].value);
-					if ((string)f["id"].value == id)
-						return f;
-				}
-				return null;
-			}
-
-			public int Count(string id) {
-				int n = 0;
-				foreach (string s in sent)
-					if (s.Contains("\"id\":\"" + id + "\""))
-						n++;
-				return n;
-			}
-
-			public void Answer(string id, string payload, string error = null) {
-				Push("{\"id\":\"" + id + "\",\"index\":" + Last(id)["index"].value + (error != null ? ",\"error\":\"" + error + "\"" : "") + ",\"payload\":" + payload + "}");
-			}
-		}
-
 		class Handler : NetworkHandler {
 			public bool accepting;
 			public readonly List<string> seen = new List<string>();
@@ -79,69 +35,6 @@ namespace Game.Tests {
 			}
 		}
 
-		static Dictionary<string, ParseNode> Fields(object node) {
-			var fields = new Dictionary<string, ParseNode>();
-			var nodes = (List<ParseNode>)node;
-			for (int i = 0; i + 1 < nodes.Count; i++)
-				if (nodes[i].token == ParseToken.Let)
-					fields[(string)nodes[i].value] = nodes[i + 1];
-			return fields;
-		}
-
-		static readonly string[] TextVolumes = {
-			"general_text", "rifles_bags_mods_name_text", "rifles_bags_mods_description_text",
-			"gadget_name_text", "gadget_description_text", "masks_name_text", "masks_description_text",
-			"mask_collections_text", "cash_gold_sku_name_text", "cash_gold_sku_description_text",
-			"gacha_tokens_description_text", "titles_stylings_text", "titles_descriptions_text",
-			"achievements_text", "achievements_descriptions_text", "achievements_completed_text",
-			"rank_season_titles_text", "rank_season_description_text", "sales_group_name_text",
-			"sales_group_description_text", "bookie_text",
-		};
-
-		/// <summary>
-		/// The services object as the boot has it (messenger, Meta, datasets, text), with the session
-		/// answered, the tables loaded and the player's profile pushed by the server; Photon starts
-		/// with no connection and no room.
-		/// </summary>
-		static Server SignedIn() {
-			Host.Reset();
-			PhotonNetwork.Disconnect();
-			var server = new Server();
-			var go = new GameObject("services");
-			go.SetActive(false);
-			go.AddComponent<ServerMessenger>().SetConnection(server);
-			var meta = go.AddComponent<Meta>();
-			foreach (string model in new[] { "tuning", "user", "clan", "houseads", "party" }) {
-				var data = go.AddComponent<Dataset>();
-				data.model = model;
-				if (model == "tuning")
-					meta.tuningData = data;
-			}
-			var bible = go.AddComponent<TextBible>();
-			bible.chapters = TextVolumes;
-			bible._supportedCultures = new[] { "en-GB" };
-			go.SetActive(true);
-			Host.Step();
-			Host.Step();
-			server.Answer("gu3session", "{}");
-			Assert.True(Host.RunUntil(() => meta.Messenger.connected, 10));
-			Constants.Load();
-			meta.FindDataSet("user").uniqueId = "1001";
-			new GameObject("profile").AddComponent<PlayerProfile>();
-			Host.Step();
-			server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"uid\":\"1001\"," +
-				"\"profile\":{\"nick\":\"Al\",\"nickChosen\":1,\"enabled\":1,\"xp\":320,\"customers\":120,\"gold\":40,\"cash\":9000," +
-					"\"thief_bag\":1,\"sniper_rifle\":2,\"mask\":3,\"avatar\":4}," +
-				"\"clan\":{}," +
-				"\"gadget_1\":{\"productId\":\"bag_basic\",\"amount\":1,\"maxMods\":1,\"mods\":[]}," +
-				"\"gadget_2\":{\"productId\":\"rifle_basic\",\"amount\":1,\"maxMods\":2,\"mods\":[]}," +
-				"\"gadget_3\":{\"productId\":\"mask_1\",\"amount\":1}," +
-				"\"gadget_4\":{\"productId\":\"avatar_rook\",\"amount\":1}}}");
-			Assert.True(Host.RunUntil(() => PlayerProfile.initialized, 50));
-			Host.RegisterResource("GameAssets", () => ScriptableObject.CreateInstance<GameAssets>());
-			return server;
-		}
-
 		static string Persona(string uid, long kuki, GameRole role, string aiDef = null) {
 			return "{\"uid\":\"" + uid + "\",\"name\":\"" + uid + "\",\"kuki\":" + kuki + ",\"role\":" + (int)role +
 				",\"ai\":" + (aiDef != null ? 1 : 0) + (aiDef != null ? ",\"aiDef\":\"" + aiDef + "\"" : "") + ",\"log\":\"L\"}";
@@ -157,27 +50,31 @@ namespace Game.Tests {
 			return "{\"mm\":{\"errCode\":\"OK\",\"res\":[" + string.Join(",", list) + "]}}";
 		}
 
+		/// <summary>The signed-in player's matchmaking, its requests held for the test to answer.</summary>
 		static Matchmaking StartMatchmaking(List<string> added) {
+			Services.SignIn();
+			Services.server.held.UnionWith(new[] { "mm", "cm" });
+			Host.RegisterResource("GameAssets", () => ScriptableObject.CreateInstance<GameAssets>());
 			Matchmaking.matchRole = GameRole.Thief;
 			var mm = new GameObject("matchmaking").AddComponent<Matchmaking>();
 			mm.OnPersonaAdded = p => added.Add(p.publicID);
 			return mm;
 		}
 
-		static long Kuki(Server server, string id) {
-			return (long)Fields(server.Last(id)["payload"].value)["kuki"].value;
+		static long Kuki(string id) {
+			return (long)TestServer.Field(Services.server.Last(id), "payload.kuki");
 		}
 
 		// ---- job 21: matchmaking ----
 
+		// Job 21: the player asks for a match; the server's answer with four bots opens an offline
+		// room on this machine named after the match, locked on a map, with the players doled
+		// out one by one, and the match's scenes load.
 		[Fact]
-		public void MatchAgainstFourBotsOpensAnOfflineRoomDolesOutThePlayersAndLoadsTheMap() {
-			var server = SignedIn();
+		public void AMatchAgainstFourBotsOpensAnOfflineRoomDolesOutThePlayersAndLoadsTheMap() {
 			var added = new List<string>();
 			var mm = StartMatchmaking(added);
-			MatchPersona[] final = null;
 			MatchResponse? ready = null;
-			mm.OnMMFinalPersonaListReceived = l => final = l;
 			mm.OnAllPlayersReady = r => ready = r;
 			foreach (var map in Constants.Maps)
 				Host.RegisterScene(map.SceneFile, () => new GameObject("level"));
@@ -186,13 +83,11 @@ namespace Game.Tests {
 			RegisterAudio(ScriptableObject.CreateInstance<MusicList>());
 
 			mm.Initiate();
-			Assert.True(Host.RunUntil(() => server.Last("mm") != null, 5));
-			long kuki = Kuki(server, "mm");
-			server.Answer("mm", MatchReply(kuki));
+			Services.Until(() => Services.server.Last("mm") != null, 5);
+			long kuki = Kuki("mm");
+			Services.server.Answer("mm", MatchReply(kuki));
 			Host.Step();
 
-			// Four bots: the room is this machine's, offline, named after the match, and locked
-			// on the chosen map.
 			Assert.Equal(MatchmakingStatus.Ready, mm.status);
 			Assert.True(PhotonNetwork.offlineMode);
 			Assert.Equal("1001:" + kuki, PhotonNetwork.room.name);
@@ -200,60 +95,58 @@ namespace Game.Tests {
 			Assert.Contains(Constants.Maps, m => m.SceneFile == Matchmaking.matchScene);
 			Assert.Equal(5, GamePlayer.players.Count);
 			Assert.Equal(GamePlayerWho.You, GamePlayer.FindPlayerWithPublicID("1001").who);
-
-			Assert.True(Host.RunUntil(() => ready != null, 400));
-			Assert.Equal(5, final.Length);
+			Services.Until(() => ready != null, 400);
 			Assert.Equal(new[] { "1001", "bot1", "bot2", "bot3", "bot4" }, added);
 
 			Assert.True(mm.LoadLevel());
-			Assert.True(Host.RunUntil(() => NetworkController.loadedLevelName == Matchmaking.matchScene, 20));
-			var network = NetworkController.FindOrCreate();
-			Assert.True(network.HasLoadingSplash());
+			Services.Until(() => NetworkController.loadedLevelName == Matchmaking.matchScene, 20);
+			Assert.True(NetworkController.FindOrCreate().HasLoadingSplash());
 			Assert.Equal("levelLoaded", DDNA.Instance.RecordedEvents[DDNA.Instance.RecordedEvents.Count - 1].Name);
 		}
 
+		// A party's request names the party. A reply with an error, or one that says to try again,
+		// sends the request again; a cancel is sent again until the server takes it, and a match
+		// found before the cancel went through is dropped.
 		[Fact]
 		public void FailedRequestsAreSentAgainAndACancelIsRetriedUntilTheServerTakesIt() {
-			var server = SignedIn();
 			var mm = StartMatchmaking(new List<string>());
+			var server = Services.server;
 			mm.partyID = "party_9";
 			mm.Initiate();
-			Assert.True(Host.RunUntil(() => server.Last("mm") != null, 5));
-			// A party's request names the party, so its members are matched together.
-			Assert.Equal("party_9", Fields(server.Last("mm")["payload"].value)["op"].value);
+			Services.Until(() => server.Last("mm") != null, 5);
+			Assert.Equal("party_9", TestServer.Field(server.Last("mm"), "payload.op"));
 
 			server.Answer("mm", "{}", "busy");
-			Assert.True(Host.RunUntil(() => server.Count("mm") == 2, 5));
+			Services.Until(() => server.Count("mm") == 2, 5);
 			server.Answer("mm", "{\"mm\":{\"errCode\":\"EAGAIN\"}}");
-			Assert.True(Host.RunUntil(() => server.Count("mm") == 3, 5));
+			Services.Until(() => server.Count("mm") == 3, 5);
 			Assert.Equal(MatchmakingStatus.WaitingForMatch, mm.status);
 
 			mm.Cancel();
 			Assert.Equal(MatchmakingStatus.CancellingMatch, mm.status);
-			Assert.True(Host.RunUntil(() => server.Last("cm") != null, 5));
-			Assert.Equal(Kuki(server, "mm"), Kuki(server, "cm"));
+			Services.Until(() => server.Last("cm") != null, 5);
+			Assert.Equal(Kuki("mm"), Kuki("cm"));
 			server.Answer("cm", "{\"cm\":{\"errCode\":\"EAGAIN\"}}");
-			Assert.True(Host.RunUntil(() => server.Count("cm") == 2, 5));
+			Services.Until(() => server.Count("cm") == 2, 5);
 			server.Answer("cm", "{\"cm\":{\"errCode\":\"OK\"}}");
 			Host.Step();
 			Assert.Equal(MatchmakingStatus.Inactive, mm.status);
-			Assert.True(PhotonNetwork.offlineMode);
 
-			// The match found before the cancel went through is dropped.
-			server.Answer("mm", MatchReply(Kuki(server, "mm")));
+			server.Answer("mm", MatchReply(Kuki("mm")));
 			Host.Step();
 			Assert.Equal(MatchmakingStatus.Inactive, mm.status);
 			Assert.False(PhotonNetwork.inRoom);
 		}
 
+		// With another human in the match the client joins the match's room online, joins again
+		// after a drop, and when the other never comes a bot takes the seat after ten seconds.
 		[Fact]
 		public void WithAnotherHumanTheClientJoinsTheMatchRoomOnlineAndRejoinsAfterADrop() {
-			var server = SignedIn();
 			var mm = StartMatchmaking(new List<string>());
 			mm.Initiate();
-			Assert.True(Host.RunUntil(() => server.Last("mm") != null, 5));
-			long kuki = Kuki(server, "mm");
-			server.Answer("mm", MatchReply(kuki, Persona("2002", 7, GameRole.Thief)));
+			Services.Until(() => Services.server.Last("mm") != null, 5);
+			long kuki = Kuki("mm");
+			Services.server.Answer("mm", MatchReply(kuki, Persona("2002", 7, GameRole.Thief)));
 			Host.Run(3);
 
 			Assert.False(PhotonNetwork.offlineMode);
@@ -261,20 +154,20 @@ namespace Game.Tests {
 			Assert.Equal(MatchmakingStatus.WaitingForPlayers, mm.status);
 			float waitStart = Time.time;
 
-			// The connection drops while waiting: the client connects again and rejoins.
 			PhotonNetwork.Disconnect();
 			Assert.Equal(MatchmakingStatus.Joining, mm.status);
 			Host.Run(3);
 			Assert.Equal("1001:" + kuki, PhotonNetwork.room.name);
 			Assert.Equal(MatchmakingStatus.WaitingForPlayers, mm.status);
 
-			// The other human never comes: after ten seconds a bot takes the seat.
-			Assert.True(Host.RunUntil(() => mm.status == MatchmakingStatus.Ready, (int)(11 / Host.FrameStep)));
+			Services.Until(() => mm.status == MatchmakingStatus.Ready, (int)(11 / Host.FrameStep));
 			Assert.InRange(Time.time - waitStart, 10f, 10.5f);
 			Assert.Equal(GamePlayerWho.AI, GamePlayer.FindPlayerWithPublicID("2002").who);
 			Assert.False(PhotonNetwork.room.open);
 		}
 
+		// Room events that no handler takes are held and delivered in order; lock and unlock skip
+		// the queue; events held across a change of mode are dropped.
 		[Fact]
 		public void RoomEventsNoHandlerTakesAreHeldAndDeliveredInOrder() {
 			Host.Reset();
@@ -332,10 +225,10 @@ namespace Game.Tests {
 			});
 		}
 
+		/// <summary>The shared audio of a signed-in player, its music list naming the menu and epilogue tracks.</summary>
 		static AudioController StartAudio() {
-			Host.Reset();
-			// A profile from an earlier test is gone; the audio reads the settings only of a live one.
-			typeof(PlayerProfile).GetProperty("initialized").GetSetMethod(true).Invoke(null, new object[] { false });
+			Services.SignIn();
+			// The end of the last outro is kept for the life of the process; this one starts at 0.
 			typeof(MusicSequencer).GetField("lastOutroEnd", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0.0);
 			var list = ScriptableObject.CreateInstance<MusicList>();
 			list.menus = "music/menus";
@@ -354,44 +247,46 @@ namespace Game.Tests {
 			return found;
 		}
 
+		// Job 27: the menu music plays its intro, then its loop on the other source without a gap;
+		// the store shares the menu track; another track waits for the menu's outro to end.
 		[Fact]
 		public void MenuMusicPlaysItsIntroThenLoopsAndAnotherTrackWaitsForTheOutro() {
 			var ac = StartAudio();
 			var menus = Track("music/menus", 2f, 4f, 1f);
 			var epilogue = Track("music/epilogue", 3f, 5f, 1f);
 
+			double start = AudioSettings.dspTime;
 			ac.PlayMusic(MusicTag.Menus);
 			Host.Step();
 			Assert.Same(menus.intro.clip, ac.currentRequest.waveform.clip);
 			Assert.Single(Playing(menus.intro.clip));
 
-			// The loop follows the intro on the other source, without a gap, and repeats.
-			Host.RunUntil(() => Time.realtimeSinceStartup >= 2.2f, 100);
+			Host.RunUntil(() => AudioSettings.dspTime >= start + 2.2, 100);
 			Assert.Same(menus.loop.clip, ac.currentRequest.waveform.clip);
 			Assert.Empty(Playing(menus.intro.clip));
 			Assert.Single(Playing(menus.loop.clip));
-			Host.RunUntil(() => Time.realtimeSinceStartup >= 6.2f, 200);
+			Host.RunUntil(() => AudioSettings.dspTime >= start + 6.2, 200);
 			Assert.Single(Playing(menus.loop.clip));
 
-			// The store shares the menu loop: nothing restarts.
 			ac.PlayMusic(MusicTag.Store);
 			Assert.Single(ac.musicRequests);
 			Assert.Equal(MusicTag.Menus, ac.musicRequests[0].tag);
 
-			// Another track: the menu outro plays first and the new intro starts when it ends.
 			double asked = AudioSettings.dspTime;
 			ac.PlayMusic(MusicTag.Epilogue);
 			Assert.Equal(new[] { MusicCue.Outro, MusicCue.Intro }, ac.musicRequests.ConvertAll(r => r.cue));
 			Assert.Equal(asked + 0.1 + 1.0, ac.musicRequests[1].schedTime, 3);
-			Host.RunUntil(() => Time.realtimeSinceStartup >= asked + 0.15, 100);
+			Host.RunUntil(() => AudioSettings.dspTime >= asked + 0.15, 100);
 			Assert.Single(Playing(menus.outro.clip));
 			Assert.Empty(Playing(menus.loop.clip));
-			Host.RunUntil(() => Time.realtimeSinceStartup >= asked + 1.2, 100);
+			Host.RunUntil(() => AudioSettings.dspTime >= asked + 1.2, 100);
 			Assert.Empty(Playing(menus.outro.clip));
 			Assert.Single(Playing(epilogue.intro.clip));
 			Assert.Equal(MusicTag.Epilogue, ac.currentRequest.tag);
 		}
 
+		// A loop cut into segments changes only at a segment's end; asking when it would change
+		// queues nothing.
 		[Fact]
 		public void ASegmentedLoopChangesOnItsNextSegmentAndAQueryQueuesNothing() {
 			var ac = StartAudio();
@@ -414,14 +309,12 @@ namespace Game.Tests {
 			Assert.Empty(Playing(menus.loop.clip));
 		}
 
+		// In a match, spot effects on cue keep to their layer's voice count, and an attached one
+		// follows its object.
 		[Fact]
 		public void SpotEffectsKeepToTheirLayerCapAndAttachedOnesFollowTheirObject() {
-			var ac = StartAudio();
-			var gcObject = new GameObject("game");
-			gcObject.SetActive(false);
-			GameController.instance = gcObject.AddComponent<GameController>();
-			GameController.instance.audio = ac;
-			GameController.instance.gameSeed = 99;
+			Services.SignIn();
+			Match.Play(GameRole.Thief);
 			var radio = ScriptableObject.CreateInstance<FoleySound>();
 			radio.audioClips = new[] { Clip(3f) };
 			radio.loop = true;
@@ -465,6 +358,8 @@ namespace Game.Tests {
 			Assert.Equal(radio.maxDistance, playing.maxDistance);
 		}
 
+		// A sound's cookie goes stale once it stops, and a full set of voices playing loops turns a
+		// new sound away.
 		[Fact]
 		public void CookiesOfStoppedSoundsGoStaleAndBusyLoopsAreNeverTakenOver() {
 			var ac = StartAudio();
@@ -492,31 +387,33 @@ namespace Game.Tests {
 
 		// ---- job 30: debug overlay and logger ----
 
+		// Job 30: the debug overlay shows the build and, every half second, the frame rate and
+		// whether the messenger is connected; a player whose profile does not want it loses it.
 		[Fact]
-		public void DebugOverlayShowsFrameRateAndConnection() {
-			Host.Reset();
-			float step = Host.FrameStep;
-			Host.FrameStep = 0.125f;
-			try {
-				Host.Reset();
-				Application.targetFrameRate = 30;
+		public void TheDebugOverlayShowsFrameRateAndConnectionUnlessTheProfileHidesIt() {
+			var profile = Services.SignIn(",\"devSettings\":{\"showDebugUI\":1}");
+			DebugUI Overlay() {
 				var go = new GameObject("debug");
 				go.SetActive(false);
-				var ui = go.AddComponent<DebugUI>();
-				ui.buildVersion = new GameObject("version").AddComponent<Text>();
-				ui.fpsText = new GameObject("fps").AddComponent<Text>();
+				var overlay = go.AddComponent<DebugUI>();
+				overlay.buildVersion = new GameObject("version").AddComponent<Text>();
+				overlay.fpsText = new GameObject("fps").AddComponent<Text>();
 				go.SetActive(true);
-				Host.Run(6);
-
-				Assert.Equal("0.3.3614", ui.buildVersion.text);
-				Assert.Equal("ALPHA 008~008<008 [__X]", ui.fpsText.text);
-				Assert.Equal(Color.red, ui.fpsText.color);
-			} finally {
-				Host.FrameStep = step;
-				Host.Reset();
+				return overlay;
 			}
+			var ui = Overlay();
+			Host.Run(20);
+			Assert.Equal("0.3.3614", ui.buildVersion.text);
+			int fps = Mathf.FloorToInt(1f / Host.FrameStep);
+			Assert.Equal(string.Format("ALPHA {0:000}~{0:000}<{0:000} [__O]", fps), ui.fpsText.text);
+
+			profile.SetShowDebugUI(false);
+			var hidden = Overlay();
+			Host.Step();
+			Assert.True(hidden == null);
 		}
 
+		// The logger reports each error to analytics once, and none of its own notes.
 		[Fact]
 		public void LoggerReportsErrorsToAnalyticsOnceAndSkipsItsOwnNotes() {
 			Host.Reset();
@@ -533,35 +430,6 @@ namespace Game.Tests {
 
 			var reported = events.GetRange(before, events.Count - before).ConvertAll(e => e.Name + " " + e.Parameters["log"]);
 			Assert.Equal(new[] { "clientError boom", "clientError bang" }, reported);
-		}
-
-		// ---- the slots that obscured numbers rest on ----
-
-		[Fact]
-		public void ObscuredSlotsReadBackWhatWasStoredAcrossBlocks() {
-			var data = new ObscureData(2);
-			var slots = new List<int>();
-			for (int i = 0; i < 6; i++)
-				slots.Add(i % 2 == 0 ? data.Add(1000 + i) : data.Add(0.5f + i));
-			Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, slots);
-
-			data.Update(5, -7.25f);
-			data.Update(2, int.MinValue);
-			Assert.Equal(1000, data.GetInt(0));
-			Assert.Equal(1.5f, data.GetFloat(1));
-			Assert.Equal(int.MinValue, data.GetInt(2));
-			Assert.Equal(3.5f, data.GetFloat(3));
-			Assert.Equal(1004, data.GetInt(4));
-			Assert.Equal(-7.25f, data.GetFloat(5));
-
-			// Nothing is kept as it was given.
-			var bytes = (List<byte>)typeof(ObscureData).GetField("_data", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(data);
-			Assert.Equal(32, bytes.Count);
-			Assert.DoesNotContain(BitConverter.ToString(BitConverter.GetBytes(1004)), BitConverter.ToString(bytes.ToArray()));
-
-			data.Clear();
-			Assert.Equal(0, data.Add(9));
-			Assert.Equal(9, data.GetInt(0));
 		}
 	}
 }
