@@ -65,33 +65,9 @@ namespace DALBEVEL
 		/// </summary>
 		public void UpdateGoal()
 		{
-			PlayerProfile pp = PlayerProfile.instance;
-
-			AchievementMsg = null;
-			if (null != pp.AchievementMessages)
-			{
-				foreach (KeyValuePair<int, AchievementMessage> kvp in pp.AchievementMessages)
-				{
-					if (kvp.Value.AchievementID == Goal.id)
-					{
-						AchievementMsg = kvp.Value;
-						break;
-					}
-				}
-			}
-
-			if (null != AchievementMsg)
-			{
-				State = AchievementState.Collectable;
-			}
-			else if (null != pp.CompletedAchievements && pp.CompletedAchievements.ContainsKey(Goal.id))
-			{
-				State = AchievementState.Completed;
-			}
-			else
-			{
-				State = AchievementState.InProgress;
-			}
+			AchievementMessage message;
+			State = StateOf(Goal, out message);
+			AchievementMsg = message;
 
 			float pct = 0f;
 			string progress = string.Empty;
@@ -111,6 +87,38 @@ namespace DALBEVEL
 			_progressFill.fillAmount = pct;
 			_collectable.SetActive(AchievementState.Collectable == State);
 			_completed.SetActive(AchievementState.Completed == State);
+		}
+
+		/// <summary>
+		/// The achievement's state as the profile has it, with its reward message while one waits
+		/// (else null).
+		/// </summary>
+		public static AchievementState StateOf(Constants.Achievement goal, out AchievementMessage message)
+		{
+			PlayerProfile pp = PlayerProfile.instance;
+
+			message = null;
+			if (null != pp.AchievementMessages)
+			{
+				foreach (KeyValuePair<int, AchievementMessage> kvp in pp.AchievementMessages)
+				{
+					if (kvp.Value.AchievementID == goal.id)
+					{
+						message = kvp.Value;
+						break;
+					}
+				}
+			}
+
+			if (null != message)
+			{
+				return AchievementState.Collectable;
+			}
+			if (null != pp.CompletedAchievements && pp.CompletedAchievements.ContainsKey(goal.id))
+			{
+				return AchievementState.Completed;
+			}
+			return AchievementState.InProgress;
 		}
 
 		private void OnClick()

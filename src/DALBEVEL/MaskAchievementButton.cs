@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -47,24 +46,13 @@ namespace DALBEVEL
 				return;
 			}
 
-			PlayerProfile pp = PlayerProfile.instance;
-			if (null != pp.AchievementMessages)
-			{
-				foreach (KeyValuePair<int, AchievementMessage> kvp in pp.AchievementMessages)
-				{
-					if (kvp.Value.AchievementID == achievement.id)
-					{
-						RewardMessage = kvp.Value;
-						break;
-					}
-				}
-			}
-
-			bool collectable = null != RewardMessage;
-			bool completed = !collectable && null != pp.CompletedAchievements && pp.CompletedAchievements.ContainsKey(achievement.id);
+			AchievementMessage message;
+			AchievementButton.AchievementState state = AchievementButton.StateOf(achievement, out message);
+			RewardMessage = message;
+			bool collectable = AchievementButton.AchievementState.Collectable == state;
 			_button.interactable = collectable;
 			_collectable.SetActive(collectable);
-			_completed.SetActive(completed);
+			_completed.SetActive(AchievementButton.AchievementState.Completed == state);
 		}
 
 		private void OnClick()

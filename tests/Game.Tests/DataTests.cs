@@ -58,7 +58,7 @@ namespace Game.Tests {
 		// fill says so; an unknown product is not found.
 		[Fact]
 		public void UnknownTextAndProductsShowAsMarkersOrNothing() {
-			Services.Start();
+			Services.Connect();
 			var bible = TextBible.instance;
 			Assert.Equal("@@@@ MISSING KEY - general_text - NO_SUCH", bible.GetText("general_text", "NO_SUCH"));
 			Assert.Equal("#### MISSING VOLUME no_such_text", bible.GetText("no_such_text", "KEY"));
@@ -135,7 +135,7 @@ namespace Game.Tests {
 		// Levels and ranks follow the thresholds of their tables, and health follows the level.
 		[Fact]
 		public void LevelsAndRanksFollowTheThresholds() {
-			Services.Start();
+			Services.Connect();
 			Constants.Load();
 			Assert.Equal(0, Constants.ComputePlayerLevel(99));
 			Assert.Equal(1, Constants.ComputePlayerLevel(100));
@@ -156,7 +156,7 @@ namespace Game.Tests {
 			var culture = CultureInfo.CurrentCulture;
 			CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 			try {
-				Services.Start();
+				Services.Connect();
 				Assert.Equal("999", Constants.FormatCurrency(999));
 				Assert.Equal("1.5K", Constants.FormatCurrency(1500));
 				Assert.Equal("12.3K", Constants.FormatCurrency(12345));

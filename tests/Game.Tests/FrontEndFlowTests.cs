@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static Game.Tests.FrontEnd;
+using static Game.Tests.Services;
 
 namespace Game.Tests {
 	/// <summary>The boot, the front end's flow, sign-in, round end, tutorial, ads, notifications, dev tools.</summary>

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static Game.Tests.FrontEnd;
+using static Game.Tests.Services;
 
 namespace Game.Tests {
 	/// <summary>Achievements, leaderboards and events, seasons, daily rewards, inbox, friends, clans, chat, options.</summary>

@@ -8,6 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static Game.Tests.FrontEnd;
+using static Game.Tests.Services;
 
 namespace Game.Tests {
 	/// <summary>The gear, currency, gacha and black market stores, the mask book and the profile screen.</summary>
@@ -217,23 +218,27 @@ namespace Game.Tests {
 			Assert.Equal(2, Convert.ToInt32(done.Parameters["mask_2"]));
 		}
 
-		/// <summary>The black market as its scene holds it: its talking texts and its cell prefab.</summary>
-		static Action<GameObject> Market() {
-			return Builds<BlackMarket>(m => {
+		/// <summary>
+		/// The black market as its scene holds it (its talking texts and its cell prefab), entered
+		/// from the vault; its stock is asked of the server and held for the test to answer.
+		/// </summary>
+		static BlackMarket EnterMarket() {
+			var director = Boot(new Dictionary<string, Action<GameObject>> { { "black_market", Builds<BlackMarket>(m => {
 				m.conversationText = Child<TalkyText>(m.transform, "conversation");
 				m.selectedAbout = Child<TalkyText>(m.transform, "about");
-			});
+			}) } });
+			server.held.Add("black market items");
+			director.currentScreen.eventListener.OnEvent(Noteable.EnterBlackMarket);
+			var market = director.Reach<BlackMarket>("_black_market");
+			Until(() => server.Last("black market items") != null);
+			return market;
 		}
 
 		// Job 9: the black market shows the server's stock of each offer; an offer picked is bought
 		// from the market's stock through the server.
 		[Fact]
 		public void BlackMarketSellsFromItsStock() {
-			var director = Boot(new Dictionary<string, Action<GameObject>> { { "black_market", Market() } });
-			server.held.Add("black market items");
-			director.currentScreen.eventListener.OnEvent(Noteable.EnterBlackMarket);
-			var market = director.Reach<BlackMarket>("_black_market");
-			Until(() => server.Last("black market items") != null);
+			var market = EnterMarket();
 			Assert.True(market.emptyMarket.activeSelf);
 
 			server.Answer("black market items", "{\"_custom\":{\"inventory\":{\"endsOn\":\"4102444800000\",\"totalItems\":\"2\",\"sgmod_capacity\":\"3\",\"sgmod_stock\":\"0\"}}}");
@@ -254,11 +259,7 @@ namespace Game.Tests {
 		// Job 9: a black market whose stock the server fails to send stays closed: no offers show.
 		[Fact]
 		public void BlackMarketWithoutItsStockStaysClosed() {
-			var director = Boot(new Dictionary<string, Action<GameObject>> { { "black_market", Market() } });
-			server.held.Add("black market items");
-			director.currentScreen.eventListener.OnEvent(Noteable.EnterBlackMarket);
-			var market = director.Reach<BlackMarket>("_black_market");
-			Until(() => server.Last("black market items") != null);
+			var market = EnterMarket();
 			server.Answer("black market items", "{}", "market closed");
 			Host.Run(3);
 			Assert.True(market.emptyMarket.activeSelf);

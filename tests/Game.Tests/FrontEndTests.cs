@@ -1,167 +1,39 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using Brameren;
 using DALBEVEL;
-using DeltaDNA;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Services;
 
 namespace Game.Tests {
 	/// <summary>
-	/// Set-up shared by the front-end tests: the game server's side of the messenger, the services
-	/// object, the player's profile as the server's first sync leaves it, the "fecore" scene, the
-	/// scene wiring of a screen, and the front end booted by its Director.
+	/// Set-up shared by the front-end tests, on top of Services: the front end's services and player,
+	/// the "fecore" scene, the scene wiring of a screen, and the front end booted by its Director.
 	/// </summary>
 	static class FrontEnd {
 		/// <summary>
-		/// The game server's side of the messenger: it keeps what the client sends, and each frame
-		/// answers every request not answered yet with an empty payload, as the server does when it
-		/// has nothing to add; requests under a held id wait for the test to answer them.
-		/// </summary>
-		internal class Server : Brameren.ServerConnection {
-			public readonly List<string> sent = new List<string>();
-			public readonly HashSet<string> held = new HashSet<string>();
-			readonly HashSet<object> answered = new HashSet<object>();
-			bool open;
-
-			public override void Connect() { open = true; DoOpen(); }
-			public override void Close() { open = false; DoClose(); }
-			public override void Send(string message) { sent.Add(message); }
-			public override bool IsOpen() { return open; }
-			public override bool IsClosed() { return !open; }
-			public override bool IsConnecting() { return false; }
-			public override bool IsClosing() { return false; }
-			public void Push(string text) { DoMessage(text); }
-
-			/// <summary>The last request sent under this id, or null.</summary>
-			public string Last(string id) {
-				return sent.FindLast(m => m.Contains("\"id\":\"" + id + "\""));
-			}
-
-			public int Count(string id) {
-				return sent.FindAll(m => m.Contains("\"id\":\"" + id + "\"")).Count;
-			}
-
-			static object Field(string request, string name) {
-				var fields = (List<ParseNode>)Parse.Tree(request)[0].value;
-				for (int i = 0; i + 1 < fields.Count; i++)
-					if (fields[i].token == ParseToken.Let && (string)fields[i].value == name)
-						return fields[i + 1].value;
-				return null;
-			}
-
-			/// <summary>Answers the last request under this id, with an error if one is given.</summary>
-			public void Answer(string id, string payload, string error = null) {
-				object index = Field(Last(id), "index");
-				answered.Add(index);
-				Push("{\"id\":\"" + id + "\",\"index\":" + index + (error != null ? ",\"error\":\"" + error + "\"" : "") + ",\"payload\":" + payload + "}");
-			}
-
-			public void AnswerAll() {
-				foreach (string request in sent.ToArray()) {
-					if (!request.StartsWith("{") || request.Contains("\"noreply\":true"))
-						continue;
-					string id = (string)Field(request, "id");
-					object index = Field(request, "index");
-					if (!held.Contains(id) && answered.Add(index))
-						Push("{\"id\":\"" + id + "\",\"index\":" + index + ",\"payload\":{}}");
-				}
-			}
-		}
-
-		/// <summary>The server's loop: it answers once a frame.</summary>
-		class ServerLoop : MonoBehaviour {
-			public Server server;
-			protected void Update() { server.AnswerAll(); }
-		}
-
-		internal static Server server;
-
-		/// <summary>What went wrong in the scripts, for a failed wait.</summary>
-		internal static string Trace() {
-			return string.Join("\n", Host.Exceptions) + "\n" + string.Join("\n", Host.Log.FindAll(l => l.StartsWith("Error")));
-		}
-
-		internal static void Until(Func<bool> done, int frames = 60, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0) {
-			Assert.True(Host.RunUntil(done, frames), "waited in vain at line " + line + "\n" + Trace());
-		}
-
-		/// <summary>
-		/// The services object as the boot has it: the messenger, Meta with the data sets and the
-		/// Facebook and Google Play helpers, analytics, the frame counter and the text bible, started
-		/// by one frame. Then the game data object (profile, in-app purchases, game data) that loads
-		/// the tables and the profile, and the server's first sync; sections adds payload sections
-		/// ("name":{...}, comma first), profile fields of the profile's section (comma first).
+		/// The services object as the boot has it (Services.Connect) with the Facebook and Google
+		/// Play helpers and analytics besides, then the player as Services.LoadPlayer leaves it, mask
+		/// 3 on; sections adds payload sections ("name":{...}, comma first), profile fields of the
+		/// profile's section (comma first); core starts the front end's core.
 		/// </summary>
 		internal static PlayerProfile Start(string sections = "", bool core = true, string profile = "") {
-			Host.Reset();
-			DDNA.Instance.RecordedEvents.Clear();
-			// The platform's app store prices the game's two gold packs.
-			Billing.AppStore.ResetForTests();
-			Billing.AppStore.ListProductForTests("com.galrenix.svt.gold_small", "$0.99", 0.99f, "USD");
-			Billing.AppStore.ListProductForTests("com.galrenix.svt.gold_large", "$4.99", 4.99f, "USD");
-			server = new Server();
-			var go = new GameObject("services");
-			go.SetActive(false);
-			go.AddComponent<ServerMessenger>().SetConnection(server);
-			var meta = go.AddComponent<Meta>();
-			foreach (string model in new[] { "tuning", "user", "clan", "houseads", "party" }) {
-				var data = go.AddComponent<Dataset>();
-				data.model = model;
-				if (model == "tuning")
-					meta.tuningData = data;
-				if (model == "user") {
-					data.uniqueId = "1001";
-					(meta.facebook = go.AddComponent<FacebookHelper>()).userData = data;
-					(meta.googlePlayServices = go.AddComponent<GooglePlayServicesHelper>()).UserData = data;
-				}
-			}
-			go.AddComponent<MetaAnalytics>();
-			go.AddComponent<MeasureFPS>();
-			var bible = go.AddComponent<TextBible>();
-			// Every text table the data holds.
-			bible.chapters = Array.ConvertAll(Array.FindAll(Directory.GetFiles(Host.ResourcesPath, "*.csv"), f => File.ReadAllText(f).StartsWith("key,text")), Path.GetFileNameWithoutExtension);
-			bible._supportedCultures = new[] { "en-GB" };
-			new GameObject("game server").AddComponent<ServerLoop>().server = server;
-			go.SetActive(true);
-			Until(() => meta.Started && meta.Messenger.connected, 10);
-
-			var gameData = new GameObject("game data");
-			gameData.SetActive(false);
-			var player = gameData.AddComponent<PlayerProfile>();
-			player.enabled = false;
-			gameData.AddComponent<Brameren.IAP>();
-			var gd = gameData.AddComponent<GameData>();
-			gameData.SetActive(true);
-			gd.Initialise();
-			Until(() => gd.Ready && player.enabled, 10);
-			Host.Step();
-			server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"uid\":\"1001\"," +
-				"\"profile\":{\"nick\":\"Al\",\"nickChosen\":1,\"enabled\":1,\"xp\":320,\"customers\":120,\"gold\":40,\"cash\":9000," +
-					"\"thief_bag\":1,\"sniper_rifle\":2,\"mask\":3,\"avatar\":4" + profile + "}," +
-				"\"clan\":{}," +
-				"\"gadget_1\":{\"productId\":\"bag_basic\",\"amount\":1,\"maxMods\":1,\"mods\":[]}," +
-				"\"gadget_2\":{\"productId\":\"rifle_basic\",\"amount\":1,\"maxMods\":2,\"mods\":[]}," +
-				"\"gadget_3\":{\"productId\":\"mask_1\",\"amount\":1}," +
-				"\"gadget_4\":{\"productId\":\"avatar_rook\",\"amount\":1}" +
-				sections + "}}");
-			Until(() => PlayerProfile.initialized, 50);
+			Connect((meta, user) => {
+				// The platform's app store prices the game's two gold packs.
+				Billing.AppStore.ResetForTests();
+				Billing.AppStore.ListProductForTests("com.galrenix.svt.gold_small", "$0.99", 0.99f, "USD");
+				Billing.AppStore.ListProductForTests("com.galrenix.svt.gold_large", "$4.99", 4.99f, "USD");
+				(meta.facebook = meta.gameObject.AddComponent<FacebookHelper>()).userData = user;
+				(meta.googlePlayServices = meta.gameObject.AddComponent<GooglePlayServicesHelper>()).UserData = user;
+				meta.gameObject.AddComponent<MetaAnalytics>();
+			});
+			var player = LoadPlayer(",\"mask\":3" + profile, sections);
 			if (core)
 				StartCore(true);
 			return player;
-		}
-
-		internal static T Child<T>(Transform parent, string name) where T : Component {
-			return Child(parent, name).AddComponent<T>();
-		}
-
-		internal static GameObject Child(Transform parent, string name) {
-			var go = new GameObject(name);
-			go.transform.SetParent(parent, false);
-			return go;
 		}
 
 		/// <summary>A saved plain class of the project's own.</summary>

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Services;
 
 namespace Game.Tests {
 	/// <summary>
@@ -20,24 +21,12 @@ namespace Game.Tests {
 			return new Material((Shader)null) { mainTexture = new Texture2D(1, 1) };
 		}
 
-		static T Child<T>(Transform parent, string name) where T : Component {
-			var go = new GameObject(name);
-			go.transform.SetParent(parent, false);
-			return go.AddComponent<T>();
-		}
-
 		/// <summary>
 		/// What the asset bundle holds for a match: the audio, the game assets, the thief avatar
 		/// with its bag and mask, the sniper player and bot, the trap and the decoy balloon.
 		/// </summary>
 		static void RegisterAssets() {
-			Host.RegisterResource("AudioController", () => {
-				var go = new GameObject("AudioController");
-				var ac = go.AddComponent<AudioController>();
-				ac.musicList = ScriptableObject.CreateInstance<MusicList>();
-				ac.foleyBus = new AudioBus { spatialBlend = 1f, minDistance = 2f, maxDistance = 50f };
-				return go;
-			});
+			RegisterAudio(ScriptableObject.CreateInstance<MusicList>());
 			Host.RegisterResource("GameAssets", () => {
 				var a = ScriptableObject.CreateInstance<GameAssets>();
 				a.heatmapMaterial = Textured();

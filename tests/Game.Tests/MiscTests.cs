@@ -80,7 +80,7 @@ namespace Game.Tests {
 				Host.RegisterScene(map.SceneFile, () => new GameObject("level"));
 			Host.RegisterScene("load_splash", () => new GameObject("splash"));
 			Host.RegisterScene("hud_thief", () => new GameObject("hud"));
-			RegisterAudio(ScriptableObject.CreateInstance<MusicList>());
+			Services.RegisterAudio(ScriptableObject.CreateInstance<MusicList>());
 
 			mm.Initiate();
 			Services.Until(() => Services.server.Last("mm") != null, 5);
@@ -214,17 +214,6 @@ namespace Game.Tests {
 			return track;
 		}
 
-		/// <summary>The audio prefab that AudioController.FindOrLoad makes the shared instance from.</summary>
-		static void RegisterAudio(MusicList list) {
-			Host.RegisterResource("AudioController", () => {
-				var go = new GameObject("AudioController");
-				var ac = go.AddComponent<AudioController>();
-				ac.musicList = list;
-				ac.foleyBus = new AudioBus { spatialBlend = 1f, minDistance = 2f, maxDistance = 50f };
-				return go;
-			});
-		}
-
 		/// <summary>The shared audio of a signed-in player, its music list naming the menu and epilogue tracks.</summary>
 		static AudioController StartAudio() {
 			Services.SignIn();
@@ -233,7 +222,7 @@ namespace Game.Tests {
 			var list = ScriptableObject.CreateInstance<MusicList>();
 			list.menus = "music/menus";
 			list.epilogue = "music/epilogue";
-			RegisterAudio(list);
+			Services.RegisterAudio(list);
 			return AudioController.FindOrLoad();
 		}
 

@@ -31,11 +31,13 @@ namespace UnityEngine
 
 	public class Material : Object
 	{
-		readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+		// The property values, held as a block holds them.
+		readonly MaterialPropertyBlock _values;
 
 		public Material(Shader shader)
 		{
 			this.shader = shader;
+			_values = new MaterialPropertyBlock();
 		}
 
 		public Material(Material source)
@@ -43,8 +45,7 @@ namespace UnityEngine
 			name = source.name;
 			shader = source.shader;
 			mainTexture = source.mainTexture;
-			foreach (KeyValuePair<int, object> pair in source._values)
-				_values[pair.Key] = pair.Value;
+			_values = new MaterialPropertyBlock(source._values);
 		}
 
 		public Shader shader { get; set; }
@@ -53,7 +54,7 @@ namespace UnityEngine
 
 		public void SetFloat(int nameID, float value)
 		{
-			_values[nameID] = value;
+			_values.SetFloat(nameID, value);
 		}
 
 		public void SetFloat(string name, float value)
@@ -63,12 +64,12 @@ namespace UnityEngine
 
 		public void SetVector(int nameID, Vector4 value)
 		{
-			_values[nameID] = value;
+			_values.SetVector(nameID, value);
 		}
 
 		public void SetVector(string name, Vector4 value)
 		{
-			SetVector(Shader.PropertyToID(name), value);
+			_values.SetVector(name, value);
 		}
 
 		// A pass can be set up only with a shader; nothing is drawn with it.
