@@ -5,6 +5,5 @@ public enum GamePlayerWho
 {
     AI,
     Human,
-    You,
-    Other = Human
+    You
 }

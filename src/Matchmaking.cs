@@ -424,19 +424,19 @@ public class Matchmaking : MonoBehaviour, NetworkHandler
   }
   public void OnConnectionFail()
   {
-    // This relies on enum order. Any state from WaitingForJoin onward retries through
+    // This relies on enum order. Any state from CreatingOrJoiningRoom onward retries through
     // Joining, which waits for ConnectedAndReady.
-    if (status >= MatchmakingStatus.WaitingForJoin)
+    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
       status = MatchmakingStatus.Joining;
   }
   public void OnFailedToConnect()
   {
-    if (status >= MatchmakingStatus.WaitingForJoin)
+    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
       status = MatchmakingStatus.Joining;
   }
   public void OnDisconnected()
   {
-    if (status >= MatchmakingStatus.WaitingForJoin)
+    if (status >= MatchmakingStatus.CreatingOrJoiningRoom)
       status = MatchmakingStatus.Joining;
   }
   public void OnConnectedToMaster()

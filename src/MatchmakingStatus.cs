@@ -42,5 +42,6 @@ public enum MatchmakingStatus {
     /// The room is ready to go. Maybe only joiners remain at this point. Everyone ready but maybe not in game yet.
     /// We have possibly seen an Impact level spawn but we don't have to wait on that to unlock title.
     /// </summary>
-    Ready
+    Ready,
+    CreatingOrJoiningRoom = WaitingForJoin // from here on a room is being created or joined
 }

@@ -148,14 +148,14 @@ public static class ObscureDataHelper
     /// <summary>
     /// Reads the next CSV value into a new slot and returns that slot number.
     /// </summary>
-    public static int ReadFloatSlot(ObscureData data, ParseCsv csv)
+    public static int ReadFloatSlot(this ObscureData data, ParseCsv csv)
     {
         float value = 0f;
         csv.Read(ref value);
         return data.Add(value);
     }
 
-    public static int ReadIntSlot(ObscureData data, ParseCsv csv)
+    public static int ReadIntSlot(this ObscureData data, ParseCsv csv)
     {
         int value = 0;
         csv.Read(ref value);

@@ -136,20 +136,7 @@ public class SniperUI : MonoBehaviour
 	public void InitializeAmmo(bool reloading)
 	{
 		SniperPlayer sniper = gameController.localSniper;
-		ShowAmmo((reloading || sniper == null || sniper.rifle == null) ? 0 : sniper.ammoCount);
-	}
-
-	/// <summary>
-	/// Shows the rounds left in the clip after shots were fired.
-	/// </summary>
-	public void UpdateAmmo(bool reloading, int shots)
-	{
-		SniperPlayer sniper = gameController.localSniper;
-		ShowAmmo((reloading || sniper == null || sniper.rifle == null) ? 0 : sniper.ammoCount);
-	}
-
-	private void ShowAmmo(int count)
-	{
+		int count = (reloading || sniper == null || sniper.rifle == null) ? 0 : sniper.ammoCount;
 		if (ammoIcons == null)
 		{
 			return;
@@ -161,6 +148,14 @@ public class SniperUI : MonoBehaviour
 				ammoIcons[i].SetActive(i < count);
 			}
 		}
+	}
+
+	/// <summary>
+	/// Shows the rounds left in the clip after shots were fired.
+	/// </summary>
+	public void UpdateAmmo(bool reloading, int shots)
+	{
+		InitializeAmmo(reloading);
 	}
 
 	public void ShowToggledGadget(GadgetData gadget)

@@ -121,16 +121,16 @@ public class UpgradableBag : Constants.Commodity, Constants.ConstantsDef
                 case "disabled": csv.Skip(); break;
                 case "pid": csv.Read(ref _productID); break;
                 case "available": csv.Read(ref _available); break;
-                case "min rank": _slotMinRank = ObscureDataHelper.ReadIntSlot(_data, csv); break;
-                case "base capacity": _slotBaseCapacity = ObscureDataHelper.ReadIntSlot(_data, csv); break;
-                case "base toughness": _slotBaseToughness = ObscureDataHelper.ReadFloatSlot(_data, csv); break;
-                case "base drip rate": _slotBaseDripRate = ObscureDataHelper.ReadFloatSlot(_data, csv); break;
-                case "base weight": _slotBaseWeight = ObscureDataHelper.ReadFloatSlot(_data, csv); break;
-                case "base num mods": _slotBaseNumMods = ObscureDataHelper.ReadIntSlot(_data, csv); break;
-                case "max num mods": _slotMaxNumMods = ObscureDataHelper.ReadIntSlot(_data, csv); break;
+                case "min rank": _slotMinRank = _data.ReadIntSlot(csv); break;
+                case "base capacity": _slotBaseCapacity = _data.ReadIntSlot(csv); break;
+                case "base toughness": _slotBaseToughness = _data.ReadFloatSlot(csv); break;
+                case "base drip rate": _slotBaseDripRate = _data.ReadFloatSlot(csv); break;
+                case "base weight": _slotBaseWeight = _data.ReadFloatSlot(csv); break;
+                case "base num mods": _slotBaseNumMods = _data.ReadIntSlot(csv); break;
+                case "max num mods": _slotMaxNumMods = _data.ReadIntSlot(csv); break;
                 case "prefab": csv.Read(ref _prefabName); break;
                 case "icon": csv.Read(ref _icon); break;
-                case "tier": _slotTier = ObscureDataHelper.ReadIntSlot(_data, csv); break;
+                case "tier": _slotTier = _data.ReadIntSlot(csv); break;
                 default:
                     // Unknown columns are logged and skipped so the rest of the row still parses.
                     Brameren.Debug.LogErrorf("Unknown csv: {0}", x);

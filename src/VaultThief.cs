@@ -39,11 +39,6 @@ public class VaultThief : MonoBehaviour, DALBEVEL.IVaultThief
 
 	public void EndGacha() { animator.SetBool(kGachaID, false); }
 
-	public void TryOnMask(Constants.ThiefMask mask)
-	{
-		Wear(mask);
-	}
-
 	/// <summary>
 	/// Puts the player's own mask back on.
 	/// </summary>
@@ -52,11 +47,11 @@ public class VaultThief : MonoBehaviour, DALBEVEL.IVaultThief
 		PlayerProfile profile = PlayerProfile.instance;
 		if (profile != null && profile.mask != null)
 		{
-			Wear(profile.mask.commodity as Constants.ThiefMask);
+			TryOnMask(profile.mask.commodity as Constants.ThiefMask);
 		}
 	}
 
-	private void Wear(Constants.ThiefMask mask)
+	public void TryOnMask(Constants.ThiefMask mask)
 	{
 		if (mask == null || mask.productID == _wornMaskID || maskAttachment == null)
 		{

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Brameren {
 	/// <summary>
@@ -25,25 +24,13 @@ namespace Brameren {
 
 			ds.Get(IndexKey, out indexCount, 1);
 			ds.Each((key, dv) => {
-				List<ParseNode> columns = dv.value as List<ParseNode>;
-				if(dv.type != DataType.Dictionary || columns == null)
+				if(dv.type != DataType.Dictionary)
 					return;
 				var record = new Dictionary<string, string>();
-				for(int i = 0; i + 1 < columns.Count; ++i) {
-					if(columns[i].token != ParseToken.Let)
-						continue;
-					record[(string)columns[i].value] = Text(columns[i + 1]);
-					++i;
-				}
+				ds.Get(key, record);
 				this.data[key] = record;
 			});
 			enabled = this.data.Count > 0;
-		}
-
-		static string Text(ParseNode n) {
-			if(n.value is double)
-				return ((double)n.value).ToString("R", CultureInfo.InvariantCulture);
-			return System.Convert.ToString(n.value, CultureInfo.InvariantCulture);
 		}
 	}
 }

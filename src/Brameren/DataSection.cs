@@ -98,21 +98,6 @@ namespace Brameren
             return found;
         }
 
-        /// <summary>
-        /// Ints read as true when not zero; texts "true" and "1" read as true.
-        /// </summary>
-        public bool Get(string key, out bool v, bool dv = false)
-        {
-            object o = Find(key);
-            if (o == null)
-                v = dv;
-            else if (o is string)
-                v = (string)o == "1" || string.Equals((string)o, "true", StringComparison.OrdinalIgnoreCase);
-            else
-                v = ToDouble(o, 0.0) != 0.0;
-            return o != null;
-        }
-
         //
         // Collection reads: the stored object's names and values, or the stored list's items, are
         // added to the collection given; false when the key holds no object or list.

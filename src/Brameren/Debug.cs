@@ -7,10 +7,6 @@ namespace Brameren {
 	/// brackets in front of the line.
 	/// </summary>
 	public static class Debug {
-		public static void Logf(string format, params object[] args) {
-			UnityEngine.Debug.Log(string.Format(format, args));
-		}
-
 		public static void LogWarningf(string format, params object[] args) {
 			UnityEngine.Debug.LogWarning(string.Format(format, args));
 		}

@@ -150,7 +150,7 @@ namespace Brameren {
 			return dv;
 		}
 		
-		private unsafe static string CreateString(sbyte* s) {
+		internal unsafe static string CreateString(sbyte* s) {
 			int n = 0;
 			// Scans to the zero terminator, then decodes those bytes as UTF-8.
 			while(s[n] != 0)

@@ -27,9 +27,7 @@ namespace Brameren {
 	public interface ParseCsvModifier {
 		void NextRecord();
 		void GetModifiedRecordValue(ParseCsv p, out float v, float dv);
-		void GetModifiedRecordValue(ParseCsv p, out double v, double dv);
 		void GetModifiedRecordValue(ParseCsv p, out byte v, byte dv);
-		void GetModifiedRecordValue(ParseCsv p, out short v, short dv);
 		void GetModifiedRecordValue(ParseCsv p, out int v, int dv);
 		void GetModifiedRecordValue(ParseCsv p, out long v, long dv);
 		void GetModifiedRecordValue(ParseCsv p, out string v, string dv);
@@ -113,32 +111,12 @@ namespace Brameren {
 			Taken();
 		}
 
-		public void Read(ref double v) {
-			if(Next()) {
-				if(modifier != null)
-					modifier.GetModifiedRecordValue(this, out v, v);
-				else
-					v = value.ToDouble(token, v);
-			}
-			Taken();
-		}
-
 		public void Read(ref byte v) {
 			if(Next()) {
 				if(modifier != null)
 					modifier.GetModifiedRecordValue(this, out v, v);
 				else
 					v = value.ToByte(token, v);
-			}
-			Taken();
-		}
-
-		public void Read(ref short v) {
-			if(Next()) {
-				if(modifier != null)
-					modifier.GetModifiedRecordValue(this, out v, v);
-				else
-					v = value.ToShort(token, v);
 			}
 			Taken();
 		}
@@ -228,7 +206,7 @@ namespace Brameren {
 				int n = (int)(e - w);
 				value = new ParseValue();
 				value.s = Parse.Copy(w, n);
-				token = n == 0 ? ParseToken.Str : Classify(w, n);
+				token = n == 0 ? ParseToken.Str : Parse.Number(w, n, ref value);
 			}
 
 			if(*p == ',') {
@@ -242,44 +220,6 @@ namespace Brameren {
 			}
 			taken = true;
 			return true;
-		}
-
-		/// <summary>
-		/// Int or Float (value set) for a number, Sym for any other text.
-		/// </summary>
-		ParseToken Classify(byte* w, int n) {
-			int i = (w[0] == '-' || w[0] == '+') ? 1 : 0;
-			int digits = 0, dots = 0, exp = 0;
-			for(; i < n; ++i) {
-				byte c = w[i];
-				if(c >= '0' && c <= '9') {
-					digits++;
-				} else if(c == '.' && dots == 0 && exp == 0) {
-					dots++;
-				} else if((c == 'e' || c == 'E') && exp == 0 && digits > 0) {
-					exp++;
-					if(i + 1 < n && (w[i + 1] == '-' || w[i + 1] == '+'))
-						i++;
-					digits = 0;
-				} else {
-					return ParseToken.Sym;
-				}
-			}
-			if(digits == 0)
-				return ParseToken.Sym;
-
-			string s = new string((sbyte*)w, 0, n);
-			long l;
-			if(dots == 0 && exp == 0 && long.TryParse(s, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out l)) {
-				value.i = l;
-				return ParseToken.Int;
-			}
-			double f;
-			if(double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f)) {
-				value.f = f;
-				return ParseToken.Float;
-			}
-			return ParseToken.Sym;
 		}
 
 		/// <summary>

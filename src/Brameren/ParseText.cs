@@ -90,20 +90,13 @@ namespace Brameren {
 				case ParseToken.Let:
 				case ParseToken.Sym:
 				case ParseToken.Str:
-					list.Add(new ParseNode { token = t, value = ToManaged(v.s) });
+					list.Add(new ParseNode { token = t, value = ParseValue.CreateString(v.s) });
 					break;
 				default:
 					list.Add(new ParseNode { token = t, value = null });
 					break;
 				}
 			}
-		}
-
-		internal static unsafe string ToManaged(sbyte* s) {
-			int n = 0;
-			while(s[n] != 0)
-				n++;
-			return new string(s, 0, n, Encoding.UTF8);
 		}
 
 		static bool IsSpace(byte c) {
@@ -163,8 +156,8 @@ namespace Brameren {
 				int n = (int)(p - w);
 				v.s = Copy(w, n);
 				t = NameOrValue(ref p, ParseToken.Sym);
-				if(t == ParseToken.Sym && (IsDigit(c) || ((c == '-' || c == '+' || c == '.') && n > 1 && IsDigit(w[1]))))
-					t = ReadNumber(w, n, ref v);
+				if(t == ParseToken.Sym)
+					t = Number(w, n, ref v);
 				break;
 			}
 			}
@@ -186,7 +179,12 @@ namespace Brameren {
 			return ParseToken.Let;
 		}
 
-		static unsafe ParseToken ReadNumber(byte* w, int n, ref ParseValue v) {
+		/// <summary>
+		/// Int or Float (v set) when the n bytes at w are a number, else Sym (v left as it is).
+		/// </summary>
+		internal static unsafe ParseToken Number(byte* w, int n, ref ParseValue v) {
+			if(!IsDigit(w[0]) && !((w[0] == '-' || w[0] == '+' || w[0] == '.') && n > 1 && IsDigit(w[1])))
+				return ParseToken.Sym;
 			string s = Encoding.ASCII.GetString(w, n);
 			long i;
 			if(long.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out i)) {

@@ -18,30 +18,21 @@ namespace Brameren {
 		/// MD5 (hex) of every section's values, in name order, as they would be sent.
 		/// </summary>
 		public string CalcChecksum() {
-			var names = new List<string>();
-			var text = new Dictionary<string, string>();
+			var text = new SortedDictionary<string, string>(System.StringComparer.Ordinal);
 			data.EnumSections(null, (ds) => {
-				var json = new Json().BeginObject();
 				var keys = new List<string>();
 				ds.Each((key, dv) => keys.Add(key));
 				keys.Sort(System.StringComparer.Ordinal);
-				for(int i = 0; i < keys.Count; ++i)
-					ds.Write(json, keys[i]);
-				names.Add(ds.name);
+				var json = new Json().BeginObject();
+				foreach(string key in keys)
+					ds.Write(json, key);
 				text[ds.name] = json.EndObject().ToString();
 			});
-			names.Sort(System.StringComparer.Ordinal);
 
 			var all = new StringBuilder();
-			for(int i = 0; i < names.Count; ++i)
-				all.Append(names[i]).Append('=').Append(text[names[i]]).Append('\n');
-			using(var md5 = MD5.Create()) {
-				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(all.ToString()));
-				var sb = new StringBuilder(32);
-				for(int i = 0; i < hash.Length; ++i)
-					sb.Append(hash[i].ToString("x2"));
-				return sb.ToString();
-			}
+			foreach(var kv in text)
+				all.Append(kv.Key).Append('=').Append(kv.Value).Append('\n');
+			return System.Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(all.ToString()))).ToLowerInvariant();
 		}
 	}
 }

@@ -460,11 +460,11 @@ namespace Game.Tests {
 			Assert.False(profile.vibrationEnabled);
 			DataSection device = profile.userData.GetSection("device_1");
 			float music;
-			bool vibrationOff;
+			int vibrationOff;
 			device.Get("musicVolume", out music);
 			device.Get("disableVibration", out vibrationOff);
 			Assert.Equal(0f, music);
-			Assert.True(vibrationOff);
+			Assert.Equal(1, vibrationOff);
 			Assert.True(profile.userData.modified);
 
 			options.PurchaseHistory();

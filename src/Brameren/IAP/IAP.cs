@@ -18,7 +18,6 @@ namespace Brameren
 		public bool Ready { get; private set; }
 
 		List<SKU> skus = new List<SKU>();
-		bool purchaseInProgress;
 
 		public void Init(List<SKU> skuList)
 		{
@@ -36,7 +35,7 @@ namespace Brameren
 					{
 						if (skus[j].storeId == products[i].productId)
 						{
-							skus[j].SetStorePrice(products[i].price, products[i].priceAmount, products[i].currencyCode);
+							skus[j].SetStorePrice(products[i].price, products[i].priceAmount);
 						}
 					}
 				}
@@ -65,8 +64,7 @@ namespace Brameren
 		}
 
 		/// <summary>
-		/// Buys one SKU. cb is called exactly once. Only one purchase runs at a time; a second one
-		/// meanwhile ends as an error.
+		/// Buys one SKU. cb is called exactly once.
 		/// </summary>
 		public void Purchase(string sku, Action<IReceipt> cb)
 		{
@@ -77,13 +75,6 @@ namespace Brameren
 				cb(new Receipt(false, true));
 				return;
 			}
-			if (purchaseInProgress)
-			{
-				Debug.LogError("IAP: a purchase is already in progress");
-				cb(new Receipt(false, true));
-				return;
-			}
-			purchaseInProgress = true;
 			Billing.AppStore.Purchase(item.storeId, delegate(Billing.StorePurchase purchase) {
 				switch (purchase.state)
 				{
@@ -92,13 +83,11 @@ namespace Brameren
 						break;
 
 					case Billing.PurchaseState.Cancelled:
-						purchaseInProgress = false;
 						cb(new Receipt(true, false));
 						break;
 
 					default:
 						Debug.LogError("IAP: purchase failed: " + purchase.error);
-						purchaseInProgress = false;
 						cb(new Receipt(false, true));
 						break;
 				}
@@ -111,26 +100,16 @@ namespace Brameren
 		/// </summary>
 		void VerifyWithServer(SKU item, Billing.StorePurchase purchase, Action<IReceipt> cb)
 		{
-			if (null == userData)
-			{
-				Debug.LogError("IAP: no data set to verify the purchase with");
-				purchaseInProgress = false;
-				cb(new Receipt(false, true));
-				return;
-			}
 			userData.Execute("gu3iap", delegate(Json json) {
 				json.Name("sku").Value(item.sku);
 				json.Name("order").Value(purchase.orderId);
 				json.Name("receipt").EscapedValue(purchase.receipt);
 			}, delegate(string error, Dictionary<string, ParseNode> recv, List<Dataset.DataChange> changes) {
-				purchaseInProgress = false;
 				if (null != error)
 				{
 					Debug.LogError("IAP: receipt check failed: " + error);
-					cb(new Receipt(false, true));
-					return;
 				}
-				cb(new Receipt(false, false));
+				cb(new Receipt(false, null != error));
 			});
 		}
 	}

@@ -9,26 +9,23 @@ namespace Brameren
 		public class SKU
 		{
 			public readonly string sku;
-			public readonly int amount;
 			public readonly string title;
 			public readonly string description;
 			public string price { get; private set; }
 			public float priceAmount { get; private set; }
-			public string currencyCode { get; private set; }
 
 			/// Id the store lists the product under; null when it is the same as sku.
 			readonly string storeSku;
 
+			/// amount and currencyCode are not kept: nothing reads them from the SKU.
 			public SKU(string sku, string storeSku, int amount, string price, string title, string description, float priceAmount, string currencyCode)
 			{
 				this.sku = sku;
 				this.storeSku = storeSku;
-				this.amount = amount;
 				this.price = price;
 				this.title = title;
 				this.description = description;
 				this.priceAmount = priceAmount;
-				this.currencyCode = currencyCode;
 			}
 
 			internal string storeId
@@ -36,11 +33,10 @@ namespace Brameren
 				get { return storeSku ?? sku; }
 			}
 
-			internal void SetStorePrice(string price, float priceAmount, string currencyCode)
+			internal void SetStorePrice(string price, float priceAmount)
 			{
 				this.price = price;
 				this.priceAmount = priceAmount;
-				this.currencyCode = currencyCode;
 			}
 		}
 	}
