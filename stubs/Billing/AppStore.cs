@@ -36,15 +36,13 @@ namespace Billing
 	// game's server checks.
 	public class StorePurchase
 	{
-		public readonly string productId;
 		public readonly PurchaseState state;
 		public readonly string error;
 		public readonly string orderId;
 		public readonly string receipt;
 
-		public StorePurchase(string productId, PurchaseState state, string error, string orderId, string receipt)
+		public StorePurchase(PurchaseState state, string error, string orderId, string receipt)
 		{
-			this.productId = productId;
 			this.state = state;
 			this.error = error;
 			this.orderId = orderId;
@@ -54,7 +52,6 @@ namespace Billing
 
 	public static class AppStore
 	{
-		static readonly object sync = new object();
 		static readonly Dictionary<string, StoreProduct> listed = new Dictionary<string, StoreProduct>();
 		static bool succeedNextPurchase;
 
@@ -62,15 +59,12 @@ namespace Billing
 		public static void QueryProducts(IEnumerable<string> productIds, Action<List<StoreProduct>> callback)
 		{
 			var found = new List<StoreProduct>();
-			lock (sync)
+			foreach (string id in productIds)
 			{
-				foreach (string id in productIds)
+				StoreProduct product;
+				if (listed.TryGetValue(id, out product))
 				{
-					StoreProduct product;
-					if (null != id && listed.TryGetValue(id, out product))
-					{
-						found.Add(product);
-					}
+					found.Add(product);
 				}
 			}
 			callback(found);
@@ -78,59 +72,45 @@ namespace Billing
 
 		public static void Purchase(string productId, Action<StorePurchase> callback)
 		{
-			StorePurchase result;
-			lock (sync)
+			bool pay = succeedNextPurchase;
+			succeedNextPurchase = false;
+			if (!listed.ContainsKey(productId))
 			{
-				bool pay = succeedNextPurchase;
-				succeedNextPurchase = false;
-				if (null == productId || !listed.ContainsKey(productId))
-				{
-					result = new StorePurchase(productId, PurchaseState.Failed, "Item unavailable", null, null);
-				}
-				else if (pay)
-				{
-					string orderId = Guid.NewGuid().ToString("N");
-					string receipt = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string> {
-						{ "orderId", orderId },
-						{ "productId", productId }
-					});
-					result = new StorePurchase(productId, PurchaseState.Paid, null, orderId, receipt);
-				}
-				else
-				{
-					// Nobody is here to confirm and pay, so the buy dialog is closed unpaid.
-					result = new StorePurchase(productId, PurchaseState.Cancelled, null, null, null);
-				}
+				callback(new StorePurchase(PurchaseState.Failed, "Item unavailable", null, null));
 			}
-			callback(result);
+			else if (pay)
+			{
+				string orderId = Guid.NewGuid().ToString("N");
+				string receipt = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string> {
+					{ "orderId", orderId },
+					{ "productId", productId }
+				});
+				callback(new StorePurchase(PurchaseState.Paid, null, orderId, receipt));
+			}
+			else
+			{
+				// Nobody is here to confirm and pay, so the buy dialog is closed unpaid.
+				callback(new StorePurchase(PurchaseState.Cancelled, null, null, null));
+			}
 		}
 
 		// Test hook: the store lists this product at this price from now on.
 		internal static void ListProductForTests(string productId, string price, float priceAmount, string currencyCode)
 		{
-			lock (sync)
-			{
-				listed[productId] = new StoreProduct(productId, price, priceAmount, currencyCode);
-			}
+			listed[productId] = new StoreProduct(productId, price, priceAmount, currencyCode);
 		}
 
 		// Test hook: the next purchase comes back paid (a product the store does not list still fails).
 		internal static void SucceedNextPurchaseForTests()
 		{
-			lock (sync)
-			{
-				succeedNextPurchase = true;
-			}
+			succeedNextPurchase = true;
 		}
 
 		// Test hook: back to an empty store list and unpaid purchases.
 		internal static void ResetForTests()
 		{
-			lock (sync)
-			{
-				listed.Clear();
-				succeedNextPurchase = false;
-			}
+			listed.Clear();
+			succeedNextPurchase = false;
 		}
 	}
 }

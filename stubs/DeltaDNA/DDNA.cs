@@ -1,6 +1,6 @@
 // Stand-in for the DeltaDNA SDK's DDNA analytics client (DeltaDNA): there is no collect or engage
-// service here. Recorded events are kept in memory, in order, in RecordedEvents (tests read them
-// there); an engagement request answers with no engagement.
+// service here. Recorded events are kept in memory, in order, in RecordedEvents; an engagement
+// request answers with no engagement.
 using System;
 using System.Collections.Generic;
 

@@ -1,24 +1,16 @@
 // Stand-in for the DeltaDNA SDK's Engagement (DeltaDNA): a request to the engage service at a
-// decision point, with its parameters.
-using System.Collections.Generic;
-
+// decision point, with its parameters. No engage service is here to send it to, so nothing reads
+// them and none is kept.
 namespace DeltaDNA
 {
 	public class Engagement
 	{
 		public Engagement(string decisionPoint)
 		{
-			DecisionPoint = decisionPoint;
-			Parameters = new Dictionary<string, object>();
 		}
-
-		public string DecisionPoint { get; private set; }
-
-		public Dictionary<string, object> Parameters { get; private set; }
 
 		public Engagement AddParam(string key, object value)
 		{
-			Parameters[key] = value;
 			return this;
 		}
 	}

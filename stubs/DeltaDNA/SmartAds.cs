@@ -1,6 +1,6 @@
 // Stand-in for the DeltaDNA SmartAds SDK (DeltaDNAAds: DDNASmartAds, RewardedAd): there is no ad
-// network here. Registering for ads fails, no rewarded ad is ever available, no engagement yields an
-// ad, and showing one fails to open.
+// network here. Registering for ads fails, no rewarded ad is ever available and no engagement yields
+// an ad, so there is never one to show.
 using System;
 using DeltaDNA;
 
@@ -54,10 +54,6 @@ namespace DeltaDNAAds
 
 		public void Show()
 		{
-			if (null != OnRewardedAdFailedToOpen)
-			{
-				OnRewardedAdFailedToOpen("No ad is ready");
-			}
 		}
 	}
 }

@@ -4,10 +4,10 @@ namespace Facebook.Unity
 {
 	public class AccessToken
 	{
-		public static AccessToken CurrentAccessToken { get; internal set; }
+		public static AccessToken CurrentAccessToken { get; }
 
-		public string TokenString { get; private set; }
+		public string TokenString { get; }
 
-		public string UserId { get; private set; }
+		public string UserId { get; }
 	}
 }

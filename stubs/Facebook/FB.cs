@@ -26,10 +26,7 @@ namespace Facebook.Unity
 		public static void Init(InitDelegate onInitComplete)
 		{
 			IsInitialized = true;
-			if (null != onInitComplete)
-			{
-				onInitComplete();
-			}
+			onInitComplete();
 		}
 
 		// Reports an app start to Facebook's analytics; there is nothing to report to here.
@@ -41,24 +38,17 @@ namespace Facebook.Unity
 		// access token.
 		public static void LogInWithReadPermissions(System.Collections.Generic.IEnumerable<string> permissions, FacebookDelegate<ILoginResult> callback)
 		{
-			AccessToken.CurrentAccessToken = null;
-			if (null != callback)
-			{
-				callback(new CancelledLoginResult());
-			}
+			callback(new CancelledLoginResult());
 		}
 
+		// Nobody is signed in, so there is nothing to sign out of.
 		public static void LogOut()
 		{
-			AccessToken.CurrentAccessToken = null;
 		}
 
 		public static void API(string query, HttpMethod method, FacebookDelegate<IGraphResult> callback)
 		{
-			if (null != callback)
-			{
-				callback(new NotSignedInGraphResult(NotSignedIn));
-			}
+			callback(new NotSignedInGraphResult());
 		}
 
 		class CancelledLoginResult : ILoginResult
@@ -71,12 +61,10 @@ namespace Facebook.Unity
 
 		class NotSignedInGraphResult : IGraphResult
 		{
-			public NotSignedInGraphResult(string error)
+			public string Error
 			{
-				Error = error;
+				get { return NotSignedIn; }
 			}
-
-			public string Error { get; private set; }
 
 			public string RawResult
 			{

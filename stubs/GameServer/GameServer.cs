@@ -22,18 +22,11 @@ using WebSocketSharp.Server;
 public static class GameServer
 {
 	static HttpServer server;
-	static string address;
 
-	// The stored data lives in the engine's PlayerPrefs (StubContext keeps it there), which is not
-	// made for several threads: every connection's store work runs under this lock.
-	static readonly object storeLock = new object();
-
-	// Starts the server (once) and returns its ws:// address; http:// at the same host and port
-	// reaches it too.
+	// Starts the server and returns its ws:// address; http:// at the same host and port reaches it
+	// too.
 	public static string Start()
 	{
-		if (server != null)
-			return address;
 		// WebSocketServer takes no port 0, so a free port is found first.
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
@@ -43,8 +36,7 @@ public static class GameServer
 		server.OnGet += AnswerGet;
 		server.AddWebSocketService<Connection>("/");
 		server.Start();
-		address = "ws://127.0.0.1:" + port + "/";
-		return address;
+		return "ws://127.0.0.1:" + port + "/";
 	}
 
 	static void AnswerGet(object sender, HttpRequestEventArgs e)
@@ -59,11 +51,8 @@ public static class GameServer
 
 	public static void Stop()
 	{
-		if (server == null)
-			return;
 		server.Stop();
 		server = null;
-		address = null;
 	}
 
 	// The data of one model's id, as seen by one connection. Nothing is stored for a new id and no
@@ -93,22 +82,14 @@ public static class GameServer
 				return;
 			}
 
-			List<ParseNode> tree = Parse.Tree(e.Data);
-			if (tree.Count == 0 || tree[0].token != ParseToken.Brace)
-				return;
-			Dictionary<string, ParseNode> request = Fields((List<ParseNode>)tree[0].value);
+			// A request as ServerMessenger writes it: its id, its index, the payload if it has one.
+			Dictionary<string, ParseNode> request = Fields((List<ParseNode>)Parse.Tree(e.Data)[0].value);
+			string id = (string)request["id"].value;
+			int index = (int)(long)request["index"].value;
 			ParseNode node;
-			string id = request.TryGetValue("id", out node) ? node.value as string : null;
-			if (id == null || !request.TryGetValue("index", out node) || node.token != ParseToken.Int)
-				return;
-			int index = (int)(long)node.value;
 			List<ParseNode> payload = request.TryGetValue("payload", out node) ? node.value as List<ParseNode> : null;
 
-			string reply;
-			lock (storeLock)
-			{
-				reply = Answer(id, payload);
-			}
+			string reply = Answer(id, payload);
 
 			if (request.ContainsKey("noreply"))
 				return;

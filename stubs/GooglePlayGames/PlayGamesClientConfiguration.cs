@@ -1,29 +1,24 @@
 // Stand-in for the Google Play Games plugin's PlayGamesClientConfiguration and its Builder
-// (GooglePlayGames.BasicApi): the options the platform is started with.
+// (GooglePlayGames.BasicApi): the options the platform is started with. Nobody signs in here, so no
+// option changes anything and none is kept.
 namespace GooglePlayGames.BasicApi
 {
 	public class PlayGamesClientConfiguration
 	{
-		internal readonly bool savedGamesEnabled;
-
-		PlayGamesClientConfiguration(Builder builder)
+		PlayGamesClientConfiguration()
 		{
-			savedGamesEnabled = builder.savedGamesEnabled;
 		}
 
 		public class Builder
 		{
-			internal bool savedGamesEnabled;
-
 			public Builder EnableSavedGames()
 			{
-				savedGamesEnabled = true;
 				return this;
 			}
 
 			public PlayGamesClientConfiguration Build()
 			{
-				return new PlayGamesClientConfiguration(this);
+				return new PlayGamesClientConfiguration();
 			}
 		}
 	}

@@ -9,52 +9,19 @@ namespace GooglePlayGames
 {
 	public class PlayGamesPlatform
 	{
-		static PlayGamesPlatform instance;
+		public static PlayGamesPlatform Instance { get; } = new PlayGamesPlatform();
 
-		readonly PlayGamesClientConfiguration configuration;
-		readonly ISavedGameClient savedGameClient = new SignedOutSavedGameClient();
-
-		PlayGamesPlatform(PlayGamesClientConfiguration configuration)
-		{
-			this.configuration = configuration;
-		}
-
-		public static PlayGamesPlatform Instance
-		{
-			get
-			{
-				Activate();
-				return instance;
-			}
-		}
-
+		// Sign-in itself goes through the engine's Social API; with nobody to sign in, there is nothing
+		// to set up.
 		public static void InitializeInstance(PlayGamesClientConfiguration configuration)
 		{
-			instance = new PlayGamesPlatform(configuration);
 		}
 
-		// Makes the platform ready for use, with the default configuration unless one was given;
-		// sign-in itself goes through the engine's Social API.
 		public static void Activate()
 		{
-			if (null == instance)
-			{
-				instance = new PlayGamesPlatform(new PlayGamesClientConfiguration.Builder().Build());
-			}
 		}
 
-		// Saved games can only be used when the configuration enabled them.
-		public ISavedGameClient SavedGame
-		{
-			get
-			{
-				if (!configuration.savedGamesEnabled)
-				{
-					throw new InvalidOperationException("Saved games were not enabled in the PlayGamesClientConfiguration");
-				}
-				return savedGameClient;
-			}
-		}
+		public ISavedGameClient SavedGame { get; } = new SignedOutSavedGameClient();
 
 		// An auth code needs a signed-in player.
 		public void GetServerAuthCode(Action<CommonStatusCodes, string> callback)

@@ -1,12 +1,6 @@
-// Stand-in for Photon PUN's PhotonMessageInfo: who sent an RPC or instantiate, and through which view.
+// Stand-in for Photon PUN's PhotonMessageInfo: who sent an RPC and through which view. The RPC
+// methods here take it but read nothing from it (the sender is always this client), so it carries
+// nothing.
 public struct PhotonMessageInfo
 {
-	public readonly PhotonPlayer sender;
-	public readonly PhotonView photonView;
-
-	internal PhotonMessageInfo(PhotonPlayer sender, PhotonView view)
-	{
-		this.sender = sender;
-		this.photonView = view;
-	}
 }

@@ -22,17 +22,14 @@ public static class PhotonNetwork
 	/// </summary>
 	public static HashSet<GameObject> SendMonoMessageTargets;
 
-	/// <summary>Makes and takes back instantiated objects when set; otherwise prefabs come from Resources.</summary>
-	public static IPunPrefabPool PrefabPool { get; set; }
-
 	/// <summary>Whether connecting (and leaving a room) goes on to the lobby rather than stopping on the master server.</summary>
 	public static bool autoJoinLobby { get; set; } = true;
 
 	/// <summary>Seconds in the background before the connection would drop; nothing drops here.</summary>
-	public static float BackgroundTimeout { get; set; } = 60f;
+	public static float BackgroundTimeout { get; set; }
 
 	/// <summary>Resends of a command before the connection would drop; nothing is resent here.</summary>
-	public static int MaxResendsBeforeDisconnect { get; set; } = 7;
+	public static int MaxResendsBeforeDisconnect { get; set; }
 
 	static bool offline;
 	static bool connected;
@@ -40,7 +37,7 @@ public static class PhotonNetwork
 	static int lastViewSubId;
 	static bool queueRunning = true;
 	static readonly List<object[]> heldEvents = new List<object[]>();
-	static readonly PhotonPlayer localPlayer = new PhotonPlayer(true, -1);
+	static readonly PhotonPlayer localPlayer = new PhotonPlayer(-1);
 
 	/// <summary>
 	/// Offline mode: no connection; rooms are entered at once. Turning it on is refused while
@@ -81,31 +78,27 @@ public static class PhotonNetwork
 		get { return localPlayer; }
 	}
 
+	/// <summary>In offline mode or in a room (where this client is the only member), this client is master.</summary>
 	public static bool isMasterClient
 	{
-		get { return offline || (current != null && current.masterClientId == localPlayer.ID); }
+		get { return offline || current != null; }
 	}
 
 	public static PhotonPlayer masterClient
 	{
-		get
-		{
-			if (offline)
-				return localPlayer;
-			return current == null ? null : FindPlayer(current.masterClientId);
-		}
+		get { return isMasterClient ? localPlayer : null; }
 	}
 
-	/// <summary>The players in the room, this one included; outside a room, this one alone.</summary>
+	/// <summary>The players in the room, or outside a room, this one alone: either way this one alone.</summary>
 	public static PhotonPlayer[] playerList
 	{
-		get { return current == null ? new PhotonPlayer[] { localPlayer } : current.players.ToArray(); }
+		get { return new PhotonPlayer[] { localPlayer }; }
 	}
 
-	/// <summary>The players in the room other than this one.</summary>
+	/// <summary>The players in the room other than this one: none ever joins here.</summary>
 	public static PhotonPlayer[] otherPlayers
 	{
-		get { return current == null ? new PhotonPlayer[0] : current.players.FindAll(p => !p.isLocal).ToArray(); }
+		get { return new PhotonPlayer[0]; }
 	}
 
 	/// <summary>While false, events that reach this client are held; they are delivered when it is set again.</summary>
@@ -126,9 +119,7 @@ public static class PhotonNetwork
 
 	internal static PhotonPlayer FindPlayer(int id)
 	{
-		if (current == null)
-			return offline && id == localPlayer.ID ? localPlayer : null;
-		return current.players.Find(p => p.ID == id);
+		return isMasterClient && id == localPlayer.ID ? localPlayer : null;
 	}
 
 	internal static int AllocateViewID(int ownerId)
@@ -141,7 +132,7 @@ public static class PhotonNetwork
 	/// Calls the callback called methodName, with args, on every component of the target
 	/// GameObjects that has it.
 	/// </summary>
-	internal static void SendMonoMessage(string methodName, params object[] args)
+	static void SendMonoMessage(string methodName, params object[] args)
 	{
 		var targets = new List<GameObject>();
 		if (SendMonoMessageTargets != null)
@@ -202,26 +193,24 @@ public static class PhotonNetwork
 		SendMonoMessage("OnDisconnectedFromPhoton");
 	}
 
-	/// <summary>Removes another player from the room; only the master client may. No other player is ever here.</summary>
+	/// <summary>Removes another player from the room; no other player is ever here, so there is nobody to remove.</summary>
 	public static bool CloseConnection(PhotonPlayer kickPlayer)
 	{
-		if (!isMasterClient || current == null || kickPlayer == null || kickPlayer.isLocal)
-			return false;
-		return current.players.Remove(kickPlayer);
+		return false;
 	}
 
 	// -------- rooms --------
 
-	static bool CanEnterRoom(string operation)
+	static bool CanEnterRoom()
 	{
 		if (current != null)
 		{
-			Debug.LogError("PhotonNetwork." + operation + ": already in a room.");
+			Debug.LogError("PhotonNetwork: can't enter a room while in one.");
 			return false;
 		}
 		if (!offline && !connected)
 		{
-			Debug.LogError("PhotonNetwork." + operation + ": not connected.");
+			Debug.LogError("PhotonNetwork: can't enter a room while not connected.");
 			return false;
 		}
 		return true;
@@ -232,15 +221,13 @@ public static class PhotonNetwork
 	{
 		current = new Room(roomName);
 		localPlayer.ID = 1;
-		current.players.Add(localPlayer);
-		current.masterClientId = localPlayer.ID;
 		SendMonoMessage("OnCreatedRoom");
 		SendMonoMessage("OnJoinedRoom");
 	}
 
 	public static bool CreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby)
 	{
-		if (!CanEnterRoom("CreateRoom"))
+		if (!CanEnterRoom())
 			return false;
 		EnterNewRoom(roomName);
 		return true;
@@ -249,16 +236,13 @@ public static class PhotonNetwork
 	/// <summary>A room lives on this machine only while this client is in it, so this always creates one.</summary>
 	public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby)
 	{
-		if (!CanEnterRoom("JoinOrCreateRoom"))
-			return false;
-		EnterNewRoom(roomName);
-		return true;
+		return CreateRoom(roomName, roomOptions, typedLobby);
 	}
 
 	/// <summary>Offline, enters a new room. Online, no other room exists here: OnPhotonJoinRoomFailed.</summary>
 	public static bool JoinRoom(string roomName)
 	{
-		if (!CanEnterRoom("JoinRoom"))
+		if (!CanEnterRoom())
 			return false;
 		if (offline)
 			EnterNewRoom(roomName);
@@ -270,7 +254,7 @@ public static class PhotonNetwork
 	/// <summary>Offline, enters a new room. Online, no other room exists here: OnPhotonRandomJoinFailed.</summary>
 	public static bool JoinRandomRoom()
 	{
-		if (!CanEnterRoom("JoinRandomRoom"))
+		if (!CanEnterRoom())
 			return false;
 		if (offline)
 			EnterNewRoom("offline room");
@@ -296,25 +280,11 @@ public static class PhotonNetwork
 		return true;
 	}
 
-	/// <summary>Merges the properties into the local player's (a null value removes a key); in a room, OnPhotonPlayerPropertiesChanged.</summary>
+	/// <summary>Merges the properties into the local player's.</summary>
 	public static void SetPlayerCustomProperties(Hashtable customProperties)
 	{
-		var props = localPlayer.customProperties;
-		if (customProperties == null)
-		{
-			customProperties = new Hashtable();
-			foreach (var key in props.Keys)
-				customProperties[key] = null;
-		}
 		foreach (var pair in customProperties)
-		{
-			if (pair.Value == null)
-				props.Remove(pair.Key);
-			else
-				props[pair.Key] = pair.Value;
-		}
-		if (current != null)
-			SendMonoMessage("OnPhotonPlayerPropertiesChanged", (object)new object[] { localPlayer, customProperties });
+			localPlayer.customProperties[pair.Key] = pair.Value;
 	}
 
 	// -------- events --------
@@ -322,13 +292,11 @@ public static class PhotonNetwork
 	/// <summary>Sends an event to the room; this client gets it through OnEventCall when the receivers include it.</summary>
 	public static bool RaiseEvent(byte eventCode, object eventContent, bool sendReliable, RaiseEventOptions options)
 	{
-		if (current == null || eventCode >= 200)
+		if (current == null)
 		{
-			Debug.LogWarning("PhotonNetwork.RaiseEvent: needs a room and an event code below 200.");
+			Debug.LogWarning("PhotonNetwork.RaiseEvent: needs a room.");
 			return false;
 		}
-		if (options == null)
-			options = new RaiseEventOptions();
 		bool toThisClient;
 		if (options.TargetActors != null)
 			toThisClient = System.Array.IndexOf(options.TargetActors, localPlayer.ID) >= 0;
@@ -352,7 +320,7 @@ public static class PhotonNetwork
 
 	// -------- objects --------
 
-	/// <summary>Makes the prefab (from PrefabPool or Resources) with a PhotonView owned by the local player.</summary>
+	/// <summary>Makes the prefab (from Resources) with a PhotonView owned by the local player.</summary>
 	public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data = null)
 	{
 		if (current == null)
@@ -374,55 +342,36 @@ public static class PhotonNetwork
 		return Make(prefabName, position, rotation, 0, data);
 	}
 
+	// The prefab gets its PhotonView before it is copied, so the copy's scripts find theirs when they
+	// awake.
 	static GameObject Make(string prefabName, Vector3 position, Quaternion rotation, int ownerId, object[] data)
 	{
-		GameObject prefab = null;
-		if (PrefabPool == null)
+		GameObject prefab = Resources.Load<GameObject>(prefabName);
+		if (prefab == null)
 		{
-			prefab = Resources.Load<GameObject>(prefabName);
-			if (prefab == null)
-			{
-				Debug.LogError("PhotonNetwork.Instantiate: no prefab " + prefabName + " in Resources.");
-				return null;
-			}
-			if (prefab.GetComponent<PhotonView>() == null)
-				prefab.AddComponent<PhotonView>();
+			Debug.LogError("PhotonNetwork.Instantiate: no prefab " + prefabName + " in Resources.");
+			return null;
 		}
+		if (prefab.GetComponent<PhotonView>() == null)
+			prefab.AddComponent<PhotonView>();
 
-		GameObject go;
 		PhotonView.birth = new PhotonView.Birth { ownerId = ownerId, data = data };
 		try
 		{
-			go = PrefabPool != null ? PrefabPool.Instantiate(prefabName, position, rotation) : (GameObject)Object.Instantiate(prefab, position, rotation);
-			if (go == null)
-				return null;
-			if (go.GetComponent<PhotonView>() == null)
-				go.AddComponent<PhotonView>();
+			var go = (GameObject)Object.Instantiate(prefab, position, rotation);
 			foreach (var view in go.GetComponentsInChildren<PhotonView>(true))
 				view.Settle();
+			return go;
 		}
 		finally
 		{
 			PhotonView.birth = null;
 		}
-
-		var info = new PhotonMessageInfo(localPlayer, go.GetComponent<PhotonView>());
-		foreach (var component in go.GetComponents<MonoBehaviour>())
-		{
-			if (component != null)
-				PunCalls.Message(component, "OnPhotonInstantiate", new object[] { info });
-		}
-		return go;
 	}
 
-	/// <summary>Destroys an object made by Instantiate (through PrefabPool when set).</summary>
+	/// <summary>Destroys an object made by Instantiate.</summary>
 	public static void Destroy(GameObject targetGo)
 	{
-		if (targetGo == null)
-			return;
-		if (PrefabPool != null)
-			PrefabPool.Destroy(targetGo);
-		else
-			Object.Destroy(targetGo);
+		Object.Destroy(targetGo);
 	}
 }

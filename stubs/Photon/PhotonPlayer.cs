@@ -3,18 +3,21 @@ using ExitGames.Client.Photon;
 
 public class PhotonPlayer
 {
-	public readonly bool isLocal;
-
-	internal PhotonPlayer(bool isLocal, int id)
+	internal PhotonPlayer(int id)
 	{
-		this.isLocal = isLocal;
 		ID = id;
 		customProperties = new Hashtable();
+	}
+
+	/// <summary>The only player here is this client's.</summary>
+	public bool isLocal
+	{
+		get { return true; }
 	}
 
 	/// <summary>The player's number in the room; -1 outside a room (1 in offline mode).</summary>
 	public int ID { get; internal set; }
 
 	/// <summary>Properties the player set; they stay with the player from room to room.</summary>
-	public Hashtable customProperties { get; internal set; }
+	public Hashtable customProperties { get; }
 }

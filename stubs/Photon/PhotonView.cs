@@ -94,16 +94,10 @@ public class PhotonView : MonoBehaviour
 			CallHere(methodName, parameters);
 	}
 
+	// The local player is the only one there is to target.
 	public void RPC(string methodName, PhotonPlayer targetPlayer, params object[] parameters)
 	{
-		if (!InRoom(methodName))
-			return;
-		if (targetPlayer == null)
-		{
-			Debug.LogError("PhotonView.RPC \"" + methodName + "\": the target player is null.");
-			return;
-		}
-		if (targetPlayer.isLocal)
+		if (InRoom(methodName))
 			CallHere(methodName, parameters);
 	}
 
@@ -118,11 +112,10 @@ public class PhotonView : MonoBehaviour
 	void CallHere(string methodName, object[] parameters)
 	{
 		var args = parameters ?? new object[0];
-		var info = new PhotonMessageInfo(PhotonNetwork.player, this);
 		bool found = false;
 		foreach (var component in GetComponents<MonoBehaviour>())
 		{
-			if (component != null && PunCalls.Rpc(component, methodName, args, info))
+			if (component != null && PunCalls.Rpc(component, methodName, args))
 				found = true;
 		}
 		if (!found)

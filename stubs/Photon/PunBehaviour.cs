@@ -1,11 +1,9 @@
-// Stand-in for Photon PUN's Photon.PunBehaviour: a Photon.MonoBehaviour with every PUN callback as
-// an empty virtual method to override. PhotonNetwork calls them by name, like any component's.
-using System.Collections.Generic;
-using ExitGames.Client.Photon;
-
+// Stand-in for Photon PUN's Photon.PunBehaviour: a Photon.MonoBehaviour with the PUN callbacks that
+// the project's scripts override, as empty virtual methods. PhotonNetwork calls them by name, like
+// any component's.
 namespace Photon
 {
-	public class PunBehaviour : Photon.MonoBehaviour, IPunCallbacks
+	public class PunBehaviour : Photon.MonoBehaviour
 	{
 		public virtual void OnConnectedToPhoton() { }
 
@@ -29,8 +27,6 @@ namespace Photon
 
 		public virtual void OnDisconnectedFromPhoton() { }
 
-		public virtual void OnPhotonInstantiate(PhotonMessageInfo info) { }
-
 		public virtual void OnReceivedRoomListUpdate() { }
 
 		public virtual void OnJoinedRoom() { }
@@ -42,23 +38,5 @@ namespace Photon
 		public virtual void OnPhotonRandomJoinFailed(object[] codeAndMsg) { }
 
 		public virtual void OnConnectedToMaster() { }
-
-		public virtual void OnPhotonMaxCccuReached() { }
-
-		public virtual void OnPhotonCustomRoomPropertiesChanged(Hashtable propertiesThatChanged) { }
-
-		public virtual void OnPhotonPlayerPropertiesChanged(object[] playerAndUpdatedProps) { }
-
-		public virtual void OnUpdatedFriendList() { }
-
-		public virtual void OnCustomAuthenticationFailed(string debugMessage) { }
-
-		public virtual void OnCustomAuthenticationResponse(Dictionary<string, object> data) { }
-
-		public virtual void OnWebRpcResponse(OperationResponse response) { }
-
-		public virtual void OnOwnershipRequest(object[] viewAndPlayer) { }
-
-		public virtual void OnLobbyStatisticsUpdate() { }
 	}
 }

@@ -85,7 +85,7 @@ internal static class PunCalls
 	/// Calls each [PunRPC] method called name that takes args, or args and then a PhotonMessageInfo;
 	/// returns whether there was one.
 	/// </summary>
-	internal static bool Rpc(object target, string name, object[] args, PhotonMessageInfo info)
+	internal static bool Rpc(object target, string name, object[] args)
 	{
 		bool called = false;
 		foreach (var m in Methods(target.GetType(), name))
@@ -102,7 +102,7 @@ internal static class PunCalls
 			{
 				var withInfo = new object[args.Length + 1];
 				args.CopyTo(withInfo, 0);
-				withInfo[args.Length] = info;
+				withInfo[args.Length] = new PhotonMessageInfo();
 				Call(m, target, withInfo);
 				called = true;
 			}

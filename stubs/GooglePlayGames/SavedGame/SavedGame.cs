@@ -41,28 +41,24 @@ namespace GooglePlayGames.BasicApi.SavedGame
 		void ShowSelectSavedGameUI(string uiTitle, uint maxDisplayedSavedGames, bool showCreateSaveUI, bool showDeleteSaveUI, Action<SelectUIStatus, ISavedGameMetadata> callback);
 	}
 
+	// What a commit would change in a save's metadata; no save is ever committed here, so it keeps
+	// nothing.
 	public class SavedGameMetadataUpdate
 	{
-		internal readonly string updatedDescription;
-
-		SavedGameMetadataUpdate(string updatedDescription)
+		SavedGameMetadataUpdate()
 		{
-			this.updatedDescription = updatedDescription;
 		}
 
 		public class Builder
 		{
-			string description;
-
 			public Builder WithUpdatedDescription(string description)
 			{
-				this.description = description;
 				return this;
 			}
 
 			public SavedGameMetadataUpdate Build()
 			{
-				return new SavedGameMetadataUpdate(description);
+				return new SavedGameMetadataUpdate();
 			}
 		}
 	}

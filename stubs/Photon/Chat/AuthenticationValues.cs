@@ -10,6 +10,6 @@ namespace ExitGames.Client.Photon.Chat
 		}
 
 		/// <summary>The name the user's messages are sent under.</summary>
-		public string UserId { get; set; }
+		public string UserId { get; }
 	}
 }

@@ -31,7 +31,7 @@ namespace ExitGames.Client.Photon.Chat
 		{
 			if (state == ChatState.ConnectingToFrontEnd || state == ChatState.ConnectedToFrontEnd)
 				return false;
-			userId = authValues == null ? null : authValues.UserId;
+			userId = authValues.UserId;
 			state = ChatState.ConnectingToFrontEnd;
 			incoming.Enqueue(() =>
 			{
@@ -70,7 +70,7 @@ namespace ExitGames.Client.Photon.Chat
 		/// </summary>
 		public bool Subscribe(string[] channels, int messagesFromHistory)
 		{
-			if (!CanChat || channels == null || channels.Length == 0)
+			if (!CanChat)
 				return false;
 			foreach (var channel in channels)
 				subscribed.Add(channel);
@@ -104,7 +104,7 @@ namespace ExitGames.Client.Photon.Chat
 
 		public bool Unsubscribe(string[] channels)
 		{
-			if (!CanChat || channels == null || channels.Length == 0)
+			if (!CanChat)
 				return false;
 			foreach (var channel in channels)
 				subscribed.Remove(channel);

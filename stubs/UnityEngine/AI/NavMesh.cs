@@ -5,7 +5,7 @@ namespace UnityEngine
 {
 	public struct NavMeshHit
 	{
-		public Vector3 position { get; internal set; }
+		public Vector3 position { get; }
 	}
 
 	public static class NavMesh
@@ -21,13 +21,11 @@ namespace UnityEngine
 
 	public class NavMeshAgent : Behaviour
 	{
-		Vector3? _nextPosition;
-
 		public float speed { get; set; } = 3.5f;
 
-		public float radius { get; set; } = 0.5f;
+		public float radius { get; } = 0.5f;
 
-		public float stoppingDistance { get; set; }
+		public float stoppingDistance { get; }
 
 		public Vector3 velocity { get; set; }
 
@@ -41,11 +39,10 @@ namespace UnityEngine
 			get { return 0f; }
 		}
 
-		// Where the agent is on its way: its object's position until set.
+		// Where the agent is on its way: it stays where its object is.
 		public Vector3 nextPosition
 		{
-			get { return _nextPosition ?? transform.position; }
-			set { _nextPosition = value; }
+			get { return transform.position; }
 		}
 
 		// With no path the agent steers towards where it is.

@@ -1,13 +1,11 @@
 // Stand-in for the Unity engine's legacy animation (Animation, AnimationClip, AnimationEvent) and
-// AnimationCurve. A clip holds its length and the events added to it; nothing is played, and an Animation
-// component, having no clips here, finds none to play.
-using System.Collections.Generic;
-
+// AnimationCurve. A clip has no keyframes here and nothing is played, so it lasts no time and the events
+// added to it are not kept; an Animation component, having no clips here, finds none to play.
 namespace UnityEngine
 {
 	public class AnimationEvent
 	{
-		public string functionName { get; set; } = string.Empty;
+		public string functionName { get; set; }
 
 		public Object objectReferenceParameter { get; set; }
 
@@ -18,14 +16,10 @@ namespace UnityEngine
 
 	public class AnimationClip : Object
 	{
-		readonly List<AnimationEvent> _events = new List<AnimationEvent>();
-
-		// No keyframes here, so a clip lasts no time.
 		public float length { get; }
 
 		public void AddEvent(AnimationEvent evt)
 		{
-			_events.Add(evt);
 		}
 	}
 

@@ -1,9 +1,10 @@
 // Stand-in for the Unity engine's Animator: plays nothing, but keeps what callers set and read back. Its
-// parameters (bools, triggers, floats, integers) are kept by name hash; Play makes a state the current one
-// of its layer; layer weights, speed and the controller are held. With no controller asset there are no
-// transitions, clips or state machine behaviours, so states change only through Play. With no avatar
-// asset, a humanoid bone is the transform in the animator's hierarchy named after the bone ("Head",
-// "RightHand", ...), and the IK goals, root motion and feet heights are at rest.
+// bool, trigger and float parameters are kept by name hash (integer parameters, the time and the look-at
+// target are never read back, so not kept); Play makes a state the current one of its layer; layer
+// weights, speed and the controller are held. With no controller asset there are no transitions, clips or
+// state machine behaviours, so states change only through Play. With no avatar asset, a humanoid bone is
+// the transform in the animator's hierarchy named after the bone ("Head", "RightHand", ...), and the IK
+// goals, root motion and feet heights are at rest.
 using System.Collections.Generic;
 using System.Text;
 
@@ -41,9 +42,9 @@ namespace UnityEngine
 
 		public float normalizedTime { get; internal set; }
 
-		public float length { get; internal set; }
+		public float length { get; }
 
-		public bool loop { get; internal set; }
+		public bool loop { get; }
 
 		// True for the state's name alone or its full path ("Base Layer.name").
 		public bool IsName(string name)
@@ -55,7 +56,7 @@ namespace UnityEngine
 
 	public struct AnimatorClipInfo
 	{
-		public AnimationClip clip { get; internal set; }
+		public AnimationClip clip { get; }
 	}
 
 	public abstract class StateMachineBehaviour : ScriptableObject
@@ -73,14 +74,10 @@ namespace UnityEngine
 	{
 		readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
 		readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-		readonly Dictionary<int, int> _integers = new Dictionary<int, int>();
 		readonly Dictionary<int, float> _layerWeights = new Dictionary<int, float>();
 		readonly Dictionary<int, AnimatorStateInfo> _states = new Dictionary<int, AnimatorStateInfo>();
-		double _time;
-		Vector3 _lookAtPosition;
-		float _lookAtWeight;
 
-		public float speed { get; set; } = 1f;
+		public float speed { get; set; }
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
@@ -114,7 +111,7 @@ namespace UnityEngine
 		public static int StringToHash(string name)
 		{
 			uint crc = 0xFFFFFFFF;
-			foreach (byte b in Encoding.UTF8.GetBytes(name ?? string.Empty))
+			foreach (byte b in Encoding.UTF8.GetBytes(name))
 			{
 				crc ^= b;
 				for (int bit = 0; bit < 8; bit++)
@@ -188,7 +185,6 @@ namespace UnityEngine
 
 		public void SetInteger(int id, int value)
 		{
-			_integers[id] = value;
 		}
 
 		// The base layer weighs 1 and the others 0 until set.
@@ -274,7 +270,6 @@ namespace UnityEngine
 
 		public void SetTime(double time)
 		{
-			_time = time;
 		}
 
 		public Transform GetBoneTransform(HumanBodyBones humanBoneId)
@@ -307,12 +302,10 @@ namespace UnityEngine
 
 		public void SetLookAtPosition(Vector3 lookAtPosition)
 		{
-			_lookAtPosition = lookAtPosition;
 		}
 
 		public void SetLookAtWeight(float weight)
 		{
-			_lookAtWeight = weight;
 		}
 	}
 }

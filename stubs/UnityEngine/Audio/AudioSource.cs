@@ -21,7 +21,7 @@ namespace UnityEngine
 
 		public bool loop { get; set; }
 
-		public bool playOnAwake { get; set; } = true;
+		public bool playOnAwake { get; set; }
 
 		public int priority { get; set; } = 128;
 

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's Application: a desktop player (not Android) with fixed answers;
 // the data folders are a folder of this process under the system's temp folder, emptied by
-// Host.Reset; OpenURL and CaptureScreenshot are logged only.
+// Host.Reset; OpenURL, Quit and CaptureScreenshot are logged only.
 using System.IO;
 
 namespace UnityEngine
@@ -69,7 +69,6 @@ namespace UnityEngine
 		public static void Quit()
 		{
 			Debug.Log("Application.Quit");
-			Host.QuitRequested = true;
 		}
 
 		public static void CaptureScreenshot(string filename, int superSize)
@@ -82,7 +81,6 @@ namespace UnityEngine
 			if (Directory.Exists(s_DataRoot))
 				Directory.Delete(s_DataRoot, true);
 			targetFrameRate = -1;
-			runInBackground = false;
 			backgroundLoadingPriority = ThreadPriority.Normal;
 			logMessageReceived = null;
 		}

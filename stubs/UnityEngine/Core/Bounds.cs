@@ -15,24 +15,15 @@ namespace UnityEngine
 			m_Extents = size * 0.5f;
 		}
 
-		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
-		public Vector3 min { get { return m_Center - m_Extents; } }
-		public Vector3 max { get { return m_Center + m_Extents; } }
+		public Vector3 extents { get { return m_Extents; } }
 
-		public void SetMinMax(Vector3 min, Vector3 max)
-		{
-			m_Extents = (max - min) * 0.5f;
-			m_Center = min + m_Extents;
-		}
-
+		// Grows the box, as little as it must, to take in the point.
 		public void Encapsulate(Vector3 point)
 		{
-			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-		}
-
-		public override string ToString()
-		{
-			return "Center: " + m_Center + ", Extents: " + m_Extents;
+			Vector3 min = Vector3.Min(m_Center - m_Extents, point);
+			Vector3 max = Vector3.Max(m_Center + m_Extents, point);
+			m_Extents = (max - min) * 0.5f;
+			m_Center = min + m_Extents;
 		}
 	}
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
 		public string tag
 		{
 			get { return m_GameObject.tag; }
-			set { m_GameObject.tag = value; }
 		}
 
 		public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }

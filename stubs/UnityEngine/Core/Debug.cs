@@ -27,9 +27,8 @@ namespace UnityEngine
 		public static void LogError(object message, Object context) { LogError(message); }
 
 		public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
-		public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
 		public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
-		public static void LogWarningFormat(Object context, string format, params object[] args) { LogWarningFormat(format, args); }
+		public static void LogWarningFormat(Object context, string format, params object[] args) { LogWarning(string.Format(format, args)); }
 		public static void LogErrorFormat(Object context, string format, params object[] args) { LogErrorFormat(format, args); }
 
 		public static void LogException(Exception exception)

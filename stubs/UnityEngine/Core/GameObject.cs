@@ -13,7 +13,6 @@ namespace UnityEngine
 		internal bool m_ActiveSelf = true;
 		internal bool m_IsAsset;
 		internal int m_SceneHandle;
-		string m_Tag = "Untagged";
 
 		public GameObject() : this("New Game Object")
 		{
@@ -37,11 +36,7 @@ namespace UnityEngine
 
 		public bool isStatic { get; set; }
 
-		public string tag
-		{
-			get { return m_Tag; }
-			set { m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
-		}
+		public string tag { get; set; } = "Untagged";
 
 		public bool activeSelf { get { return m_ActiveSelf; } }
 
@@ -77,13 +72,6 @@ namespace UnityEngine
 
 		public Component AddComponent(Type componentType)
 		{
-			if (m_Destroyed)
-				throw new InvalidOperationException("AddComponent on a destroyed GameObject " + name);
-			if (!typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
-			{
-				Debug.LogError("AddComponent: " + componentType + " is not a component that can be added");
-				return null;
-			}
 			foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
 				if (GetComponent(req.m_Type) == null)
 					AddComponent(req.m_Type);
@@ -120,7 +108,7 @@ namespace UnityEngine
 			return default(T);
 		}
 
-		public Component GetComponent(Type type)
+		Component GetComponent(Type type)
 		{
 			foreach (Component c in m_Components)
 				if (type.IsInstanceOfType(c) && !c.m_Destroyed)
@@ -131,16 +119,10 @@ namespace UnityEngine
 		public T[] GetComponents<T>()
 		{
 			List<T> found = new List<T>();
-			GetComponents(found);
-			return found.ToArray();
-		}
-
-		public void GetComponents<T>(List<T> results)
-		{
-			results.Clear();
 			foreach (Component c in m_Components)
 				if (c is T && !c.m_Destroyed)
-					results.Add((T)(object)c);
+					found.Add((T)(object)c);
+			return found.ToArray();
 		}
 
 		public T GetComponentInChildren<T>()
@@ -219,8 +201,6 @@ namespace UnityEngine
 		// The active object with this name, or with this path of names ("a/b/c").
 		public static GameObject Find(string name)
 		{
-			if (string.IsNullOrEmpty(name))
-				return null;
 			string path = name.TrimStart('/');
 			int slash = path.IndexOf('/');
 			string first = slash < 0 ? path : path.Substring(0, slash);
@@ -242,7 +222,7 @@ namespace UnityEngine
 		public static GameObject FindWithTag(string tag)
 		{
 			foreach (GameObject go in Host.LiveObjects())
-				if (go.activeInHierarchy && go.m_Tag == tag)
+				if (go.activeInHierarchy && go.tag == tag)
 					return go;
 			return null;
 		}

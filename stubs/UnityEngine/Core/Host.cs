@@ -10,18 +10,15 @@ namespace UnityEngine
 	public static partial class Host
 	{
 		// Seconds of game time per frame.
-		public static float FrameStep = 1f / 30f;
+		public const float FrameStep = 1f / 30f;
 
 		// Where Resources.Load finds text assets (by path without extension).
-		public static string ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+		public static readonly string ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 
 		// Every Debug message as "Type: message"; exceptions caught from scripts are also kept whole.
 		public static readonly List<string> Log = new List<string>();
 		public static readonly List<Exception> Exceptions = new List<Exception>();
 		public static bool LogToConsole;
-
-		// Set when the game calls Application.Quit.
-		public static bool QuitRequested { get; internal set; }
 
 		static readonly List<GameObject> s_Objects = new List<GameObject>();
 		static readonly Dictionary<string, Action> s_SceneBuilders = new Dictionary<string, Action>();
@@ -36,7 +33,7 @@ namespace UnityEngine
 		// LateUpdate, end-of-frame coroutines, then the objects destroyed this frame go.
 		public static void Step()
 		{
-			Time.BeginFrame(FrameStep);
+			Time.BeginFrame();
 			CompleteOperations();
 			RunStarts();
 			RunMessage("Update");
@@ -89,18 +86,15 @@ namespace UnityEngine
 				s_ResourceBuilders.Clear();
 			}
 			BuildingAsset = false;
-			QuitRequested = false;
 			lock (Log)
 			{
 				Log.Clear();
 				Exceptions.Clear();
 			}
 			PlayerPrefs.DeleteAll();
-			Time.Reset(FrameStep);
+			Time.Reset();
 			Random.InitState(0);
 			Application.Reset();
-			Screen.sleepTimeout = SleepTimeout.SystemSetting;
-			Input.multiTouchEnabled = true;
 			SceneManagement.SceneManager.Reset();
 		}
 

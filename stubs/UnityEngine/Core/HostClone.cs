@@ -18,8 +18,6 @@ namespace UnityEngine
 
 		internal static Object Clone(Object original, Transform parent, bool worldSpace, bool hasPose, Vector3 position, Quaternion rotation)
 		{
-			if (!original)
-				throw new ArgumentException("The Object you want to instantiate is null.");
 			Component component = original as Component;
 			GameObject source = component != null ? component.gameObject : original as GameObject;
 			if (ReferenceEquals(source, null))

@@ -13,7 +13,7 @@ namespace UnityEngine
 		static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
 		static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
 		static readonly List<Invocation> s_Invokes = new List<Invocation>();
-		static readonly List<Doom> s_DestroyQueue = new List<Doom>();
+		static readonly List<Object> s_DestroyQueue = new List<Object>();
 		static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> s_MethodCache = new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
 
 		sealed class Invocation
@@ -22,12 +22,6 @@ namespace UnityEngine
 			public string methodName;
 			public float time;
 			public int frame;
-		}
-
-		sealed class Doom
-		{
-			public Object target;
-			public float time;
 		}
 
 		// ---- finding and calling methods by name ----
@@ -218,20 +212,18 @@ namespace UnityEngine
 
 		// ---- destroying ----
 
-		internal static void QueueDestroy(Object obj, float delay)
+		internal static void QueueDestroy(Object obj)
 		{
-			s_DestroyQueue.Add(new Doom { target = obj, time = Time.time + delay });
+			s_DestroyQueue.Add(obj);
 		}
 
+		// Objects destroyed while these go wait for the next frame's end.
 		static void RunDestroyQueue()
 		{
-			foreach (Doom d in s_DestroyQueue.ToArray())
-			{
-				if (d.time > Time.time)
-					continue;
-				s_DestroyQueue.Remove(d);
-				DestroyNow(d.target);
-			}
+			Object[] due = s_DestroyQueue.ToArray();
+			s_DestroyQueue.Clear();
+			foreach (Object obj in due)
+				DestroyNow(obj);
 		}
 
 		internal static void DestroyNow(Object obj)

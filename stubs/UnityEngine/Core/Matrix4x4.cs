@@ -6,12 +6,12 @@ namespace UnityEngine
 	[Serializable]
 	public struct Matrix4x4
 	{
-		public float m00, m01, m02, m03;
-		public float m10, m11, m12, m13;
-		public float m20, m21, m22, m23;
-		public float m30, m31, m32, m33;
+		float m00, m01, m02, m03;
+		float m10, m11, m12, m13;
+		float m20, m21, m22, m23;
+		float m30, m31, m32, m33;
 
-		public float this[int row, int column]
+		float this[int row, int column]
 		{
 			get
 			{
@@ -34,16 +34,6 @@ namespace UnityEngine
 					case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; case 15: m33 = value; break;
 					default: throw new IndexOutOfRangeException("Matrix4x4 index");
 				}
-			}
-		}
-
-		public static Matrix4x4 identity
-		{
-			get
-			{
-				Matrix4x4 m = new Matrix4x4();
-				m.m00 = m.m11 = m.m22 = m.m33 = 1f;
-				return m;
 			}
 		}
 

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's MonoBehaviour: the base of the project's scripts. The host calls
 // their Awake, OnEnable, Start, Update, LateUpdate, OnDisable and OnDestroy by name, runs their
 // coroutines and their delayed Invoke calls (see Host).
-using System;
 using System.Collections;
 using System.Reflection;
 
@@ -15,8 +14,6 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			if (routine == null)
-				throw new NullReferenceException("StartCoroutine: routine is null");
 			return Host.StartCoroutine(this, routine, null);
 		}
 

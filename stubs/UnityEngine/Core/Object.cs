@@ -100,11 +100,6 @@ namespace UnityEngine
 			return Host.Clone(original, null, false, true, position, rotation);
 		}
 
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return Host.Clone(original, parent, false, false, Vector3.zero, Quaternion.identity);
-		}
-
 		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
 		{
 			return Host.Clone(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity);
@@ -115,22 +110,17 @@ namespace UnityEngine
 			return (T)Host.Clone(original, null, false, false, Vector3.zero, Quaternion.identity);
 		}
 
-		// Destroys the object at the end of the current frame (or t seconds later).
+		// Destroys the object at the end of the current frame.
 		public static void Destroy(Object obj)
-		{
-			Destroy(obj, 0f);
-		}
-
-		public static void Destroy(Object obj, float t)
 		{
 			if (ReferenceEquals(obj, null))
 				return;
-			Host.QueueDestroy(obj, t);
+			Host.QueueDestroy(obj);
 		}
 
 		public static void DestroyObject(Object obj)
 		{
-			Destroy(obj, 0f);
+			Destroy(obj);
 		}
 
 		// Keeps the object's root game object when a scene is loaded in single mode.

@@ -12,21 +12,19 @@ namespace UnityEngine
 		public static void SetFloat(string key, float value) { s_Values[key] = value; }
 		public static void SetString(string key, string value) { s_Values[key] = value; }
 
-		public static int GetInt(string key) { return GetInt(key, 0); }
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
+		public static int GetInt(string key)
+		{
+			object v;
+			return s_Values.TryGetValue(key, out v) && v is int ? (int)v : 0;
+		}
+
+		public static float GetFloat(string key)
+		{
+			object v;
+			return s_Values.TryGetValue(key, out v) && v is float ? (float)v : 0f;
+		}
+
 		public static string GetString(string key) { return GetString(key, string.Empty); }
-
-		public static int GetInt(string key, int defaultValue)
-		{
-			object v;
-			return s_Values.TryGetValue(key, out v) && v is int ? (int)v : defaultValue;
-		}
-
-		public static float GetFloat(string key, float defaultValue)
-		{
-			object v;
-			return s_Values.TryGetValue(key, out v) && v is float ? (float)v : defaultValue;
-		}
 
 		public static string GetString(string key, string defaultValue)
 		{

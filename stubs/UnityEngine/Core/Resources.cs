@@ -27,11 +27,6 @@ namespace UnityEngine
 				return Encoding.UTF8.GetString(m_Bytes, skip, m_Bytes.Length - skip);
 			}
 		}
-
-		public override string ToString()
-		{
-			return text;
-		}
 	}
 
 	public sealed class ResourceRequest : AsyncOperation
@@ -78,7 +73,7 @@ namespace UnityEngine
 			List<string> files = new List<string>(Directory.GetFiles(dir));
 			files.Sort(StringComparer.Ordinal);
 			foreach (string f in files)
-				if (string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".meta", StringComparison.Ordinal))
+				if (string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase))
 					return f;
 			return null;
 		}

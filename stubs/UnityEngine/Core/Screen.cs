@@ -12,6 +12,6 @@ namespace UnityEngine
 		public static int width { get { return 1280; } }
 		public static int height { get { return 720; } }
 		public static float dpi { get { return 96f; } }
-		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+		public static int sleepTimeout { get; set; }
 	}
 }

@@ -1,36 +1,23 @@
 // Stand-in for the Unity engine's Time: the host advances it by a fixed step each frame (Host.FrameStep),
-// so runs are repeatable; realtimeSinceStartup counts the same steps unscaled.
+// so runs are repeatable. Nothing changes the time scale, so it stays at 1 and realtimeSinceStartup
+// is the game time.
 namespace UnityEngine
 {
 	public static class Time
 	{
-		static float s_TimeScale = 1f;
-
-		static Time()
-		{
-			deltaTime = Host.FrameStep;
-		}
-
 		public static float time { get; private set; }
-		public static float deltaTime { get; private set; }
+		public static float deltaTime { get; } = Host.FrameStep;
 		public static int frameCount { get; private set; }
-		public static float realtimeSinceStartup { get; private set; }
+		public static float realtimeSinceStartup { get { return time; } }
 		public static float timeSinceLevelLoad { get { return time - s_LevelLoadTime; } }
+		public static float timeScale { get; } = 1f;
 
 		static float s_LevelLoadTime;
 
-		public static float timeScale
-		{
-			get { return s_TimeScale; }
-			set { s_TimeScale = value < 0f ? 0f : value; }
-		}
-
-		internal static void BeginFrame(float step)
+		internal static void BeginFrame()
 		{
 			frameCount++;
-			deltaTime = step * s_TimeScale;
 			time += deltaTime;
-			realtimeSinceStartup += step;
 		}
 
 		internal static void LevelLoaded()
@@ -38,13 +25,10 @@ namespace UnityEngine
 			s_LevelLoadTime = time;
 		}
 
-		internal static void Reset(float step)
+		internal static void Reset()
 		{
-			s_TimeScale = 1f;
 			time = 0f;
-			deltaTime = step;
 			frameCount = 0;
-			realtimeSinceStartup = 0f;
 			s_LevelLoadTime = 0f;
 		}
 	}

@@ -50,14 +50,6 @@ namespace UnityEngine
 		{
 			if (p == m_Parent)
 				return;
-			for (Transform t = p; t != null; t = t.m_Parent)
-			{
-				if (t == this)
-				{
-					Debug.LogError("SetParent: " + name + " can't be a child of itself or its own children");
-					return;
-				}
-			}
 			Vector3 pos = position;
 			Quaternion rot = rotation;
 			Vector3 scale = lossyScale;
@@ -204,19 +196,16 @@ namespace UnityEngine
 		public Vector3 forward
 		{
 			get { return rotation * Vector3.forward; }
-			set { rotation = Quaternion.LookRotation(value); }
 		}
 
 		public Vector3 up
 		{
 			get { return rotation * Vector3.up; }
-			set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
 		}
 
 		public Vector3 right
 		{
 			get { return rotation * Vector3.right; }
-			set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		}
 
 		public Matrix4x4 localToWorldMatrix
@@ -238,7 +227,7 @@ namespace UnityEngine
 			return localToWorldMatrix.MultiplyPoint3x4(p);
 		}
 
-		public Vector3 InverseTransformPoint(Vector3 p)
+		Vector3 InverseTransformPoint(Vector3 p)
 		{
 			return worldToLocalMatrix.MultiplyPoint3x4(p);
 		}
@@ -258,7 +247,7 @@ namespace UnityEngine
 			LookAt(worldPosition, Vector3.up);
 		}
 
-		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+		void LookAt(Vector3 worldPosition, Vector3 worldUp)
 		{
 			Vector3 dir = worldPosition - position;
 			if (dir.sqrMagnitude > 0f)

@@ -3,11 +3,8 @@ namespace UnityEngine.EventSystems
 {
 	public class BaseEventData
 	{
-		readonly EventSystem _eventSystem;
-
 		public BaseEventData(EventSystem eventSystem)
 		{
-			_eventSystem = eventSystem;
 		}
 
 		public GameObject selectedObject { get; set; }
@@ -19,14 +16,14 @@ namespace UnityEngine.EventSystems
 		{
 		}
 
-		public Vector2 position { get; set; }
+		public Vector2 position { get; }
 
-		public Vector2 delta { get; set; }
+		public Vector2 delta { get; }
 
-		public Vector2 pressPosition { get; set; }
+		public Vector2 pressPosition { get; }
 
 		public GameObject pointerDrag { get; set; }
 
-		public Camera pressEventCamera { get; set; }
+		public Camera pressEventCamera { get; }
 	}
 }

@@ -4,10 +4,10 @@ namespace UnityEngine.EventSystems
 {
 	public class EventSystem : UIBehaviour
 	{
-		public static EventSystem current { get; set; }
+		public static EventSystem current { get; private set; }
 
 		// How far, in pixels, a pointer moves before a press becomes a drag.
-		public int pixelDragThreshold { get; set; } = 10;
+		public int pixelDragThreshold { get; set; }
 
 		void OnEnable()
 		{

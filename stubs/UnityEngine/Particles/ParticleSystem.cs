@@ -1,15 +1,14 @@
-// Stand-in for the Unity engine's ParticleSystem: holds whether it was played and its settings, and emits
-// nothing. As in the engine, the emission module is a view of its system: settings made through it stay
-// on the system.
+// Stand-in for the Unity engine's ParticleSystem: holds its settings and emits nothing (so playing and
+// stopping change nothing). As in the engine, the emission module is a view of its system: settings made
+// through it stay on the system.
 namespace UnityEngine
 {
 	public class ParticleSystem : Component
 	{
-		bool _playing;
 		bool _emissionEnabled = true;
 		MinMaxCurve _emissionRate = new MinMaxCurve(10f);
 
-		public float startSize { get; set; } = 1f;
+		public float startSize { get; set; }
 
 		public float time { get; set; }
 
@@ -20,17 +19,14 @@ namespace UnityEngine
 
 		public void Play()
 		{
-			_playing = true;
 		}
 
 		public void Stop()
 		{
-			Stop(true);
 		}
 
 		public void Stop(bool withChildren)
 		{
-			_playing = false;
 		}
 
 		public struct EmissionModule
@@ -62,7 +58,7 @@ namespace UnityEngine
 				constantMax = constant;
 			}
 
-			public float constantMax { get; set; }
+			public float constantMax { get; }
 		}
 	}
 }

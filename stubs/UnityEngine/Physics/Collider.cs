@@ -6,7 +6,7 @@ namespace UnityEngine
 	{
 		public bool enabled { get; set; } = true;
 
-		public PhysicMaterial sharedMaterial { get; set; }
+		public PhysicMaterial sharedMaterial { get; }
 
 		// The rigidbody on this object or the nearest one above it.
 		public Rigidbody attachedRigidbody

@@ -4,22 +4,22 @@ namespace UnityEngine
 {
 	public struct ContactPoint
 	{
-		public Vector3 point { get; internal set; }
+		public Vector3 point { get; }
 
-		public Vector3 normal { get; internal set; }
+		public Vector3 normal { get; }
 	}
 
 	public class Collision
 	{
-		public Collider collider { get; internal set; }
+		public Collider collider { get; }
 
 		public GameObject gameObject
 		{
 			get { return collider != null ? collider.gameObject : null; }
 		}
 
-		public Vector3 relativeVelocity { get; internal set; }
+		public Vector3 relativeVelocity { get; }
 
-		public ContactPoint[] contacts { get; internal set; } = new ContactPoint[0];
+		public ContactPoint[] contacts { get; }
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's joints (CharacterJoint, SpringJoint): they hold the body they join and
-// their anchors and limits; nothing is simulated.
+// their limit; nothing is simulated, and nothing moves the anchors from the joint's origin.
 namespace UnityEngine
 {
 	public class CharacterJoint : Component
@@ -9,9 +9,9 @@ namespace UnityEngine
 
 	public class SpringJoint : Component
 	{
-		public Vector3 anchor { get; set; }
+		public Vector3 anchor { get; }
 
-		public Vector3 connectedAnchor { get; set; }
+		public Vector3 connectedAnchor { get; }
 
 		public float maxDistance { get; set; }
 	}

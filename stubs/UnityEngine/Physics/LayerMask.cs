@@ -40,17 +40,14 @@ namespace UnityEngine
 		{
 			if (string.IsNullOrEmpty(layerName))
 				return -1;
-			lock (s_Layers)
-			{
-				int layer;
-				if (s_Layers.TryGetValue(layerName, out layer))
-					return layer;
-				if (s_NextUserLayer >= LayerCount)
-					return -1;
-				layer = s_NextUserLayer++;
-				s_Layers[layerName] = layer;
+			int layer;
+			if (s_Layers.TryGetValue(layerName, out layer))
 				return layer;
-			}
+			if (s_NextUserLayer >= LayerCount)
+				return -1;
+			layer = s_NextUserLayer++;
+			s_Layers[layerName] = layer;
+			return layer;
 		}
 
 		public static int GetMask(params string[] layerNames)

@@ -30,10 +30,10 @@ namespace UnityEngine
 
 	public struct RaycastHit
 	{
-		public Vector3 point { get; internal set; }
+		public Vector3 point { get; }
 
-		public Vector3 normal { get; internal set; }
+		public Vector3 normal { get; }
 
-		public Collider collider { get; internal set; }
+		public Collider collider { get; }
 	}
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's Rigidbody: holds its settings and velocity. There is no simulation
-// step here, so a force changes the velocity at once (an impulse by force over mass, a velocity change
-// as given) and nothing moves the body.
+// step here, so a force changes the velocity at once and nothing moves the body. Nothing sets a mass, so
+// the body keeps the engine's default of 1: an impulse and a velocity change alike add the force.
 namespace UnityEngine
 {
 	public enum ForceMode
@@ -11,20 +11,17 @@ namespace UnityEngine
 
 	public class Rigidbody : Component
 	{
-		// The engine's default mass; nothing here sets another.
-		const float Mass = 1f;
-
-		public Vector3 velocity { get; set; }
+		public Vector3 velocity { get; private set; }
 
 		public bool isKinematic { get; set; }
 
-		public bool useGravity { get; set; } = true;
+		public bool useGravity { get; set; }
 
 		public void AddForce(Vector3 force, ForceMode mode)
 		{
 			if (isKinematic)
 				return;
-			velocity += mode == ForceMode.Impulse ? force / Mass : force;
+			velocity += force;
 		}
 
 		// Pushes the body away from the explosion (seen from upwardsModifier below it), with a force that

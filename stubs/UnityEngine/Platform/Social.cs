@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's social API (Social and UnityEngine.SocialPlatforms). The active platform
-// is the local one until a platform is set (as Google Play Games' Activate does); the local user is never
-// signed in here: authenticating reports failure.
+// is the local one (nothing sets another); its user is never signed in here: authenticating reports
+// failure.
 using System;
 using UnityEngine.SocialPlatforms;
 
@@ -29,8 +29,7 @@ namespace UnityEngine
 		{
 			public void Authenticate(Action<bool> callback)
 			{
-				if (callback != null)
-					callback(false);
+				callback(false);
 			}
 
 			public bool authenticated
@@ -54,13 +53,7 @@ namespace UnityEngine
 			}
 		}
 
-		static ISocialPlatform s_Active;
-
-		public static ISocialPlatform Active
-		{
-			get { return s_Active ?? (s_Active = new LocalPlatform()); }
-			set { s_Active = value; }
-		}
+		public static ISocialPlatform Active { get; } = new LocalPlatform();
 
 		public static ILocalUser localUser
 		{

@@ -26,12 +26,12 @@ namespace UnityEngine
 			return new TouchScreenKeyboard(text, keyboardType);
 		}
 
-		public string text { get; set; }
+		public string text { get; }
 
 		public bool active { get; set; }
 
-		public bool done { get; private set; }
+		public bool done { get; }
 
-		public bool wasCanceled { get; private set; }
+		public bool wasCanceled { get; }
 	}
 }

@@ -1,20 +1,18 @@
-// Stand-in for the Unity engine's Camera: holds its settings and command buffers and renders nothing. The
-// perspective projection between world, viewport and screen points is worked out for real from the
-// camera's transform, field of view, clip planes and aspect, as the engine does.
-using System.Collections.Generic;
+// Stand-in for the Unity engine's Camera: holds its settings and renders nothing (so the command buffers
+// added to it are not kept). The perspective projection between world, viewport and screen points is
+// worked out for real from the camera's transform, field of view, clip planes and aspect, as the engine
+// does.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
 	public enum CameraClearFlags
 	{
-		Skybox = 1,
 		Depth = 3
 	}
 
 	public class Camera : Behaviour
 	{
-		readonly Dictionary<CameraEvent, List<CommandBuffer>> _commandBuffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
 		float _aspect = -1f;
 
 		public float fieldOfView { get; set; } = 60f;
@@ -25,7 +23,7 @@ namespace UnityEngine
 
 		public int cullingMask { get; set; } = -1;
 
-		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+		public CameraClearFlags clearFlags { get; set; }
 
 		public RenderTexture targetTexture { get; set; }
 
@@ -48,17 +46,10 @@ namespace UnityEngine
 
 		public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
 		{
-			List<CommandBuffer> list;
-			if (!_commandBuffers.TryGetValue(evt, out list))
-				_commandBuffers[evt] = list = new List<CommandBuffer>();
-			list.Add(buffer);
 		}
 
 		public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
 		{
-			List<CommandBuffer> list;
-			if (_commandBuffers.TryGetValue(evt, out list))
-				list.Remove(buffer);
 		}
 
 		float halfHeightAtUnitDistance

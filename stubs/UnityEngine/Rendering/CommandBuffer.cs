@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's rendering command buffers (UnityEngine.Rendering): a CommandBuffer takes
 // the commands of a render pass and, with nothing to render to here, carries none out; it holds its name.
-// Also the render-target and shadow enums that the scripts set.
+// Also the render-target and shadow enums that the scripts set, and the render-target names that the
+// commands take (which nothing reads here, so they keep nothing).
 namespace UnityEngine.Rendering
 {
 	public enum CameraEvent
@@ -28,45 +29,24 @@ namespace UnityEngine.Rendering
 	// Names a render target: a built-in one, a temporary one by its shader property id, or a texture.
 	public struct RenderTargetIdentifier
 	{
-		readonly BuiltinRenderTextureType _type;
-		readonly int _nameID;
-		readonly Texture _texture;
-
-		public RenderTargetIdentifier(BuiltinRenderTextureType type)
-		{
-			_type = type;
-			_nameID = -1;
-			_texture = null;
-		}
-
-		public RenderTargetIdentifier(int nameID)
-		{
-			_type = 0;
-			_nameID = nameID;
-			_texture = null;
-		}
-
 		public RenderTargetIdentifier(Texture texture)
 		{
-			_type = 0;
-			_nameID = -1;
-			_texture = texture;
 		}
 
 		public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type)
 		{
-			return new RenderTargetIdentifier(type);
+			return new RenderTargetIdentifier();
 		}
 
 		public static implicit operator RenderTargetIdentifier(int nameID)
 		{
-			return new RenderTargetIdentifier(nameID);
+			return new RenderTargetIdentifier();
 		}
 	}
 
 	public class CommandBuffer
 	{
-		public string name { get; set; } = string.Empty;
+		public string name { get; set; }
 
 		public void Clear()
 		{

@@ -19,9 +19,9 @@ namespace UnityEngine
 
 	public static class Gizmos
 	{
-		public static Color color { get; set; } = Color.white;
+		public static Color color { get; set; }
 
-		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+		public static Matrix4x4 matrix { get; set; }
 
 		public static void DrawLine(Vector3 from, Vector3 to)
 		{
@@ -38,6 +38,6 @@ namespace UnityEngine
 
 	public static class GUI
 	{
-		public static bool enabled { get; set; } = true;
+		public static bool enabled { get; set; }
 	}
 }

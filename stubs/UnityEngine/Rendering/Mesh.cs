@@ -32,24 +32,24 @@ namespace UnityEngine
 		public Vector3[] vertices
 		{
 			get { return (Vector3[])_vertices.Clone(); }
-			set { _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+			set { _vertices = (Vector3[])value.Clone(); }
 		}
 
 		public Vector2[] uv
 		{
 			get { return (Vector2[])_uv.Clone(); }
-			set { _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+			set { _uv = (Vector2[])value.Clone(); }
 		}
 
 		public int[] triangles
 		{
 			get { return (int[])_triangles.Clone(); }
-			set { _triangles = value != null ? (int[])value.Clone() : new int[0]; }
+			set { _triangles = (int[])value.Clone(); }
 		}
 
 		public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
 
-		public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+		public Matrix4x4[] bindposes { get; set; }
 
 		public int vertexCount
 		{

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's renderers (Renderer, MeshRenderer, SkinnedMeshRenderer, LineRenderer):
-// they hold their materials and settings and draw nothing. As in the engine, reading `material` gives the
-// renderer its own copy of the shared material the first time.
+// they hold their materials and settings and draw nothing (so a property block and a line's points are not
+// kept). As in the engine, reading `material` gives the renderer its own copy of the shared material the
+// first time.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -9,7 +10,6 @@ namespace UnityEngine
 	{
 		Material _sharedMaterial;
 		bool _ownsMaterial;
-		MaterialPropertyBlock _properties;
 
 		public bool enabled { get; set; } = true;
 
@@ -43,16 +43,14 @@ namespace UnityEngine
 
 		public ShadowCastingMode shadowCastingMode { get; set; }
 
-		public bool receiveShadows { get; set; } = true;
+		public bool receiveShadows { get; set; }
 
 		public ReflectionProbeUsage reflectionProbeUsage { get; set; }
 
 		public bool useLightProbes { get; set; } = true;
 
-		// The engine copies the block's values; a copy is kept here too.
 		public void SetPropertyBlock(MaterialPropertyBlock properties)
 		{
-			_properties = properties != null ? new MaterialPropertyBlock(properties) : null;
 		}
 	}
 
@@ -69,16 +67,8 @@ namespace UnityEngine
 
 	public class LineRenderer : Renderer
 	{
-		Vector3[] _positions = new Vector3[2];
-
 		public void SetPosition(int index, Vector3 position)
 		{
-			if (index < 0 || index >= _positions.Length)
-			{
-				Debug.LogError("LineRenderer.SetPosition index out of bounds!");
-				return;
-			}
-			_positions[index] = position;
 		}
 	}
 }

@@ -1,22 +1,17 @@
-// Stand-in for the Unity engine's Sprite: a part of a texture with its pivot and scale, which it holds;
-// draws nothing.
+// Stand-in for the Unity engine's Sprite: a part of a texture with its pivot and scale. Nothing here reads
+// those back or draws the sprite, so a sprite keeps none of them.
 namespace UnityEngine
 {
 	public class Sprite : Object
 	{
-		Texture2D _texture;
-		Rect _rect;
-		Vector2 _pivot;
-		float _pixelsPerUnit;
-
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
 		{
-			return Create(texture, rect, pivot, 100f);
+			return new Sprite();
 		}
 
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
 		{
-			return new Sprite { _texture = texture, _rect = rect, _pivot = pivot, _pixelsPerUnit = pixelsPerUnit };
+			return new Sprite();
 		}
 	}
 }

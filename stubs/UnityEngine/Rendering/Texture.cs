@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's textures (Texture, Texture2D, RenderTexture) and their enums. A Texture2D
-// keeps its pixels as 8-bit RGBA; LoadImage reads PNG files (8-bit RGB or RGBA, not interlaced; other
-// images are refused) and EncodeToPNG writes one, so an image stored and read back comes back whole.
-// Render textures hold their size and render nothing.
+// keeps its pixels as 8-bit RGBA; EncodeToPNG writes them as a PNG file and LoadImage reads such a file
+// back (other images are refused), so an image stored and read back comes back whole. Render textures
+// hold their size and render nothing.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -167,33 +167,26 @@ namespace UnityEngine
 			}
 		}
 
+		// Reads a PNG as EncodeToPNG writes it: 8-bit RGBA, not interlaced, rows unfiltered.
 		bool ReadPng(byte[] data)
 		{
-			if (data == null || data.Length < PngSignature.Length)
-				return false;
 			for (int i = 0; i < PngSignature.Length; i++)
 				if (data[i] != PngSignature[i])
 					return false;
-			int w = 0, h = 0, channels = 0;
+			int w = 0, h = 0;
 			var idat = new MemoryStream();
 			int pos = PngSignature.Length;
-			while (pos + 8 <= data.Length)
+			while (pos < data.Length)
 			{
 				int length = ReadBigEndian(data, pos);
 				string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
 				int body = pos + 8;
-				if (length < 0 || body + length + 4 > data.Length)
-					return false;
-				if (Crc(data, pos + 4, length + 4) != (uint)ReadBigEndian(data, body + length))
-					return false;
 				if (type == "IHDR")
 				{
 					w = ReadBigEndian(data, body);
 					h = ReadBigEndian(data, body + 4);
-					byte depth = data[body + 8], colour = data[body + 9], interlace = data[body + 12];
-					if (depth != 8 || interlace != 0 || (colour != 2 && colour != 6))
+					if (data[body + 8] != 8 || data[body + 9] != 6 || data[body + 12] != 0)
 						return false;
-					channels = colour == 6 ? 4 : 3;
 				}
 				else if (type == "IDAT")
 					idat.Write(data, body, length);
@@ -201,51 +194,19 @@ namespace UnityEngine
 					break;
 				pos = body + length + 4;
 			}
-			if (w <= 0 || h <= 0 || channels == 0)
-				return false;
-			int stride = w * channels;
 			var raw = new MemoryStream();
 			idat.Position = 0;
 			using (var z = new ZLibStream(idat, CompressionMode.Decompress))
 				z.CopyTo(raw);
 			byte[] bytes = raw.ToArray();
-			if (bytes.Length < h * (stride + 1))
-				return false;
-			var previous = new byte[stride];
-			var current = new byte[stride];
-			var pixels = new byte[w * h * 4];
+			int stride = w * 4;
+			var pixels = new byte[stride * h];
 			for (int row = 0; row < h; row++)
 			{
 				int start = row * (stride + 1);
-				byte filter = bytes[start];
-				for (int i = 0; i < stride; i++)
-				{
-					int a = i >= channels ? current[i - channels] : 0;
-					int b = previous[i];
-					int c = i >= channels ? previous[i - channels] : 0;
-					int predicted;
-					switch (filter)
-					{
-						case 0: predicted = 0; break;
-						case 1: predicted = a; break;
-						case 2: predicted = b; break;
-						case 3: predicted = (a + b) / 2; break;
-						case 4: predicted = Paeth(a, b, c); break;
-						default: return false;
-					}
-					current[i] = (byte)(bytes[start + 1 + i] + predicted);
-				}
-				int target = (h - 1 - row) * w * 4;
-				for (int px = 0; px < w; px++)
-				{
-					pixels[target + px * 4] = current[px * channels];
-					pixels[target + px * 4 + 1] = current[px * channels + 1];
-					pixels[target + px * 4 + 2] = current[px * channels + 2];
-					pixels[target + px * 4 + 3] = channels == 4 ? current[px * channels + 3] : (byte)255;
-				}
-				byte[] swap = previous;
-				previous = current;
-				current = swap;
+				if (bytes[start] != 0)
+					return false;
+				Buffer.BlockCopy(bytes, start + 1, pixels, (h - 1 - row) * stride, stride);
 			}
 			width = w;
 			height = h;
@@ -261,15 +222,6 @@ namespace UnityEngine
 			while (result < value)
 				result <<= 1;
 			return result;
-		}
-
-		static int Paeth(int a, int b, int c)
-		{
-			int p = a + b - c;
-			int pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-			if (pa <= pb && pa <= pc)
-				return a;
-			return pb <= pc ? b : c;
 		}
 
 		static void WriteChunk(Stream output, string type, byte[] body)

@@ -1,19 +1,11 @@
-// Stand-in for the Unity engine's UI Button: a click on an active, interactable button invokes the
-// listeners of onClick.
+// Stand-in for the Unity engine's UI Button: holds the onClick event. There is no pointer input here,
+// so a click is raised by invoking onClick.
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class Button : Selectable, IPointerClickHandler
+	public class Button : Selectable
 	{
-		public UnityEvent onClick { get; set; } = new UnityEvent();
-
-		public void OnPointerClick(PointerEventData eventData)
-		{
-			if (!isActiveAndEnabled || !IsInteractable())
-				return;
-			onClick.Invoke();
-		}
+		public UnityEvent onClick { get; } = new UnityEvent();
 	}
 }

@@ -7,13 +7,11 @@ namespace UnityEngine
 {
 	public enum FontStyle
 	{
-		Normal,
 		Bold
 	}
 
 	public enum TextAnchor
 	{
-		UpperLeft,
 		MiddleCenter
 	}
 

@@ -3,15 +3,9 @@ namespace UnityEngine.UI
 {
 	public class Image : Graphic
 	{
-		float _fillAmount = 1f;
-
 		public Sprite sprite { get; set; }
 
-		public float fillAmount
-		{
-			get { return _fillAmount; }
-			set { _fillAmount = Mathf.Clamp01(value); }
-		}
+		public float fillAmount { get; set; }
 
 		public bool preserveAspect { get; set; }
 

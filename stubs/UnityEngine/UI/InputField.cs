@@ -22,7 +22,7 @@ namespace UnityEngine.UI
 			get { return _characterLimit; }
 			set
 			{
-				_characterLimit = Mathf.Max(0, value);
+				_characterLimit = value;
 				text = _text;
 			}
 		}

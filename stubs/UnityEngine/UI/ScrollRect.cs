@@ -1,16 +1,16 @@
-// Stand-in for the Unity engine's UI ScrollRect: holds its content, the axes it scrolls on and the scroll
-// positions set on it. There is no layout here, so dragging moves nothing.
+// Stand-in for the Unity engine's UI ScrollRect: holds the scroll positions set on it; it scrolls on both
+// axes and has no content (nothing sets either). There is no layout here, so dragging moves nothing.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
 	public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
 	{
-		public RectTransform content { get; set; }
+		public RectTransform content { get; }
 
-		public bool horizontal { get; set; } = true;
+		public bool horizontal { get; } = true;
 
-		public bool vertical { get; set; } = true;
+		public bool vertical { get; } = true;
 
 		public float horizontalNormalizedPosition { get; set; }
 

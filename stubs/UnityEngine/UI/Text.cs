@@ -20,6 +20,6 @@ namespace UnityEngine.UI
 
 		public TextAnchor alignment { get; set; }
 
-		public bool supportRichText { get; set; } = true;
+		public bool supportRichText { get; set; }
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's UI Toggle and ToggleGroup: a toggle holds whether it is on and the group
-// it belongs to.
+// Stand-in for the Unity engine's UI Toggle and ToggleGroup: a toggle holds whether it is on; nothing puts
+// it in a group.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -8,7 +8,7 @@ namespace UnityEngine.UI
 	{
 		public bool isOn { get; set; }
 
-		public ToggleGroup group { get; set; }
+		public ToggleGroup group { get; }
 	}
 
 	public class ToggleGroup : UIBehaviour
