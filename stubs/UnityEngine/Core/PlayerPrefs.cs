@@ -1,12 +1,13 @@
 // Stand-in for the Unity engine's PlayerPrefs: settings kept in memory for the run (the host clears
-// them on Reset); Save has nothing to write.
-using System.Collections.Generic;
+// them on Reset); Save has nothing to write. The game-server stand-in's store (StubContext) keeps its
+// data here from its socket thread, so the table takes use from two threads.
+using System.Collections.Concurrent;
 
 namespace UnityEngine
 {
 	public static class PlayerPrefs
 	{
-		static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
+		static readonly ConcurrentDictionary<string, object> s_Values = new ConcurrentDictionary<string, object>();
 
 		public static void SetInt(string key, int value) { s_Values[key] = value; }
 		public static void SetFloat(string key, float value) { s_Values[key] = value; }
@@ -33,7 +34,7 @@ namespace UnityEngine
 		}
 
 		public static bool HasKey(string key) { return s_Values.ContainsKey(key); }
-		public static void DeleteKey(string key) { s_Values.Remove(key); }
+		public static void DeleteKey(string key) { object v; s_Values.TryRemove(key, out v); }
 		public static void DeleteAll() { s_Values.Clear(); }
 		public static void Save() { }
 	}
