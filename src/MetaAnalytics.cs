@@ -270,7 +270,7 @@ public partial class MetaAnalytics : MonoBehaviour
 	public static void OnSetTitle(Constants.Title title)
 	{
 		Record(new DeltaDNA.GameEvent("setTitle")
-			.AddParam("titleID", title.id));
+			.AddParam("titleID", null == title ? null : title.id));
 	}
 
 	#endregion

@@ -182,14 +182,14 @@ namespace Brameren
 
 		public static void SendEmail(string to, string subject, string body)
 		{
-			// Uses currentActivity directly, so the activity property must have been read at least
-			// once before this.
-			currentActivity.Call("sendEmail", to, subject, body);
+			if (activity == null)
+				return; // not on Android: no mail app to hand the mail to
+			activity.Call("sendEmail", to, subject, body);
 		}
 
 		public static bool IsEmailAvailable()
 		{
-			return true;
+			return activity != null; // not on Android: no mail app
 		}
 
 		public static string GetExternalStorageState()

@@ -90,8 +90,16 @@ namespace Brameren {
 
 		public void Skip() {
 			string v;
-			if(Next() && modifier != null)
+			if(Next() && modifier != null) {
 				modifier.GetModifiedRecordValue(this, out v, null);
+				if(v != value.ToString(token)) {
+					byte[] b = System.Text.Encoding.UTF8.GetBytes(v + "\0");
+					fixed(byte* w = b) {
+						value.s = Parse.Copy(w, b.Length - 1);
+						token = b.Length == 1 ? ParseToken.Str : Parse.Number(w, b.Length - 1, ref value);
+					}
+				}
+			}
 			Taken();
 		}
 

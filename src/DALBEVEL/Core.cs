@@ -419,6 +419,20 @@ namespace DALBEVEL {
         //----
         public void ResolveAchievements(IDictionary<string, ParseNode> response, out ParseNode node) {
             if (response.TryGetValue("newAchievements", out node)) {
+                var list = node.value as List<ParseNode>;
+                if (list == null)
+                    return;
+
+                for (var i = 0; i < list.Count; i++) {
+                    var id = list[i].value.ToString();
+                    _notifications.AddNotificationToQueue(new NotificationData() {
+                        ID = id,
+                        Message = TextBible.instance.GetText("achievements_completed_text", id),
+                        Title = "Achievement Unlocked",
+                        Type = NotificationTypes.AchievementUnlocked,
+                        TimeToShowSeconds = 3f
+                    });
+                }
             }
         }
 

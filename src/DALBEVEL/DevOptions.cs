@@ -383,11 +383,10 @@ namespace DALBEVEL
 				// Done
 				return;
 			}
-			// completionMessage is still null when this branch is reached, so challenge stays null
-			// whenever any message is pending.
 			if (messagesCount > 0)
 			{
 				// Partially complete
+				completionMessage = Constants.ChallengeBase.FindActiveChallenge(challengeMessages);
 				if (completionMessage != null)
 				{
 					challenge = Constants.Challenges[int.Parse(completionMessage.ChallengeID)];

@@ -430,13 +430,9 @@ namespace DALBEVEL {
 			}
 		}
 		
-		/// <summary>
-		/// The retry passes no callback. The pending _onPurchaseCompleted is still stored and fires
-		/// when that retry completes.
-		/// </summary>
 		private void OnLeaveCurrencyStore() {
 			if (Constants.HasSufficientFundsFor(_expensiveBundle, _expensiveType, currentSale)) {
-				AttemptDirectPurchase(_expensiveSalesGroup, _expensiveBundle, _expensiveType);
+				AttemptDirectPurchase(_expensiveSalesGroup, _expensiveBundle, _expensiveType, _onPurchaseCompleted);
 			}
 			else {
 				DirectPurchaseCompleted("cancelled", null, false);

@@ -68,9 +68,10 @@ namespace Game.Tests {
 			Assert.Null(Constants.FetchCommodity("no_such_product"));
 		}
 
-		// Tuning pushed into the tuning data set, keyed by the table's first column, is read over
-		// the shipped row when the game data reloads: the bag everyone holds changes in place and
-		// the untuned columns and rows keep their values.
+		// Tuning pushed into the tuning data set, keyed by the table's first column (or first
+		// $index columns), is read over the shipped row when the game data reloads: the bag
+		// everyone holds changes in place, a gadget row takes its tuned values, and the untuned
+		// columns and rows keep their values.
 		[Fact]
 		public void TunedValuesReloadIntoTheLoadedCommodity() {
 			Services.SignIn();
@@ -79,7 +80,8 @@ namespace Game.Tests {
 			Assert.Equal(2000, sturdy.baseCapacity);
 
 			Services.server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"uid\":\"" + meta.tuningData.uniqueId + "\"," +
-				"\"bags\":{\"bag_sturdy\":{\"base capacity\":2500,\"tier\":3}}}}");
+				"\"bags\":{\"bag_sturdy\":{\"base capacity\":2500,\"tier\":3}}," +
+				"\"thief_gadgets\":{\"$index\":2,\"StatModifierGadgetData|gadget_stamina\":{\"cooldown\":7,\"custom 1\":2.5}}}}");
 			Host.Step();
 			Assert.True(meta.SyncDirtyTuning());
 			GameData.Instance.Initialise(true);
@@ -91,6 +93,9 @@ namespace Game.Tests {
 			Assert.Equal(3, sturdy.tier);
 			Assert.Equal(0.7f, sturdy.baseToughness);
 			Assert.Equal(1000, Constants.FindThiefBag("bag_basic").baseCapacity);
+			var stamina = Fetch<StatModifierGadgetData>("gadget_stamina");
+			Assert.Equal(7f, stamina.coolDown);
+			Assert.Equal(2.5f, stamina.modifier);
 			var stats = new Bag();
 			sturdy.CalculateBagStats(ref stats);
 			Assert.Equal(2500, stats.capacity);

@@ -254,7 +254,7 @@ namespace Game.Tests {
 		}
 
 		// Job 4: a disabled account boots into the disabled screen, whose links open the terms and
-		// the privacy policy.
+		// the privacy policy; its help button, with no mail app here, says so.
 		[Fact]
 		public void DisabledAccountBootsIntoItsScreen() {
 			Start("", false);
@@ -266,6 +266,10 @@ namespace Game.Tests {
 			var screen = director.Reach<UserDisabled>("_userAccountDisabled");
 			screen.OnClickPrivacy();
 			Assert.Contains("Log: OpenURL: " + TextBible.instance.GetText("options_text", "PRIVACY_POLICY_LINK"), Host.Log);
+
+			screen.GetHelp();
+			Until(() => Core.instance._modal.isShowing);
+			Assert.Equal(TextBible.instance.GetText("general_text", "EMAIL_NOT_ENABLED"), Core.instance._modal._message.text);
 		}
 
 		// Job 25: after a round the front end boots into the end of round, which resolves the
@@ -488,6 +492,20 @@ namespace Game.Tests {
 			Assert.Equal(GamePlayerWho.AI, GamePlayer.players[4].who);
 			Assert.Equal("BOT_3", GamePlayer.players[4].persona.name);
 			Until(() => director.feState == director._feDefinition._endOfRound);
+		}
+
+		// Job 30: the dev options skip the current challenge: the server completes it and sends
+		// its completion message, which is then claimed.
+		[Fact]
+		public void DevOptionsSkipAChallenge() {
+			var director = Boot(new Dictionary<string, Action<GameObject>> { { "dev", Builds<DevOptions>() } });
+			server.held.Add("skip challenge");
+			director.currentScreen.eventListener.OnEvent(Noteable.DevOptions);
+			director.Reach<DevOptions>("_devScreen").OnSkipChallenge();
+			Until(() => server.Last("skip challenge") != null);
+			server.Answer("skip challenge", "{\"message_8\":{\"id\":8,\"ctg\":\"c\",\"text\":\"0\",\"items\":{\"cash\":600}}}");
+			Until(() => server.Last("claim items") != null);
+			Assert.Contains("\"messageId\":8", server.Last("claim items"));
 		}
 
 		static MatchPersona Persona(string id, string name, GameRole role, bool ai = false) {

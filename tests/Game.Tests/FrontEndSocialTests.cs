@@ -30,8 +30,9 @@ namespace Game.Tests {
 			return Wire(panel);
 		}
 
-		// Job 12: a completed achievement waits with its reward message; claiming it sends the
-		// message's claim and the claim button goes.
+		// Job 12: opening the achievements notifies the unlocks the server reports; a completed
+		// achievement waits with its reward message; claiming it sends the message's claim and the
+		// claim button goes.
 		[Fact]
 		public void AchievementRewardIsClaimedFromTheList() {
 			var director = Boot(new Dictionary<string, Action<GameObject>> { { "achievements", Builds<Achievements>(a => {
@@ -41,8 +42,16 @@ namespace Game.Tests {
 				a.RewardPanelPrefab = RewardPrefab(a.transform);
 			}) } }, ",\"message_7\":{\"id\":7,\"ctg\":\"a\",\"text\":\"ach_played_1\",\"items\":{\"cash\":1000}}" +
 				",\"achievements\":{\"completed\":{\"ach_played_1\":1}},\"stats\":{\"played\":12}");
+			server.held.Add("refresh achievements");
 			director.currentScreen.eventListener.OnEvent(Noteable.Achievements);
 			var screen = director.Reach<Achievements>("_achievements");
+			var notified = new List<NotificationData>();
+			Core.instance._notifications.OnNotificationShown += notified.Add;
+			Until(() => server.Last("refresh achievements") != null);
+			server.Answer("refresh achievements", "{\"_custom\":{\"newAchievements\":[\"ach_played_1\"]}}");
+			Host.Step();
+			Core.instance._notifications.ShowNotification();
+			Assert.Equal(Constants.FindAchievement("ach_played_1").unlockedMessage, Assert.Single(notified).Message);
 
 			// Only the first (bronze) standard achievements are listed.
 			var list = Shown<AchievementButton>(screen.AchievementContainer.transform);
@@ -150,8 +159,9 @@ namespace Game.Tests {
 			Assert.Equal("1", row.position.text);
 		}
 
-		// Job 13: the event's bookie lists the bets open to the role; placing one holds its ante
-		// in escrow, and the flow goes on to equip for that role and from there to the van.
+		// Job 13: the event's bookie lists the bets open to the role; placing one without the cash
+		// for it opens the cash store, and once topped up there holds its ante in escrow, and the
+		// flow goes on to equip for that role and from there to the van.
 		[Fact]
 		public void EventBookieBetGoesOnToEquipAndTheVan() {
 			var director = Boot(new Dictionary<string, Action<GameObject>> {
@@ -162,7 +172,7 @@ namespace Game.Tests {
 					Wire(b._optionTemplate);
 				}) },
 				{ "equip_gadgets", Builds<EquipScreen>() },
-			});
+			}, profile: ",\"cash\":500");
 			var profile = PlayerProfile.instance;
 			RunTheEvent();
 			director.currentScreen.eventListener.OnEvent(Noteable.EventThiefBookie);
@@ -174,6 +184,10 @@ namespace Game.Tests {
 			Assert.True(escape.cashSymbol.activeSelf);
 
 			bookie.OnPlaceBet();
+			server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"profile\":{\"cash\":9000}}}");
+			Host.Step();
+			Core.instance.cashStore.HideCashStore();
+			Core.instance.cashStore.OnAnimationHide();
 			Assert.Equal(escape.bet.id, profile.bookieBet);
 			Assert.Equal(8000, profile.cash);
 			Assert.Equal(9000, profile.cashExceptBookieEscrow);
@@ -434,7 +448,7 @@ namespace Game.Tests {
 
 		// Job 20: the options screen turns music and vibration off in the profile's device
 		// settings, which go to the server; its purchase history lists the profile's purchases and
-		// its gold bought and earned.
+		// its gold bought and earned; its help button, with no mail app here, says so.
 		[Fact]
 		public void OptionsTogglesAndPurchaseHistory() {
 			var director = Boot(new Dictionary<string, Action<GameObject>> {
@@ -472,6 +486,10 @@ namespace Game.Tests {
 			Assert.Equal(new[] { "200", "300", "500" }, new[] { history.PurchasedAmount.text, history.FreeOfChargeAmount.text, history.TotalAmount.text });
 			var entry = Assert.Single(Shown<BoughtItemHistoryEntry>(history.HistoryContainer.transform));
 			Assert.StartsWith("Gold pack\n", entry.Textfield.text);
+
+			options.GetHelp();
+			Until(() => Core.instance._modal.isShowing);
+			Assert.Equal(TextBible.instance.GetText("general_text", "EMAIL_NOT_ENABLED"), Core.instance._modal._message.text);
 		}
 	}
 }

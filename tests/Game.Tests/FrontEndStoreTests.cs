@@ -337,7 +337,7 @@ namespace Game.Tests {
 
 		// Job 11: the profile screen opens on the player's stats; its titles view lists the earned
 		// titles first, then the known ones still to earn; an earned title is selected and assigned
-		// to the profile.
+		// to the profile, and pressed again unassigned.
 		[Fact]
 		public void ProfileScreenAssignsAnEarnedTitle() {
 			var director = Boot(new Dictionary<string, Action<GameObject>> { { "profile", Builds<ProfileScreen>(p => {
@@ -378,6 +378,9 @@ namespace Game.Tests {
 			long slot;
 			profile.userData.GetSection("profile").Get("title", out slot);
 			Assert.Equal(5, slot);
+
+			screen.OnClickActivateTitle();
+			Assert.Contains(DDNA.Instance.RecordedEvents, e => e.Name == "setTitle" && e.Parameters["titleID"] == null);
 		}
 	}
 }
