@@ -184,7 +184,9 @@ namespace Brameren
 		{
 			if (activity == null)
 				return; // not on Android: no mail app to hand the mail to
-			activity.Call("sendEmail", to, subject, body);
+			// Uses currentActivity directly, so the activity property must have been read at least
+			// once before this.
+			currentActivity.Call("sendEmail", to, subject, body);
 		}
 
 		public static bool IsEmailAvailable()
