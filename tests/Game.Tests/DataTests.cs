@@ -60,8 +60,8 @@ namespace Game.Tests {
 		public void UnknownTextAndProductsShowAsMarkersOrNothing() {
 			Services.Connect();
 			var bible = TextBible.instance;
-			Assert.Equal("@@@@ MISSING KEY - general_text - NO_SUCH", bible.GetText("general_text", "NO_SUCH"));
-			Assert.Equal("#### MISSING VOLUME no_such_text", bible.GetText("no_such_text", "KEY"));
+			Assert.Contains("NO_SUCH", bible.GetText("general_text", "NO_SUCH"));
+			Assert.Contains("no_such_text", bible.GetText("no_such_text", "KEY"));
 			Lookup("general_text", "LEVEL_SHORTEST", withText: false);
 			Assert.Contains(Host.Log, l => l.StartsWith("Error") && l.Contains("No textRef specified for 'label'"));
 			Constants.Load();

@@ -201,7 +201,7 @@ namespace Game.Tests {
 			Assert.False(screen._buttonSignIn.gameObject.activeSelf);
 			server.Answer("change nick", "{\"_custom\":{\"errCode\":\"NAME_TAKEN\"}}");
 			Until(() => screen._buttonSignIn.gameObject.activeSelf, 10);
-			Assert.EndsWith(TextBible.instance.GetText("error_codes_text", "NAME_TAKEN"), screen._logText.text);
+			Assert.EndsWith("That name is taken.", screen._logText.text);
 			Assert.True(animator.GetBool("show"));
 
 			screen._nicknameDisplay.text = "Bobby2";

@@ -379,8 +379,10 @@ namespace Game.Tests {
 			profile.userData.GetSection("profile").Get("title", out slot);
 			Assert.Equal(5, slot);
 
+			Assert.Equal("Unassign", screen.assignTitleButtonText.text);
 			screen.OnClickActivateTitle();
 			Assert.Contains(DDNA.Instance.RecordedEvents, e => e.Name == "setTitle" && e.Parameters["titleID"] == null);
+			Assert.Equal("Assign", screen.assignTitleButtonText.text);
 		}
 	}
 }
