@@ -1,10 +1,13 @@
 // The host's part, as the engine plays it on a device: it builds the boot scene and the scenes the
 // boot path loads (their objects made in code, as the scene files hold them), starts the game-server
 // stand-in on loopback, points the messenger at it and steps frames, in real time because socket
-// replies arrive on other threads, until the front end reaches its first flow state with a connected
-// session or a limit passes. It prints the log as it goes and ends by itself.
+// replies arrive on other threads, until the Director has finished the boot (tuning synced, game data
+// and tables loaded, the player's profile initialised, the front end's core ready) or a limit passes.
+// It prints the log as it goes and ends by itself with what it reached. The flow stays in the title
+// state: the title screen's script is not in the project, so none of its notes are raised.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Brameren;
 using DALBEVEL;
@@ -12,7 +15,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-static class Program
+public static class Program
 {
 	static T Child<T>(GameObject parent, string name) where T : Component
 	{
@@ -26,7 +29,36 @@ static class Program
 		Host.LogToConsole = true;
 		ServerMessenger.serverAddress = GameServer.Start();
 		ServerMessenger.serverForPublicIp = ServerMessenger.serverAddress.Replace("ws://", "http://");
+		Register();
+		SceneManager.LoadScene("boot");
+		var clock = Stopwatch.StartNew();
+		Host.RunUntil(() => {
+			Thread.Sleep((int)(Host.FrameStep * 1000f));
+			return BootFinished() || clock.Elapsed.TotalSeconds > 60;
+		}, 900);
+		GameServer.Stop();
+		Console.WriteLine(Reached());
+	}
 
+	// The Director has finished the boot: its flow state entered, the tuning synced into the game
+	// data, the tables loaded, the player's profile initialised and the front end's core ready.
+	public static bool BootFinished()
+	{
+		return Director.instance && Director.instance.feState && GameData.Instance && GameData.Instance.Ready
+			&& Constants.loaded && PlayerProfile.initialized && Core.instance && Core.instance.ready;
+	}
+
+	public static string Reached()
+	{
+		return (BootFinished() ? "The boot finished" : "The boot did not finish") + " at frame " + Time.frameCount
+			+ ": flow state " + (Director.instance && Director.instance.feState ? "'" + Director.instance.feState.name + "'" : "none")
+			+ ", player " + (PlayerProfile.initialized ? Dataset.userUniqueId + " '" + PlayerProfile.instance.nick + "'" : "not initialised")
+			+ ", " + Host.LoadedTextAssets.Count + " tables loaded";
+	}
+
+	// The prefabs and the scenes of the boot path, as the host builds them when the game loads them.
+	public static void Register()
+	{
 		// Prefabs: the services (messenger, Meta with its datasets, analytics, frame counter, text),
 		// the game data with the player's profile, and the audio controller the flow loads by name.
 		Host.RegisterResource("services", () => {
@@ -37,13 +69,16 @@ static class Program
 				var data = Child<Dataset>(go, model);
 				data.model = model;
 				data.messenger = messenger;
-				if (model == "tuning")
+				if (model == "tuning") {
 					meta.tuningData = data;
+					data.uniqueId = "tuning";
+				}
 			}
 			go.AddComponent<MetaAnalytics>();
 			go.AddComponent<MeasureFPS>();
 			var bible = go.AddComponent<TextBible>();
-			bible.chapters = new[] { "general_text" };
+			// Every text table the data holds.
+			bible.chapters = Array.ConvertAll(Array.FindAll(Directory.GetFiles(Host.ResourcesPath, "*.csv"), f => File.ReadAllText(f).StartsWith("key,text")), Path.GetFileNameWithoutExtension);
 			bible._supportedCultures = new[] { "en-GB" };
 			return go;
 		});
@@ -76,14 +111,13 @@ static class Program
 		// The Director with its cameras and briefcase, and the flow's definition with the state a
 		// fresh boot enters. The title screen's script (it raises SplashVisible and TitlesCompleted)
 		// is not in the project, so the title state has no screen scene here.
-		Director director = null;
 		Host.RegisterScene("bank", () => {
 			var defs = ScriptableObject.CreateInstance<Definition>();
 			defs._titleScreen = ScriptableObject.CreateInstance<FlowState>();
 			defs._titleScreen.name = "title";
 			var go = new GameObject("director");
 			go.SetActive(false);
-			director = go.AddComponent<Director>();
+			var director = go.AddComponent<Director>();
 			director._servicesPrefab = Resources.Load<GameObject>("services");
 			director._gameDataPrefab = Resources.Load<GameObject>("gamedata");
 			director._feDefinition = defs;
@@ -112,19 +146,5 @@ static class Program
 			core._fadeMaterial = new Material((Shader)null);
 			go.SetActive(true);
 		});
-
-		SceneManager.LoadScene("boot");
-		var clock = Stopwatch.StartNew();
-		Func<bool> reached = () => director && director.feState && Meta.Instance.Messenger && Meta.Instance.Messenger.connected;
-		Host.RunUntil(() => {
-			Thread.Sleep((int)(Host.FrameStep * 1000f));
-			return reached() || clock.Elapsed.TotalSeconds > 60;
-		}, 900);
-		bool done = reached();
-		GameServer.Stop();
-		Console.WriteLine(done
-			? "Reached the first flow state '" + director.feState.name + "' with a connected session, at frame " + Time.frameCount
-			: "Not reached by frame " + Time.frameCount + ": flow state " + (director && director.feState ? director.feState.name : "none")
-				+ ", session " + (Meta.Instance && Meta.Instance.Messenger && Meta.Instance.Messenger.connected ? "connected" : "not connected"));
 	}
 }

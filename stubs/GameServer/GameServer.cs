@@ -6,13 +6,16 @@
 // StubContext: "gu3session" makes the session ready; "gu3new" gives a new unique id and token;
 // "gu3sync" keeps the sections sent and, the first time a connection names an id, returns all that
 // is stored for it (a full sync); "gu3close" keeps the sections sent and ends the id's use on the
-// connection. Every other command gets an empty payload and no error: the game's own server logic is
-// not rebuilt (the sections that a dataset sends with one are still kept once the id is in use on
-// the connection). ServerMessenger.serverAddress points the client at the address that Start returns.
+// connection. A new id starts with what GameServerData.json holds for its model: the tuning, and a
+// new player's starting sections. Every other command gets an empty payload and no error: the game's
+// own server logic is not rebuilt (the sections that a dataset sends with one are still kept once the
+// id is in use on the connection). ServerMessenger.serverAddress points the client at the address
+// that Start returns.
 // The same port answers plain HTTP too: a GET with the header "brameren-request: get-ip" gets the
 // caller's IP address, the answer that ServerMessenger.serverForPublicIp expects.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Brameren;
@@ -22,6 +25,9 @@ using WebSocketSharp.Server;
 public static class GameServer
 {
 	static HttpServer server;
+	// GameServerData.json: by model, the sections that a new id of that model starts with.
+	static Dictionary<string, ParseNode> data;
+	static int lastUid = 1000;
 
 	// Starts the server and returns its ws:// address; http:// at the same host and port reaches it
 	// too.
@@ -32,6 +38,7 @@ public static class GameServer
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
+		data = Connection.Fields((List<ParseNode>)Parse.Tree(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "GameServerData.json")))[0].value);
 		server = new HttpServer(IPAddress.Loopback, port);
 		server.OnGet += AnswerGet;
 		server.AddWebSocketService<Connection>("/");
@@ -55,12 +62,31 @@ public static class GameServer
 		server = null;
 	}
 
-	// The data of one model's id, as seen by one connection. Nothing is stored for a new id and no
+	// The data of one model's id, as seen by one connection. A new id starts with its model's sections
+	// from the data file (an object of whole numbers, such as a tuned record, is kept as one); no
 	// command changes data beyond what StubContext does.
 	class Store : StubContext
 	{
 		public override void InitData()
 		{
+			ParseNode sections;
+			if (!data.TryGetValue(uid.Substring(0, uid.IndexOf('/')), out sections))
+				return;
+			foreach (var section in Connection.Fields((List<ParseNode>)sections.value))
+			{
+				foreach (var field in Connection.Fields((List<ParseNode>)section.Value.value))
+				{
+					object value = field.Value.value;
+					if (field.Value.token == ParseToken.Brace)
+					{
+						var numbers = new Dictionary<string, int>();
+						foreach (var number in Connection.Fields((List<ParseNode>)value))
+							numbers[number.Key] = (int)(long)number.Value.value;
+						value = numbers;
+					}
+					Set(section.Key, field.Key, value, false);
+				}
+			}
 		}
 
 		public override void Execute(string msgId)
@@ -115,7 +141,8 @@ public static class GameServer
 			switch (id)
 			{
 			case "gu3new":
-				uid = Guid.NewGuid().ToString("N");
+				// Ids are whole numbers (PlayerProfile.PublicIdAsInt parses them).
+				uid = System.Threading.Interlocked.Increment(ref lastUid).ToString();
 				string token = Guid.NewGuid().ToString("N");
 				store = Open(model + "/" + uid);
 				string stored = store.Execute(id, payload);
@@ -156,7 +183,7 @@ public static class GameServer
 		}
 
 		// An object's names and their values.
-		static Dictionary<string, ParseNode> Fields(List<ParseNode> nodes)
+		internal static Dictionary<string, ParseNode> Fields(List<ParseNode> nodes)
 		{
 			var fields = new Dictionary<string, ParseNode>();
 			for (int i = 0; i + 1 < nodes.Count; ++i)

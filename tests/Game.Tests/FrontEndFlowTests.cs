@@ -14,25 +14,36 @@ namespace Game.Tests {
 	/// <summary>The boot, the front end's flow, sign-in, round end, tutorial, ads, notifications, dev tools.</summary>
 	[Collection("Host")]
 	public class FrontEndFlowTests {
-		// Job 1: the boot waits for storage, needs no expansion download off Android, and goes on
-		// to the bank scene.
+		// Job 1: the boot, as the start runs it on the game-server stand-in and its data: it waits
+		// for storage, needs no expansion download off Android, goes on to the bank scene, and the
+		// Director finishes the boot in the title state, with the tuning in the tables and a new
+		// player's starting profile.
 		[Fact]
-		public void BootGoesOnToTheBankScene() {
-			Host.Reset();
-			bool bankLoaded = false;
-			Host.RegisterScene("bank", () => bankLoaded = true);
-			var go = new GameObject("boot");
-			go.SetActive(false);
-			var boot = go.AddComponent<AndroidBoot>();
-			boot._initialScreen = Child(go.transform, "initial");
-			boot._downloadScreen = Child(go.transform, "download");
-			boot._errorScreen = Child(go.transform, "error");
-			boot._dlPercentage = Child<Text>(go.transform, "percentage");
-			go.SetActive(true);
-			Until(() => bankLoaded, 100);
-			Assert.False(boot._downloadScreen.activeSelf);
-			Assert.False(boot._errorScreen.activeSelf);
-			Assert.Equal(30, Application.targetFrameRate);
+		public void BootRunsToItsEndOnTheServersData() {
+			Host.Reset(true);
+			// A fresh process: nothing loaded or initialised by an earlier test.
+			typeof(Constants).GetProperty("loaded").GetSetMethod(true).Invoke(null, new object[] { false });
+			typeof(PlayerProfile).GetProperty("initialized").GetSetMethod(true).Invoke(null, new object[] { false });
+			string liveAddress = ServerMessenger.serverAddress, liveIpAddress = ServerMessenger.serverForPublicIp;
+			ServerMessenger.serverAddress = GameServer.Start();
+			ServerMessenger.serverForPublicIp = ServerMessenger.serverAddress.Replace("ws://", "http://");
+			try {
+				Program.Register();
+				UnityEngine.SceneManagement.SceneManager.LoadScene("boot");
+				Assert.True(ServerTests.RunUntil(Program.BootFinished), Program.Reached() + "\n" + Trace());
+				Assert.Equal(30, Application.targetFrameRate);
+				Assert.Equal("title", Director.instance.feState.name);
+				Assert.Equal(2200, Constants.FindThiefBag("bag_sturdy").baseCapacity);
+				var profile = PlayerProfile.instance;
+				Assert.Equal(Dataset.userUniqueId, profile.publicID);
+				Assert.Equal("Thief", profile.nick);
+				Assert.Equal("bag_basic", profile.equippedBag.bag.productID);
+				Assert.StartsWith("The boot finished", Program.Reached());
+			} finally {
+				GameServer.Stop();
+				ServerMessenger.serverAddress = liveAddress;
+				ServerMessenger.serverForPublicIp = liveIpAddress;
+			}
 		}
 
 		// Job 2: a screen's note or an action moves the flow on; the states that can be returned

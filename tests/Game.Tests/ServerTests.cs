@@ -13,7 +13,7 @@ namespace Game.Tests {
 		/// Steps frames until done holds, for at most twenty seconds of real time: the socket's replies
 		/// come on other threads, and the dataset syncs at most once a second.
 		/// </summary>
-		static bool RunUntil(Func<bool> done) {
+		internal static bool RunUntil(Func<bool> done) {
 			var clock = Stopwatch.StartNew();
 			Host.RunUntil(() => {
 				if (done())
@@ -25,8 +25,8 @@ namespace Game.Tests {
 		}
 
 		// Job 3: the services object connects to the game server over the socket, gets a session
-		// and a new id for the player's data, sends a changed section back, and on signing in again
-		// with the same id is filled from the server's store.
+		// and a new id for the player's data with a new player's sections, sends a changed section
+		// back, and on signing in again with the same id is filled from the server's store.
 		[Fact]
 		public void ServicesConnectGetANewIdAndKeepTheDataInStepWithTheServer() {
 			Host.Reset();
@@ -50,7 +50,7 @@ namespace Game.Tests {
 				string uid = user.uniqueId;
 				Assert.Equal(uid, Dataset.userUniqueId);
 
-				user.CreateSection("profile").Set("nick", "Al");
+				user.GetSection("profile").Set("nick", "Al");
 				Assert.True(RunUntil(() => !user.modified));
 
 				string error = "no reply";

@@ -19,6 +19,8 @@ namespace UnityEngine
 		public static readonly List<string> Log = new List<string>();
 		public static readonly List<Exception> Exceptions = new List<Exception>();
 		public static bool LogToConsole;
+		// The names of the text assets (the data's tables) that Resources.Load has read.
+		public static readonly HashSet<string> LoadedTextAssets = new HashSet<string>();
 
 		static readonly List<GameObject> s_Objects = new List<GameObject>();
 		static readonly Dictionary<string, Action> s_SceneBuilders = new Dictionary<string, Action>();
@@ -79,6 +81,7 @@ namespace UnityEngine
 			s_DestroyQueue.Clear();
 			s_Operations.Clear();
 			s_BuiltResources.Clear();
+			LoadedTextAssets.Clear();
 			if (forgetBuilders)
 			{
 				s_SceneBuilders.Clear();

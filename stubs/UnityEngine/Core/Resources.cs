@@ -58,7 +58,10 @@ namespace UnityEngine
 			if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
 				return null;
 			string file = FindFile(path);
-			return file == null ? null : new TextAsset(Path.GetFileName(path), File.ReadAllBytes(file));
+			if (file == null)
+				return null;
+			Host.LoadedTextAssets.Add(path);
+			return new TextAsset(Path.GetFileName(path), File.ReadAllBytes(file));
 		}
 
 		// The file at this path under Host.ResourcesPath, whatever its extension (names compared
