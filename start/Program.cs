@@ -56,6 +56,12 @@ public static class Program
 			+ ", " + Host.LoadedTextAssets.Count + " tables loaded";
 	}
 
+	// Every text table the data holds: the text bible's chapters.
+	public static string[] TextTables()
+	{
+		return Array.ConvertAll(Array.FindAll(Directory.GetFiles(Host.ResourcesPath, "*.csv"), f => File.ReadAllText(f).StartsWith("key,text")), Path.GetFileNameWithoutExtension);
+	}
+
 	// The prefabs and the scenes of the boot path, as the host builds them when the game loads them.
 	public static void Register()
 	{
@@ -77,8 +83,7 @@ public static class Program
 			go.AddComponent<MetaAnalytics>();
 			go.AddComponent<MeasureFPS>();
 			var bible = go.AddComponent<TextBible>();
-			// Every text table the data holds.
-			bible.chapters = Array.ConvertAll(Array.FindAll(Directory.GetFiles(Host.ResourcesPath, "*.csv"), f => File.ReadAllText(f).StartsWith("key,text")), Path.GetFileNameWithoutExtension);
+			bible.chapters = TextTables();
 			bible._supportedCultures = new[] { "en-GB" };
 			return go;
 		});

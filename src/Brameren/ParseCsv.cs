@@ -94,10 +94,8 @@ namespace Brameren {
 				modifier.GetModifiedRecordValue(this, out v, null);
 				if(v != value.ToString(token)) {
 					byte[] b = System.Text.Encoding.UTF8.GetBytes(v + "\0");
-					fixed(byte* w = b) {
-						value.s = Parse.Copy(w, b.Length - 1);
-						token = b.Length == 1 ? ParseToken.Str : Parse.Number(w, b.Length - 1, ref value);
-					}
+					fixed(byte* w = b)
+						Unquoted(w, b.Length - 1);
 				}
 			}
 			Taken();
@@ -211,10 +209,7 @@ namespace Brameren {
 				byte* e = p;
 				while(e > w && (e[-1] == ' ' || e[-1] == '\t'))
 					e--;
-				int n = (int)(e - w);
-				value = new ParseValue();
-				value.s = Parse.Copy(w, n);
-				token = n == 0 ? ParseToken.Str : Parse.Number(w, n, ref value);
+				Unquoted(w, (int)(e - w));
 			}
 
 			if(*p == ',') {
@@ -228,6 +223,15 @@ namespace Brameren {
 			}
 			taken = true;
 			return true;
+		}
+
+		/// <summary>
+		/// Takes n bytes at w as an unquoted field: an Int, a Float or text; empty is empty text.
+		/// </summary>
+		void Unquoted(byte* w, int n) {
+			value = new ParseValue();
+			value.s = Parse.Copy(w, n);
+			token = n == 0 ? ParseToken.Str : Parse.Number(w, n, ref value);
 		}
 
 		/// <summary>

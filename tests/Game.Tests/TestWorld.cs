@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Brameren;
 using DeltaDNA;
 using UnityEngine;
@@ -143,8 +142,7 @@ namespace Game.Tests {
 			more?.Invoke(meta, user);
 			go.AddComponent<MeasureFPS>();
 			var bible = go.AddComponent<TextBible>();
-			// Every text table the data holds.
-			bible.chapters = Array.ConvertAll(Array.FindAll(Directory.GetFiles(Host.ResourcesPath, "*.csv"), f => File.ReadAllText(f).StartsWith("key,text")), Path.GetFileNameWithoutExtension);
+			bible.chapters = Program.TextTables();
 			bible._supportedCultures = new[] { "en-GB" };
 			new GameObject("game server").AddComponent<ServerLoop>().server = server;
 			go.SetActive(true);
