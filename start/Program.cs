@@ -2,8 +2,9 @@
 // boot path loads (their objects made in code, as the scene files hold them), starts the game-server
 // stand-in on loopback, points the messenger at it and steps frames, in real time because socket
 // replies arrive on other threads, until the Director has finished the boot (tuning synced, game data
-// and tables loaded, the player's profile initialised, the front end's core ready) or a limit passes.
-// It prints the log as it goes and ends by itself with what it reached. The flow stays in the title
+// and tables loaded, the player's profile initialised, the front end's core ready), then about a
+// second more so that the boot's next lines run, or until a script raises an exception or a limit
+// passes. It prints the log as it goes and ends by itself with what it reached. The flow stays in the title
 // state: the title screen's script is not in the project, so none of its notes are raised.
 using System;
 using System.Diagnostics;
@@ -32,10 +33,14 @@ public static class Program
 		Register();
 		SceneManager.LoadScene("boot");
 		var clock = Stopwatch.StartNew();
-		Host.RunUntil(() => {
+		Func<bool> step = () => {
 			Thread.Sleep((int)(Host.FrameStep * 1000f));
-			return BootFinished() || clock.Elapsed.TotalSeconds > 60;
-		}, 900);
+			return Host.Exceptions.Count > 0 || clock.Elapsed.TotalSeconds > 60;
+		};
+		Host.RunUntil(() => step() || BootFinished(), 900);
+		// About a second more, so that the boot's next lines have run.
+		int end = Time.frameCount + (int)(1f / Host.FrameStep);
+		Host.RunUntil(() => step() || Time.frameCount >= end, 900);
 		GameServer.Stop();
 		Console.WriteLine(Reached());
 	}
@@ -48,12 +53,15 @@ public static class Program
 			&& Constants.loaded && PlayerProfile.initialized && Core.instance && Core.instance.ready;
 	}
 
+	// A boot that raised an exception did not finish; the exceptions follow the line.
 	public static string Reached()
 	{
-		return (BootFinished() ? "The boot finished" : "The boot did not finish") + " at frame " + Time.frameCount
+		bool finished = BootFinished() && Host.Exceptions.Count == 0;
+		return (finished ? "The boot finished" : "The boot did not finish") + " at frame " + Time.frameCount
 			+ ": flow state " + (Director.instance && Director.instance.feState ? "'" + Director.instance.feState.name + "'" : "none")
 			+ ", player " + (PlayerProfile.initialized ? Dataset.userUniqueId + " '" + PlayerProfile.instance.nick + "'" : "not initialised")
-			+ ", " + Host.LoadedTextAssets.Count + " tables loaded";
+			+ ", " + Host.LoadedTextAssets.Count + " tables loaded"
+			+ (Host.Exceptions.Count > 0 ? "\n" + string.Join("\n", Host.Exceptions) : "");
 	}
 
 	// Every text table the data holds: the text bible's chapters.
@@ -137,11 +145,12 @@ public static class Program
 			go.SetActive(true);
 		});
 
-		// The front end's core: its dialogs, hidden until shown, and the fader camera.
+		// The front end's core: its matchmaking, its dialogs, hidden until shown, and the fader camera.
 		Host.RegisterScene("fecore", () => {
 			var go = new GameObject("fecore");
 			go.SetActive(false);
 			var core = go.AddComponent<Core>();
+			core._matchmaking = Child<Matchmaking>(go, "matchmaking");
 			core._debugUI = Child<Canvas>(go, "debug").gameObject;
 			core._modal = Child<ModalDialog>(go, "modal");
 			core._modal.gameObject.SetActive(false);

@@ -17,7 +17,7 @@ namespace Game.Tests {
 		// Job 1: the boot, as the start runs it on the game-server stand-in and its data: it waits
 		// for storage, needs no expansion download off Android, goes on to the bank scene, and the
 		// Director finishes the boot in the title state, with the tuning in the tables and a new
-		// player's starting profile.
+		// player's starting profile; the boot's next lines, a second on, raise nothing.
 		[Fact]
 		public void BootRunsToItsEndOnTheServersData() {
 			Host.Reset(true);
@@ -31,6 +31,8 @@ namespace Game.Tests {
 				Program.Register();
 				UnityEngine.SceneManagement.SceneManager.LoadScene("boot");
 				Assert.True(ServerTests.RunUntil(Program.BootFinished), Program.Reached() + "\n" + Trace());
+				Host.Run((int)(1f / Host.FrameStep));
+				Assert.True(Host.Exceptions.Count == 0, Trace());
 				Assert.Equal(30, Application.targetFrameRate);
 				Assert.Equal("title", Director.instance.feState.name);
 				Assert.Equal(2200, Constants.FindThiefBag("bag_sturdy").baseCapacity);
