@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Brameren;
@@ -45,16 +46,31 @@ public class SpotEffectOnCue : GameAgent
                 gc.audio.Stop(cookie);
             }
 
-            // Releases the layer slot that PlayFoley took.
-            if (layer != SpotEffectLayer.None)
-            {
-                SpotEffectLayerInfo i;
-                layers.TryGetValue(layer, out i);
-                --i;
-                layers[layer] = i;
-            }
+            ReleaseLayer();
         }
         cookie = -1;
+    }
+
+    // Releases the layer slot that PlayFoley took.
+    void ReleaseLayer()
+    {
+        if (layer != SpotEffectLayer.None)
+        {
+            SpotEffectLayerInfo i;
+            layers.TryGetValue(layer, out i);
+            --i;
+            layers[layer] = i;
+        }
+    }
+
+    // A one-shot's cookie goes stale when its sound ends; its layer slot is given back then.
+    IEnumerator ReleaseLayerWhenDone(AudioController ac, int oneShot)
+    {
+        while (ac.GetSource(oneShot) != null)
+        {
+            yield return null;
+        }
+        ReleaseLayer();
     }
 
     public void Cue()
@@ -120,6 +136,7 @@ public class SpotEffectOnCue : GameAgent
             // Only looping sounds keep the cookie, so OnDisable can stop them.
             if ((cookie != -1) && !ac.GetSource(cookie).loop)
             {
+                StartCoroutine(ReleaseLayerWhenDone(ac, cookie));
                 cookie = -1;
             }
         }

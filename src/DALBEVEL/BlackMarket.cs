@@ -239,8 +239,7 @@ namespace DALBEVEL
 
 		public void UpdateInventory()
 		{
-			// The busy flag drops duplicate requests. It is cleared only on success, so after a
-			// server error every later call returns here.
+			// The busy flag drops duplicate requests until the reply comes.
 			if (null == PlayerProfile.instance || null == Core.instance || updatingInventory)
 			{
 				return;
@@ -287,8 +286,8 @@ namespace DALBEVEL
 					}
 
 					UpdateMarketContents();
-					updatingInventory = false;
 				}
+				updatingInventory = false;
 			});
 		}
 

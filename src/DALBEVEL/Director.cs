@@ -2156,6 +2156,12 @@ namespace DALBEVEL
 
     public void OnClickBack()
     {
+      // A running tutorial takes the press and offers its skip.
+      if (Tutorial.TutorialScreen.OnBack())
+      {
+        return;
+      }
+
       if (null != currentScreen)
       {
         // A screen that is not yet wired to this listener, or that handles back itself, consumes

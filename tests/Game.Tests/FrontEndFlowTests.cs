@@ -378,6 +378,49 @@ namespace Game.Tests {
 			Assert.False(TutorialScreen.IsRunningScreen());
 		}
 
+		// Job 26: a helper that waits for its popup's speech holds the tap until Mr Thumb has
+		// said the text (the talky text's finish event wired to the popup, as the editor wires
+		// it); its object shows hilighted on the overlay, placed through the canvases' cameras;
+		// back while it runs offers the skip and leaves the screen where it is.
+		[Fact]
+		public void TutorialPopupSpeaksHilightsAndBackOffersTheSkip() {
+			var director = Boot(sections: ",\"tutorials\":{\"clearedB\":0}");
+			var vault = director.currentScreen;
+			var manager = new GameObject("tutorial manager").AddComponent<TutorialManager>();
+			var screen = StartTutorialScreen();
+			screen.tutorialCanvas.worldCamera = screen.tutorialCamera;
+			screen.skipTutorialDialog.SetActive(false);
+			var popup = Screen<TutorialPopup>();
+			popup.conversationText.onFinishSpeaking = new UnityEngine.EventSystems.EventTrigger.TriggerEvent();
+			popup.conversationText.onFinishSpeaking.AddListener(e => popup.OnMrThumbDoneTalking());
+			var canvas = Child<Canvas>(vault.transform, "canvas");
+			canvas.worldCamera = Child<Camera>(canvas.transform, "camera");
+			var claim = Child<Button>(canvas.transform, "claim");
+			var helper = Helper(vault.transform, TutorialGate.InboxTutorialComplete, TutorialEvent.INBOX_READY, claim);
+			helper.popup = popup;
+			helper.textBibleKey = "vault_interaction_1";
+			helper.waitForPresentationDone = true;
+			helper.hilightObjects = new[] { claim.gameObject };
+
+			manager.OnTutorialEvent(TutorialEvent.INBOX_READY);
+			Until(() => TutorialScreen.IsRunningScreen(), 10);
+			Host.Step();
+			Assert.Equal("claim(Clone)", Assert.Single(screen.hilight.GetComponentsInChildren<Button>()).name);
+			claim.onClick.Invoke();
+			Host.Step();
+			Assert.True(TutorialScreen.IsRunningScreen());
+
+			director.OnClickBack();
+			Assert.True(screen.skipTutorialDialog.activeSelf);
+			screen.OnContinueTutorial();
+			Host.Run(5);
+			Assert.Same(vault, director.currentScreen);
+
+			Until(() => popup.conversationText.text == "Tap the vault door to go in." && !helper.waitForPresentationDone, 90);
+			claim.onClick.Invoke();
+			Until(() => !TutorialScreen.IsRunningScreen(), 10);
+		}
+
 		// Job 26: the skip gate counts every step as cleared and switches the tutorial off, but an
 		// always-trigger gate is never cleared, and clearing it asks nothing of the server.
 		[Fact]

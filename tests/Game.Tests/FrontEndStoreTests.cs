@@ -256,7 +256,8 @@ namespace Game.Tests {
 			Assert.Contains("\"black_market\":true", server.Last("buy bundle"));
 		}
 
-		// Job 9: a black market whose stock the server fails to send stays closed: no offers show.
+		// Job 9: a black market whose stock the server fails to send stays closed: no offers show;
+		// it asks again on the next update.
 		[Fact]
 		public void BlackMarketWithoutItsStockStaysClosed() {
 			var market = EnterMarket();
@@ -265,6 +266,8 @@ namespace Game.Tests {
 			Assert.True(market.emptyMarket.activeSelf);
 			Assert.False(market.storeContent.activeSelf);
 			Assert.Empty(Shown<BlackMarketCell>(market.storeContent));
+			market.UpdateInventory();
+			Until(() => server.Count("black market items") == 2);
 		}
 
 		/// <summary>A page of the mask book as its prefab holds it: six stamps, saved hidden.</summary>

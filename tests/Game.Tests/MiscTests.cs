@@ -298,8 +298,8 @@ namespace Game.Tests {
 			Assert.Empty(Playing(menus.loop.clip));
 		}
 
-		// In a match, spot effects on cue keep to their layer's voice count, and an attached one
-		// follows its object.
+		// In a match, spot effects on cue keep to their layer's voice count until they stop or end,
+		// and an attached one follows its object.
 		[Fact]
 		public void SpotEffectsKeepToTheirLayerCapAndAttachedOnesFollowTheirObject() {
 			Services.SignIn();
@@ -345,6 +345,23 @@ namespace Game.Tests {
 			Assert.Equal(128, playing.priority);
 			Assert.Equal(2f, playing.minDistance);
 			Assert.Equal(radio.maxDistance, playing.maxDistance);
+
+			// A one-shot gives its voice back when it ends: the birds' layer holds three.
+			var chirp = ScriptableObject.CreateInstance<FoleySound>();
+			chirp.audioClips = new[] { Clip(1f) };
+			var birds = new List<SpotEffectOnCue>();
+			for (int i = 0; i < 5; i++) {
+				birds.Add(new GameObject("bird").AddComponent<SpotEffectOnCue>());
+				birds[i].foley = chirp;
+				birds[i].layer = SpotEffectLayer.Birds;
+			}
+			birds.GetRange(0, 4).ForEach(b => b.Cue());
+			Assert.Equal(3, Playing(chirp.audioClips[0]).Count);
+			Host.Run(40);
+			Assert.Empty(Playing(chirp.audioClips[0]));
+			birds[3].Cue();
+			birds[4].Cue();
+			Assert.Equal(2, Playing(chirp.audioClips[0]).Count);
 		}
 
 		// A sound's cookie goes stale once it stops, and a full set of voices playing loops turns a

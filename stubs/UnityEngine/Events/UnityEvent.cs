@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's UnityEvent and UnityAction: a list of listeners that Invoke calls in order.
+// Stand-in for the Unity engine's UnityEvent and UnityAction, with and without an argument: a list of
+// listeners that Invoke calls in order.
 // Listeners added from code are not copied when the owning object is instantiated, as in the engine.
 using System;
 using System.Collections.Generic;
@@ -35,13 +36,23 @@ namespace UnityEngine.Events
 		}
 	}
 
-	// An event that hands its listeners an argument. Its listeners are the ones set up on the object in the
-	// editor, which are not here, so it has none to call.
+	public delegate void UnityAction<T0>(T0 arg0);
+
+	// An event that hands its listeners an argument: the listeners added to it, called in order.
 	[Serializable]
 	public abstract class UnityEvent<T0>
 	{
+		readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
+
+		public void AddListener(UnityAction<T0> call)
+		{
+			_listeners.Add(call);
+		}
+
 		public void Invoke(T0 arg0)
 		{
+			foreach (UnityAction<T0> call in _listeners.ToArray())
+				call(arg0);
 		}
 	}
 }

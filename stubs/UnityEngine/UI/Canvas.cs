@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's Canvas and CanvasGroup: a canvas holds its render mode and has no
-// camera (nothing sets one); a canvas group holds the alpha and interaction settings for the UI under it.
+// Stand-in for the Unity engine's Canvas and CanvasGroup: a canvas holds its render mode and the
+// camera set on it; a canvas group holds the alpha and interaction settings for the UI under it.
 namespace UnityEngine
 {
 	public enum RenderMode
@@ -11,7 +11,7 @@ namespace UnityEngine
 	{
 		public RenderMode renderMode { get; set; }
 
-		public Camera worldCamera { get; }
+		public Camera worldCamera { get; set; }
 	}
 
 	public class CanvasGroup : Behaviour
