@@ -315,8 +315,6 @@ namespace Brameren
 
 		public static bool IsSilentOn()
 		{
-			if (activity == null)
-				return false; // not on Android: no silent mode
 			var silent = activity.Call<bool>("isSilentOn");
 			return silent;
 		}

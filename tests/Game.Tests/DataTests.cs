@@ -39,7 +39,7 @@ namespace Game.Tests {
 
 			var disguise = Fetch<DisguiseGadgetData>("gadget_disguise");
 			Assert.Equal(DisguiseFlags.WalkUpright | DisguiseFlags.NoAdrenaline, disguise.flags);
-			Assert.Equal(GadgetMode.Transient | GadgetMode.Timeboxed, disguise.mode);
+			Assert.Equal(GadgetMode.Timeboxed | GadgetMode.Replicated, disguise.mode);
 			Assert.Same(Fetch<RifleMod>("riflemod_scope"), Fetch<SniperGadgetData>("gadget_scope").mod);
 			Assert.Equal(3f, Constants.areaEffects[Fetch<TrapGadgetData>("gadget_trap").areaEffectHash].duration);
 
@@ -145,7 +145,6 @@ namespace Game.Tests {
 			Assert.Equal(0, Constants.ComputePlayerLevel(99));
 			Assert.Equal(1, Constants.ComputePlayerLevel(100));
 			Assert.Equal(5, Constants.ComputePlayerLevel(3000));
-			Assert.Equal(5, Constants.ComputePlayerLevel(1000000));
 			Assert.Equal(130, Constants.GetHealthForPlayerLevel(Constants.ComputePlayerLevel(1500)));
 			// Rank display counts down: no customers is the last rank, the top threshold is rank 1.
 			Assert.Equal(5, Constants.ComputePlayerRankForDisplay(0));

@@ -332,6 +332,23 @@ namespace Game.Tests {
 			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
 		}
 
+		// Job 22: a disguise from the HUD is worn for its row's duration, then ends by itself.
+		[Fact]
+		public void ADisguiseLastsItsDurationThenEnds() {
+			Services.Connect();
+			Services.LoadPlayer(",\"mask\":1,\"thief_gadget_1\":5", ",\"gadget_5\":{\"productId\":\"gadget_disguise\",\"amount\":1}");
+			var player = Assert.IsType<ThiefPlayer>(Match.Play(GameRole.Thief).localThief);
+			Services.Until(() => player.inCover, 300);
+
+			DALBEVEL.ThiefHUD.instance.gameObject.GetComponentInChildren<GadgetBtn>().OnPointerDown(press);
+			Services.Until(() => player.inDisguise, 200);
+			float since = Time.time;
+			Services.Until(() => !player.inDisguise, 400);
+			Assert.Equal(Constants.FindGadget("gadget_disguise").duration, Time.time - since, 0);
+			Assert.Equal(-1, player.thief.disguiseIndex);
+			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
+		}
+
 		static void Touch(SniperPlayer sniper, TouchPhase phase, Vector2 at) {
 			var state = new TouchState();
 			state.AddTouch(new TouchInfo { fingerId = 0, phase = phase, position = at });
