@@ -4,8 +4,8 @@
 // replies arrive on other threads, until the Director has finished the boot (tuning synced, game data
 // and tables loaded, the player's profile initialised, the front end's core ready), then about a
 // second more so that the boot's next lines run, or until a script raises an exception or a limit
-// passes. It prints the log as it goes and ends by itself with what it reached. The flow stays in the title
-// state: the title screen's script is not in the project, so none of its notes are raised.
+// passes. It prints the log as it goes and ends by itself with what it reached. The flow stays in the
+// title state: the title screen's script is not in the project, so none of its notes are raised.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -38,12 +38,14 @@ public static class Program
 			return Host.Exceptions.Count > 0 || clock.Elapsed.TotalSeconds > 60;
 		};
 		Host.RunUntil(() => step() || BootFinished(), 900);
-		// About a second more, so that the boot's next lines have run.
-		int end = Time.frameCount + (int)(1f / Host.FrameStep);
+		int end = Time.frameCount + FramesPastBoot;
 		Host.RunUntil(() => step() || Time.frameCount >= end, 900);
 		GameServer.Stop();
 		Console.WriteLine(Reached());
 	}
+
+	// About a second more after BootFinished() holds, so that the boot's next lines have run.
+	public static readonly int FramesPastBoot = (int)(1f / Host.FrameStep);
 
 	// The Director has finished the boot: its flow state entered, the tuning synced into the game
 	// data, the tables loaded, the player's profile initialised and the front end's core ready.

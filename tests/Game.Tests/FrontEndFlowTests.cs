@@ -31,7 +31,7 @@ namespace Game.Tests {
 				Program.Register();
 				UnityEngine.SceneManagement.SceneManager.LoadScene("boot");
 				Assert.True(ServerTests.RunUntil(Program.BootFinished), Program.Reached() + "\n" + Trace());
-				Host.Run((int)(1f / Host.FrameStep));
+				Host.Run(Program.FramesPastBoot);
 				Assert.True(Host.Exceptions.Count == 0, Trace());
 				Assert.Equal(30, Application.targetFrameRate);
 				Assert.Equal("title", Director.instance.feState.name);
