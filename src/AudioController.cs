@@ -104,7 +104,15 @@ public class AudioController : MonoBehaviour
 				freeSources.RemoveAt(i);
 			}
 		}
-		for (int i = 0, c = kMaxSources - freeSources.Count; i < c; i++)
+		int active = 0;
+		for (int i = 0; i < kMaxSources; i++)
+		{
+			if ((activeMask & (1 << i)) != 0 && activeSources[i].source != null)
+			{
+				active++;
+			}
+		}
+		for (int i = 0, c = kMaxSources - freeSources.Count - active; i < c; i++)
 		{
 			freeSources.Add(CreateAudioSource());
 		}
@@ -135,18 +143,18 @@ public class AudioController : MonoBehaviour
 	}
 
 	/// <summary>
-	/// length is in seconds. Zero gives an infinite speed, which makes the fade instant.
+	/// length is in seconds. Zero gives the largest finite speed, which makes the fade instant.
 	/// </summary>
 	public void SetSfxFade(float target, float length)
 	{
 		sfxFadeTarget = target;
-		sfxFadeSpeed = 1.0f / length;
+		sfxFadeSpeed = (length == 0.0f) ? float.MaxValue : 1.0f / length;
 	}
 
 	public void SetMusicFade(float target, float length)
 	{
 		musFadeTarget = target;
-		musFadeSpeed = 1.0f / length;
+		musFadeSpeed = (length == 0.0f) ? float.MaxValue : 1.0f / length;
 	}
 
 	UnityEngine.AudioSource CreateAudioSource()
