@@ -78,7 +78,7 @@ public class Badge : MonoBehaviour
     public void OnHidden()
     {
         // Reset scale so that it doesn't linger after a Show event
-        this.gameObject.transform.localScale = Vector3.one;
+        this.gameObject.transform.localScale = Vector3.zero;
         showing = false;
     }
 }
