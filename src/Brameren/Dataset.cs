@@ -594,7 +594,8 @@ namespace Brameren
                 {
                     string sect = recv[i].value as string;
 
-                    DataSection ds = GetSection(sect);
+                    DataSection ds;
+                    sections.TryGetValue(sect, out ds);
 
                     processedSections.Add(sect);
 
