@@ -208,7 +208,7 @@ public class FacebookHelper : MonoBehaviour {
 
 	public void CancelLogin () {
 		if(loginInProgress == null) return;
-		cancelLoginInProgress = true;
+		cancelLoginInProgress = !FB.IsLoggedIn;
 		// Reports completion right away with the pending callback; if not logged in this ends the
 		// login as failed.
 		LoginCompleteCallback(loginInProgress);
