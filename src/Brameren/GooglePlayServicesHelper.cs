@@ -117,7 +117,7 @@ namespace Brameren
 			});
 			// Leaves the loop early if sign-in fails, because the failure callback clears
 			// Authenticating.
-			while (this.Authenticating && (string.IsNullOrEmpty(serverCode) || !savesFetched))
+			while (this.Authenticating && (!codeFetched || !savesFetched))
 			{
 				yield return null;
 			}
