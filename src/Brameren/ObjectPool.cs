@@ -193,7 +193,7 @@ namespace Brameren {
 		public static void WarmPool<T>(this ObjectPool pool, UnityEngine.Object prefab,int count) where T:UnityEngine.Object {
 			for(int n=0;n<count;n++) {
 				T instance = InstantiatePooled<T>(pool, prefab);
-				DestroyPooled(pool, instance);
+				Reap(pool, instance);
 			}
 		}
 	}
