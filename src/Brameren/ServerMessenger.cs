@@ -198,6 +198,7 @@ namespace Brameren
 
 			Message msg = GetMessageByIndex (Send ("gu3session", json, 15000, (string error, List<ParseNode> recv) => {
 				if (!string.IsNullOrEmpty (error)) {
+					Disconnect ();
 					return;
 				}
 
