@@ -249,6 +249,7 @@ namespace Brameren {
 
 		public void Set(string section, string key, object val, bool send = true) {
 			string cacheKey = uid + "." + section + "." + key;
+			if (val is long && keysCache.ContainsKey(section) && keysCache[section].IndexOf(":" + key + "-i:") != -1) val = (int)(long)val;
 			if (val is string) {
 				UnityEngine.PlayerPrefs.SetString(cacheKey, (string)val);
 				UpdateCache(section, key, "s", val);
