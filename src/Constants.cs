@@ -1567,7 +1567,6 @@ public static class Constants {
                         LoadEventData(tag);
                         return true;
                     }
-                    return false;
                 }
             }
         }
@@ -3376,12 +3375,15 @@ public static class Constants {
                     group = new List<SalesGroup>(3);
                 }
             }
+            if (0 < group.Count) {
+                arr.Add(group);
+            }
         }
 
         // Sort by min rank
         arr.Sort(
             (a,b) => {
-                // Expect group to have (a) 3 items each, we need only a[0].
+                // Expect group to have (a) up to 3 items each, we need only a[0].
                 // Expect item to have (b) some commodity, we need only b[0].
                 var sgA = a[0];
                 var commodityA = sgA.offerings[0].FindFirstCommodity<Commodity>();
@@ -4352,7 +4354,7 @@ public static class Constants {
             var result = thiefBots[1];
             while (0 < index--) {
                 var rankData = Constants.PlayerRanks[index];
-                if (rankData.minExpectedLevel <= level && rankData.maxExpectedLevel >= level) {
+                if (rankData.minExpectedLevel <= level && rankData.maxExpectedLevel >= level && index < thiefBots.Count) {
                     result = thiefBots[index];
                     break;
                 }
