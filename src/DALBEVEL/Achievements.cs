@@ -457,6 +457,7 @@ namespace DALBEVEL
             {
                 SelectButton(_selectedButton, false);
                 _selectedButton = null;
+                ClaimButton.SetActive(false);
             }
 
             DismissMrThumb();
