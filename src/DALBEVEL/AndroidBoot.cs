@@ -22,7 +22,7 @@ namespace DALBEVEL
         private const float DotWaitTime = 0.05f;
 
         /// <summary>
-        /// Wait time for simulated delay.  We don't just want to show the obb is already downloaded.
+        /// Wait before a failed download is tried again.
         /// </summary>
         private const float NetworkDelay = 3f;
 
@@ -271,6 +271,8 @@ namespace DALBEVEL
                 // Clear up first.
                 _errorScreen.SetActive(true);
                 _fatalError = true;
+
+                yield return new WaitForSeconds(NetworkDelay);
 
                 // NOTE: Tests for actual network reachability and does not have a dependency on the meta stuff.
                 while (!IsNetworkReachable())
