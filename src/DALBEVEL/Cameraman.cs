@@ -85,7 +85,6 @@ namespace DALBEVEL {
     private Easing.Method _rotateEasing;
     private Easing.Method _fovEasing;
     private float _moveTime;
-    private float _moveSpeed;
 
     private Material _compositionInstance;
     private float _currentFade;
@@ -155,8 +154,6 @@ namespace DALBEVEL {
       _fovEasing = Easing.GetFunction(defs._cameraFoVEasing, defs._cameraFoVEasingType);
 
       _moveTime = defs._cameraMoveTime;
-      // A zero move time gives an infinite speed, so any move finishes on its first frame.
-      _moveSpeed = 1.0f / defs._cameraMoveTime;
     }
     #endregion
 
@@ -290,12 +287,11 @@ namespace DALBEVEL {
     #region MoveBloc
     private void UpdateMoveToCamera() {
       float prev, next;
-      // When a shot uses its own time, progress still advances at the default speed, so a longer
-      // shot time stretches the motion.
+      // Progress advances in seconds, so a shot that uses its own time moves over that time, and a
+      // longer shot time stretches the motion.
       float movementPeriod = Target._useStandardValues ? _moveTime : Target._moveTime;
-      float moveSpeed = _moveSpeed * Time.deltaTime;
 
-      next = _moveParameter = Mathf.Min(movementPeriod, _moveParameter + moveSpeed);
+      next = _moveParameter = Mathf.Min(movementPeriod, _moveParameter + Time.deltaTime);
 
       // The final frame snaps exactly onto the target, setting clip planes and resuming shaking.
       if (next >= movementPeriod) {
