@@ -60,6 +60,8 @@ namespace DALBEVEL
 
         public void ResetConnection()
         {
+            foreach (var subscriber in _channels.Values)
+                subscriber.Subscribed = false;
             Disconnect();
             Connect();
         }
