@@ -44,8 +44,11 @@ namespace DALBEVEL
 
         public void JoinChat(string channel)
         {
-            // Only one channel is held at a time; switching unsubscribes the old one first.
-            if (_chatChannel != null && channel != _chatChannel.Channel)
+            // Only one channel is held at a time; switching unsubscribes the old one first, and the
+            // channel already held is kept while it is subscribed or joining.
+            if (_chatChannel != null && channel == _chatChannel.Channel && (_chatChannel.Subscribed || _chatChannel.Joining))
+                return;
+            if (_chatChannel != null)
             {
                 _chatChannel.Unsubscribe();
                 _chatChannel = null;
