@@ -660,13 +660,18 @@ namespace DALBEVEL
 		private void ProceedWithDisband()
 		{
 			ShowModalSmall (out _disbandModal);
-			// The disband spinner is dismissed from OnPlayerProfileUpdated when the kick state
-			// arrives, not in this callback.
+			// On success the disband spinner is dismissed from OnPlayerProfileUpdated when the kick
+			// state arrives; on error it is dismissed in this callback.
 			manageMode = false;
 
 			PlayerProfile pp = PlayerProfile.instance;
         	pp.DisbandClan(delegate (string err)
                 {
+            		if (!string.IsNullOrEmpty(err))
+            		{
+            			Core.instance.DismissSmallModal(ref _disbandModal);
+            			return;
+            		}
             		if (Core.instance.Switchboard != null)
             		{
             			ChatSwitchboard sb = Core.instance.Switchboard;
@@ -811,6 +816,7 @@ namespace DALBEVEL
 				                    {
 					if(error != null) {
 						Brameren.Debug.LogError(error);
+						Core.instance.DismissSmallModal(ref _createModal);
 					} else {
 						string partyID = string.Empty;
 						ParseNode parsed;
@@ -880,8 +886,11 @@ namespace DALBEVEL
 			ShowModalSmall (out _acceptModal);
 			PlayerProfile pp = PlayerProfile.instance;
 			// The minimum level is clamped between the game default and 100. Text that is not a
-			// number makes int.Parse throw before anything is sent.
-			pp.ChangeClanInfo(clanDescriptionInput.text, clanMODTInput.text, Mathf.Clamp(int.Parse(clanMinLevelInput.text), Constants.GameGlobals.clanDefaultMinLevel, 100), delegate(string err)
+			// number keeps the current minimum level.
+			int minLevel;
+			if (!int.TryParse(clanMinLevelInput.text, out minLevel))
+				minLevel = pp.clanMinLevel;
+			pp.ChangeClanInfo(clanDescriptionInput.text, clanMODTInput.text, Mathf.Clamp(minLevel, Constants.GameGlobals.clanDefaultMinLevel, 100), delegate(string err)
 	                  {
 							Core.instance.DismissSmallModal(ref _acceptModal);
 							mainAnimator.SetBool("leader", false);
