@@ -399,11 +399,16 @@ namespace DALBEVEL
 		}
 		
 		/// <summary>
-		/// Continues to JoinClan whatever err holds; JoinClan reads the id from the loaded
+		/// Continues to JoinClan when err is empty; JoinClan reads the id from the loaded
 		/// clanData.
 		/// </summary>
 		private void GotClanDataset(string err)
 		{	
+			if (!string.IsNullOrEmpty(err))
+			{
+				Core.instance.DismissSmallModal(ref _joinModal);
+				return;
+			}
 			JoinClan();			
 		}
 
@@ -644,9 +649,9 @@ namespace DALBEVEL
 						bool enoughLevel = (PlayerProfile.instance.Level >= Constants.GameGlobals.clanCreateMinLevel);
 						createButton.interactable = enoughLevel;
 						createLocked.SetActive(!enoughLevel);
-						cancelCreateButton.interactable = true;
 						
 						UpdateContents();
+						cancelCreateButton.interactable = true;
 					}
 					else
 					{
@@ -731,6 +736,7 @@ namespace DALBEVEL
 				if (!keyboard.wasCanceled)
 				{
 					manualClanID = keyboard.text;
+					pageIndex = 0;
 					refreshTime = REFRESH_RATE;
 					UpdateContents();
 				}
@@ -742,6 +748,7 @@ namespace DALBEVEL
 		public void OnManualFilter(string text)
 		{
 			manualClanID = text;
+			pageIndex = 0;
 			refreshTime = REFRESH_RATE;
 			UpdateContents();						
 		}
