@@ -33,7 +33,7 @@ namespace DALBEVEL {
             // On a repeat call the buffers already exist, so they are detached and cleared instead
             // of being created again.
             if (null != _currentBuffer) {
-                _camera.RemoveCommandBuffer(BlitEvent, _blitBuffer);
+                _camera.RemoveCommandBuffer(BlitEvent, _currentBuffer);
                 _blitBuffer.Clear();
                 _blurBlitBuffer.Clear();
             } else {
