@@ -523,7 +523,7 @@ namespace DALBEVEL {
                 if (null != sprite) {
                     // Only successful loads are cached, so a missing sprite is requested again on
                     // the next call.
-                    _spriteCache.Add(spriteName, sprite);
+                    _spriteCache[spriteName] = sprite;
                 }
                 _pendingSprites.Remove(spriteName);
                 onLoaded(spriteName, sprite);
