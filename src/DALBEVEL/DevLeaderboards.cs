@@ -350,9 +350,10 @@ namespace DALBEVEL
 
       bool isPlayer = kimid == PlayerProfile.instance.publicID;
       PlayerPublicProfile user;
-      // int.Parse throws if the id is empty or not numeric, for example when a row has no "id"
-      // key.
-      if (!users.TryGetValue(int.Parse(kimid), out user))
+      int playerID;
+      // Rows whose id is empty or not numeric, for example when a row has no "id" key, are
+      // hidden.
+      if (!int.TryParse(kimid, out playerID) || !users.TryGetValue(playerID, out user))
       {
         entry.gameObject.SetActive(false);
       }

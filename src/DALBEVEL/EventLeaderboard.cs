@@ -80,7 +80,7 @@ namespace DALBEVEL {
 					if (user.token == ParseToken.Brace) {
 						PlayerPublicProfile pp = FriendUtil.ParseUser(users[i]);
 						// Users without a nickname are not stored, so a ranking row naming them
-						// will fail the lookup in CreateEntry.
+						// is skipped in CreateEntry.
 						if (!string.IsNullOrEmpty(pp.Nickname)) {
 							_users[pp.PlayerID] = pp;
 						}
@@ -110,7 +110,7 @@ namespace DALBEVEL {
 				if (kvps[i].token == ParseToken.Let) {
 					switch ((string)kvps[i].value) {
 					case "id":
-						pid = (string)kvps[++i].value;
+						pid = kvps[++i].value as string;
 						continue;
 					case "score":
 						score = (int)(long)kvps[++i].value;
@@ -119,9 +119,13 @@ namespace DALBEVEL {
 					++i;
 				}
 			}
+			PlayerPublicProfile pp;
+			int playerID;
+			// Rows whose pid is missing or not numeric, or whose user was not parsed from the
+			// "users" list, are skipped.
+			if (!int.TryParse(pid, out playerID) || !_users.TryGetValue(playerID, out pp))
+				return false;
 			LeaderboardEntry e = GameObject.Instantiate(entryPrefab) as LeaderboardEntry;
-			// Throws when pid is missing or its user was not parsed from the "users" list.
-			PlayerPublicProfile pp = _users[int.Parse(pid)];
 			bool isFocused = pid == PlayerProfile.instance.publicID;
 			// Rank counts from the response offset, e.g. offset 20 makes the third entry rank 23.
 			e.Init(_offset + 1 + _entries.Count, score, LeaderboardEntry.NumberType.Generic, pp, isFocused);
