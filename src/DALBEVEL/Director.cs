@@ -329,6 +329,7 @@ namespace DALBEVEL
         {
           mess.onConnect -= OnConnectToServer;
           mess.onDisconnect -= OnDisconnectFromServer;
+          mess.onMaintenance -= OnServerMaintenance;
         }
       }
     }
@@ -1748,6 +1749,7 @@ namespace DALBEVEL
 
       currentScreen = nextScreen;
       currentScreen.eventListener = this;
+      currentScreen.screenFader = this;
       currentScreen.adService = this;
       currentScreen.vaultThief = _vaultThief;
       currentScreen.gachaContainer = _gachaBriefcase;
