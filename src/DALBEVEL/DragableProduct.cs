@@ -90,6 +90,8 @@ namespace DALBEVEL {
         if (isDragging) {
           _icon.Show(contentSprite);
           _icon.OnBeginDrag(evtData);
+          if (onDragBegin != null)
+            onDragBegin(evtData);
           // The scroll view is told its drag ended so it stops following the pointer once the icon
           // takes over.
           if (_parentScroll != null)
