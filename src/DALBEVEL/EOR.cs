@@ -501,6 +501,7 @@ namespace DALBEVEL
                 goldKeys.text = "0";
 
                 var quantities = GetThiefGachaTokens(_youIndex);
+                if (quantities != null)
                 foreach (var keyValue in quantities)
                 {
                     if (keyValue.Key.productType == Constants.ProductType.Gacha)
@@ -703,6 +704,8 @@ namespace DALBEVEL
                     // finished video from an abandoned or failed one.
                     if (_watchedVideo)
                     {
+                        _watchedVideo = false;
+
                         var modalParams = new ModalParams
                         {
                             Type = ModalType.Error,

@@ -102,6 +102,8 @@ namespace DALBEVEL
 		/// </summary>
 		public void ShowGacha(Dictionary<Constants.Commodity, int> tokens)
 		{
+			if (null == tokens)
+				return;
 			foreach (KeyValuePair<Constants.Commodity, int> item in tokens)
 			{
 				switch (item.Key.quality)
