@@ -40,6 +40,8 @@ namespace DALBEVEL
 
 		private long CurrentValue;
 
+		private float rollValue;
+
 		private long EndValue;
 
 		private bool maxLevel;
@@ -95,6 +97,7 @@ namespace DALBEVEL
 			StartValue = roundData.initialXp;
 			EndValue = StartValue + roundData.xpChange;
 			CurrentValue = StartValue;
+			rollValue = StartValue;
 			StartLevel = Constants.ComputePlayerLevel(StartValue);
 			CurrentLevelXP = playerLevels[StartLevel].xp;
 			SetNextLevelXPs(StartLevel);
@@ -164,7 +167,8 @@ namespace DALBEVEL
 		{
 			// The float math caps the count at EndValue. Very large totals lose precision in
 			// float.
-			CurrentValue = (long)Mathf.Min(EndValue, (float)CurrentValue + step * Time.deltaTime * 100f);
+			rollValue = Mathf.Min(EndValue, rollValue + step * Time.deltaTime * 100f);
+			CurrentValue = (long)rollValue;
 			// Handles at most one level per frame. The current threshold becomes the floor and the
 			// following one becomes the next target.
 			if (CurrentValue >= NextLevelUpXP && !maxLevel)
