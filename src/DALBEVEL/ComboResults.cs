@@ -78,8 +78,9 @@ namespace DALBEVEL {
                 Debug.LogErrorf("Pool '{0}' is exhausted", pool.name);
             }
 
-            // On an empty pool this also adds null to the active list.
-            _activePrizes.Add(result);
+            if (null != result) {
+                _activePrizes.Add(result);
+            }
             return result;
         }
     }

@@ -196,7 +196,9 @@ namespace DALBEVEL
 				Brameren.Debug.LogErrorf("Pool '{0}' is exhausted", pool.name);
 			}
 			
-			_activePrizes.Add(prize);
+			if (null != prize) {
+				_activePrizes.Add(prize);
+			}
 			
 			return prize;
 		}
