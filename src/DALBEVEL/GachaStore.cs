@@ -460,8 +460,7 @@ namespace DALBEVEL
             if(string.IsNullOrEmpty(error))
             {
                 Brameren.ParseNode n;
-                // If the response has no "rewards" key, nothing further happens here. Neither the
-                // results flag nor the failure path is reached, and _resolvingGacha stays set.
+                // If the response has no "rewards" key, the failure path runs.
                 if(response.TryGetValue("rewards", out n))
                 {
                     List<Brameren.ParseNode> rewards = n.value as List<Brameren.ParseNode>;
@@ -592,6 +591,11 @@ namespace DALBEVEL
                         Brameren.Debug.LogErrorf("rewards in unexpected format {0} (expected list)", n.value.GetType());
                         FailedGachaSequence();
                     }
+                }
+                else
+                {
+                    Brameren.Debug.LogError("GachaComplete: response has no rewards");
+                    FailedGachaSequence();
                 }
             }
             else
