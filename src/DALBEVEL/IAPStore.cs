@@ -175,10 +175,9 @@ namespace DALBEVEL
 			for(int i = 0; i < jj; ++i)
 			{
 				IAPProduct product = _fixedProducts[i];
-				// A tile that never received a SKU is hidden; one configured in an earlier showing
-				// keeps its SKU and stays visible.
-				if (product.SKU == null)
-					product.gameObject.SetActive(false);
+				// A tile that never received a SKU is hidden; one configured now or in an earlier
+				// showing keeps its SKU and is shown.
+				product.gameObject.SetActive(product.SKU != null);
 			}
 		}
 
