@@ -138,15 +138,15 @@ namespace DALBEVEL
 			bool accept = true;
 			if (_specialisedAccept)
 			{
-				// When the slot is specialised, the commodity is assumed to be a GadgetData;
-				// anything else leaves gd null.
+				// When the slot is specialised, the commodity is expected to be a GadgetData;
+				// anything else leaves gd null and is refused.
 				GadgetData gd = commodity as GadgetData;
-				accept = _specialisedGadget == gd.type;
+				accept = gd != null && _specialisedGadget == gd.type;
 			}
 			else if (_specialisedReject)
 			{
 				GadgetData gd = commodity as GadgetData;
-				accept = _specialisedGadget != gd.type;
+				accept = gd == null || _specialisedGadget != gd.type;
 			}
 			return accept;
 		}
