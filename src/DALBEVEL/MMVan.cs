@@ -126,12 +126,12 @@ public class MMVan : UiScreen
     }
 
     /// <summary>
-    /// Stops listening for party start right away, even when back is then refused by returning
-    /// blockBack.
+    /// Stops listening for party start only when back is not refused by returning blockBack.
     /// </summary>
     public override bool OnBackButtonPressed()
     {
-        PlayerProfile.instance.Party.OnStartReceived  -= OnPartyStarted;
+        if(!blockBack)
+            PlayerProfile.instance.Party.OnStartReceived  -= OnPartyStarted;
         return blockBack;
     }
 
@@ -432,7 +432,7 @@ public class MMVan : UiScreen
             pp.CheckIfKickedFromClan();
             if(pp.kickedFromClan) {
                 AbandonParty();
-            } else if(pp.PartiesByID.ContainsKey(pp.Party.partyID)) {
+            } else {
                 if(pp.PartiesByID.ContainsKey(pp.Party.partyID)) {
                     PlayerProfile.PartyData p = pp.PartiesByID[pp.Party.partyID];
                     string partyLeaderId = p.creatorID;
