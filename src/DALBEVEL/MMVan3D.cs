@@ -594,6 +594,12 @@ namespace DALBEVEL {
 				for (int i = 0; i < count; ++i) {
 					_endOfRoundThieves[i].SetActive(show);
 				}
+				for (int i = 0; i < _eorMaskAttachments.Length; ++i) {
+					Transform eorMask = _eorMaskAttachments[i];
+					for (int j = eorMask.childCount - 1; j >= 0; --j) {
+						GameObject.Destroy(eorMask.GetChild(j).gameObject);
+					}
+				}
 			}
 		}
 	}
