@@ -311,7 +311,7 @@ namespace DALBEVEL
 
 		int GetPreviousPageOffset()
 		{
-			return _collectionOffset - GetPageTurnOffset();
+			return (0 < _collectionOffset) ? ComputeOffsetForCollection(Constants.MaskCollections[_collectionOffset - 1]) : -1;
 		}
 
 		int GetNextPageOffset()
@@ -331,9 +331,9 @@ namespace DALBEVEL
 
 		bool CanGoBack()
 		{
-			int targetOffset = _collectionOffset - GetPageTurnOffset();
-			// Turning back from a Single pair always steps 2, so it is refused when that would go
-			// below 0, even if index 0 exists.
+			int targetOffset = GetPreviousPageOffset();
+			// Turning back goes to the spread that shows the collection just before the current
+			// offset, so it is refused only at offset 0.
 			return (!_turningPage) && (0 <= targetOffset)
 				&& IsWipeCompleted();
 		}
