@@ -94,6 +94,7 @@ namespace DALBEVEL
 			switch(Collection.spreadType)
 			{
 				case Constants.SpreadType.Single:
+					EnableSpread(_double, false);
 					ConfigureSpread(_left, Collection, offset, collections.Count);
 					
 					// if offset is last in the list, then the right page is blank, otherwise configure it like the left
@@ -231,19 +232,19 @@ namespace DALBEVEL
 					}
 					
 					// update bisection bounds based on new value
-					if(0f < Mathf.Sign(f_xc) * Mathf.Sign(f_x))
+					if(0f > Mathf.Sign(f_xc) * Mathf.Sign(f_x))
 					{
 						x0		= xc;
 						f_x0	= f_xc;
 						x1		= x;
 						f_x1	= f_x;
 					}
-					else if(0f < Mathf.Sign(f_x0) * Mathf.Sign(f_x))
+					else if(0f > Mathf.Sign(f_x0) * Mathf.Sign(f_x))
 					{
 						x1		= x;
 						f_x1	= f_x;
 					}
-					else if(0f < Mathf.Sign(f_x1) * Mathf.Sign(f_x))
+					else if(0f > Mathf.Sign(f_x1) * Mathf.Sign(f_x))
 					{
 						x0		= x;
 						f_x0	= f_x;
