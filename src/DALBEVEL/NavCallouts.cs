@@ -109,11 +109,12 @@ namespace DALBEVEL
                 }
             }
             else {
-                if (null != _onVisibilityChange)
-                {
-                    _onVisibilityChange();
-                }
+                Action pending = _onVisibilityChange;
                 _onVisibilityChange = onVisibilityChange;
+                if (null != pending)
+                {
+                    pending();
+                }
             }
         }
 
@@ -125,11 +126,12 @@ namespace DALBEVEL
             // Mirror of Show. If already hidden no OnHidden will come, so the caller is answered
             // at once.
             if (_shown) {
-                if (null != _onVisibilityChange)
-                {
-                    _onVisibilityChange();
-                }
+                Action pending = _onVisibilityChange;
                 _onVisibilityChange = onVisibilityChange;
+                if (null != pending)
+                {
+                    pending();
+                }
             }
             else {
                 if (null != onVisibilityChange) {
@@ -152,19 +154,21 @@ namespace DALBEVEL
             // The pending callback runs once and is cleared, so a later transition cannot repeat
             // it.
             _shown = true;
-            if (null != _onVisibilityChange)
+            Action pending = _onVisibilityChange;
+            _onVisibilityChange = null;
+            if (null != pending)
             {
-                _onVisibilityChange();
-                _onVisibilityChange = null;
+                pending();
             }
         }
 
         public void OnHidden() {
             _shown = false;
-            if (null != _onVisibilityChange)
+            Action pending = _onVisibilityChange;
+            _onVisibilityChange = null;
+            if (null != pending)
             {
-                _onVisibilityChange();
-                _onVisibilityChange = null;
+                pending();
             }
         }
     }
