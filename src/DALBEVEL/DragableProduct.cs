@@ -40,7 +40,7 @@ namespace DALBEVEL {
 
       _parentScroll = parentScroll;
 
-      if (null != dragIcon) {
+      if (null != dragIcon && null != commodity) {
         if (string.IsNullOrEmpty(commodity.icon))
           Debug.LogWarningFormat(this, "Commodity '{0}' ({1}) does not specify an icon", commodity.productID, commodity.humanReadableID);
         Core.instance.LoadSprite(commodity.icon, OnSpriteLoaded);

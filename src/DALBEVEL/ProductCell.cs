@@ -79,7 +79,7 @@ namespace DALBEVEL
             _quantityRoot.SetActive(false);
             _quantityLabel.text = "0";
 
-            string iconTag = c.icon;
+            string iconTag = (null != c) ? c.icon : null;
             if (null != s)
             {
                 // A sales group's first offering supplies the icon, so offerings must not be

@@ -27,7 +27,7 @@ namespace DALBEVEL
             var isBag = c is UpgradableBag;
             var playerProfile = PlayerProfile.instance;
 
-            productNameText.text = c.humanReadableID;
+            productNameText.text = (null != c) ? c.humanReadableID : string.Empty;
             // _locked comes from base Configure, so this must run after it. The background is
             // hidden when locked.
             productNameBG.color = _locked ? lockedNameColor : unlockedNameColor;
