@@ -669,8 +669,9 @@ namespace DALBEVEL
       if(curLvl < Constants.PlayerLevels.Count - 1)
       {
         Constants.PlayerLevel nextLevel = Constants.PlayerLevels[curLvl + 1];
-        long xp = nextLevel.xp;
-        levelFraction = (float)(xp-profile.xp)/(float)xp;
+        Constants.PlayerLevel thisLevel = Constants.PlayerLevels[curLvl];
+        long xp = nextLevel.xp - thisLevel.xp;
+        levelFraction = (float)(profile.xp - thisLevel.xp)/(float)xp;
       }
       
       block.AddRowWithBar(GetText(@"LEVEL"), string.Format("{0:n0}", curLvl), levelFraction);
