@@ -240,8 +240,8 @@ namespace DALBEVEL
             else if (resetScroll)
             {
                 contentScroll.verticalNormalizedPosition = Mathf.Lerp(contentScroll.verticalNormalizedPosition, 1f, 10f * Time.deltaTime);
-                // Lerp only approaches 1, so this Epsilon test may take many frames to pass.
-                if (Mathf.Abs(1f - contentScroll.verticalNormalizedPosition) <= Mathf.Epsilon)
+                // Lerp only approaches 1, so the reset ends once within 0.001 of the top.
+                if (Mathf.Abs(1f - contentScroll.verticalNormalizedPosition) <= 0.001f)
                     resetScroll = false;
             }
 
