@@ -62,7 +62,10 @@ namespace DALBEVEL
 
                 for (int n = 0; n < _variations.Length; n++)
                 {
-                    _variations[n].SetActive(false);
+                    if (null != _variations[n])
+                    {
+                        _variations[n].SetActive(false);
+                    }
                 }
             }
             else if (0 > _showCounter)
