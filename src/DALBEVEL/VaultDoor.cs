@@ -45,9 +45,9 @@ namespace DALBEVEL
             Director director = Director.instance;
             if (null != director)
             {
-                // Only the noteable handler is removed here; the reset handler added in Start
-                // stays subscribed.
+                // Both handlers added in Start are removed here.
                 director.onNoteable -= OnNoteableEvent;
+                director.onResetFrontend -= OnResetFrontend;
             }
         }
 
@@ -173,6 +173,7 @@ namespace DALBEVEL
         private void OnResetFrontend()
         {
             _openState = 0;
+            _opening = false;
             unlocked = false;
             GetComponent<Collider>().enabled = true;
             _animator.SetBool(OpenParam, false);

@@ -24,6 +24,15 @@ namespace DALBEVEL
             _door.OnDoorUnlocked += OnNotifyDoorUnlocked;
         }
 
+        protected void OnDestroy()
+        {
+            Director director = Director.instance;
+            if (null != director)
+            {
+                director.onResetFrontend -= OnResetFrontend;
+            }
+        }
+
 
         public override void OnTouchUp(Vector3 at)
         {
