@@ -239,7 +239,7 @@ public class DamagePopup : MonoBehaviour {
 			p.x -= UIHelpers.GetWidth(canvasRect) / 2f;
 			p.y *= UIHelpers.GetHeight(canvasRect);
 			p.y -= UIHelpers.GetHeight(canvasRect) / 2f;
-			rectTransform.anchoredPosition = p - canvasRect.position + offset;
+			rectTransform.anchoredPosition = p + offset;
 		}
 		else
 		{
