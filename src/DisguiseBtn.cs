@@ -6,7 +6,7 @@ using UnityEngine.UI;
 /// HoldStill keeps the local thief still while pressed or hovered; ExitDisguise leaves the disguise
 /// on release.
 /// </summary>
-public class DisguiseBtn : MonoBehaviour, IPointerEnterHandler, IPointerDownHandler, IPointerExitHandler
+public class DisguiseBtn : MonoBehaviour, IPointerEnterHandler, IPointerDownHandler, IPointerExitHandler, IPointerUpHandler
 {
 	public enum Mode
 	{ 
@@ -103,6 +103,14 @@ public class DisguiseBtn : MonoBehaviour, IPointerEnterHandler, IPointerDownHand
 		}
 
 		this._triggered = this._activated;
+	}
+
+	public void OnPointerUp(PointerEventData eventData)
+	{
+		if(_mode == Mode.ExitDisguise)
+		{
+			TriggerButton();
+		}
 	}
 
 	/// <summary>
