@@ -156,6 +156,10 @@ public class EORCustomerStamp : MonoBehaviour
 				}
 				accumulatedTime += Time.deltaTime * easeSpeed;
 			}
+			if (!mainAnimator.GetBool("stamp"))
+			{
+				mainAnimator.SetBool("stamp", true);
+			}
 			EORCustomer lastCustomer = nextStampCustomer;
 			// Holds here until OnStamped swaps in the next customer or clears it.
 			while (lastCustomer == nextStampCustomer)
