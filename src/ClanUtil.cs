@@ -66,7 +66,7 @@ public class ClanUtil
         }
 
         // Parse and override clan profile data
-        int subNodeCount = subNode.Count;
+        int subNodeCount = subNode != null ? subNode.Count : 0;
         for (int index = 0; index < subNodeCount; ++index)
         {
             ParseNode parentNode = subNode[index];

@@ -56,7 +56,7 @@ public class FriendUtil
 				i--;
 			}
 		}
-		num = properties.Count;
+		num = properties != null ? properties.Count : 0;
 		for (int i = 0; i < num; i += 2) {
 			var node = properties[i];
 			if (node.token == ParseToken.Let) {
