@@ -95,6 +95,8 @@ public class GadgetChute : Destructible, Signals
 
 		buddyTrigger.owner = this;
 		buddyGadget.GetComponent<Collider>().enabled = false;
+		_sniperTrapToRemove = null;
+		_thiefTrapToRemove = null;
 		IdentifyTrapsToRemove();
 
 		target.SetActive(!itsATrap);
