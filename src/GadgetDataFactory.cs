@@ -114,7 +114,7 @@ public static class GadgetDataFactory
 	public static bool SetEnum<T>(Dictionary<string, object> values, string key, out T x, T n = default(T)) where T : struct, IConvertible
 	{
 		object value;
-		if (!values.TryGetValue(key, out value) || string.IsNullOrEmpty((string)value)) {
+		if (!values.TryGetValue(key, out value) || string.IsNullOrEmpty(Convert.ToString(value))) {
 			x = n;
 			return false;
 		}
