@@ -1445,6 +1445,9 @@ public class GameController : Photon.MonoBehaviour, NetworkHandler, Brameren.Obj
 
 	private void SendPing()
 	{
+		if (pingIndex >= PhotonNetwork.otherPlayers.Length)
+			pingIndex = 0;
+
 		if (pingIndex < PhotonNetwork.otherPlayers.Length)
 		{
 			var playerId = PhotonNetwork.otherPlayers[pingIndex].ID;
