@@ -830,7 +830,7 @@ internal class ThiefComparePiggy : IComparer<Thief> {
             }
         }
 
-        if(a.hasFootball)
+        if(a.hasFootball && !b.hasFootball)
         {
             if(bExitDist < aExitDist && bExitDist <= DANGER_ESCAPE_SQR_DIST)
             {
@@ -839,8 +839,13 @@ internal class ThiefComparePiggy : IComparer<Thief> {
 
             return -1;
         }
-        else if(b.hasFootball)
+        else if(b.hasFootball && !a.hasFootball)
         {
+            if(aExitDist < bExitDist && aExitDist <= DANGER_ESCAPE_SQR_DIST)
+            {
+                return -1;
+            }
+
             return 1;
         }
 
