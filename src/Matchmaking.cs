@@ -384,7 +384,7 @@ public class Matchmaking : MonoBehaviour, NetworkHandler
 
       response = DecodeResponse(recv);
 
-      if (response.again) {
+      if (response.again || !response.valid) {
         status = MatchmakingStatus.InitiatingMatch;
         return;
       }
