@@ -1,6 +1,7 @@
 using UnityEngine;
 using Brameren;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// This replaces CSV cell values with tuning data. Rows are keyed by their index columns joined
@@ -44,13 +45,13 @@ public class MetaCsvTuner : CsvTuner, ParseCsvModifier
     string fv = GetModifiedRecordValue(p);
     // An override is parsed with the type's Parse method. A malformed override throws instead of
     // falling back to dv.
-    v = (fv == null) ? p.value.ToFloat(p.token, dv) : float.Parse( fv );
+    v = (fv == null) ? p.value.ToFloat(p.token, dv) : float.Parse( fv, CultureInfo.InvariantCulture );
   }
 
   public void GetModifiedRecordValue(ParseCsv p, out double v, double dv)
   {
     string fv = GetModifiedRecordValue(p);
-    v = (fv == null) ? p.value.ToDouble(p.token, dv) : double.Parse( fv );
+    v = (fv == null) ? p.value.ToDouble(p.token, dv) : double.Parse( fv, CultureInfo.InvariantCulture );
   }
 
   public void GetModifiedRecordValue(ParseCsv p, out byte v, byte dv)
