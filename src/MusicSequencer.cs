@@ -15,6 +15,11 @@ public static class MusicSequencer
     private static double lastOutroEnd;
 
     /// <summary>
+    /// Sources handed a clip by Update since the last Stop.
+    /// </summary>
+    private static readonly List<AudioSource> startedSources = new List<AudioSource>();
+
+    /// <summary>
     /// Queues a cue of the tagged track and returns the seconds until it starts, or -1 if the track
     /// or clip is missing. With query set, it only computes the delay and leaves reqs unchanged.
     /// </summary>
@@ -120,6 +125,15 @@ public static class MusicSequencer
             }
         }
 
+        for (int i = 0, srcCount = startedSources.Count; i < srcCount; ++i)
+        {
+            if (startedSources[i] != null)
+            {
+                startedSources[i].SetScheduledEndTime(then);
+            }
+        }
+        startedSources.Clear();
+
         reqs.Clear();
     }
 
@@ -143,6 +157,10 @@ public static class MusicSequencer
             src.volume = req.track.volume * volume;
             src.clip = req.waveform.clip;
             src.PlayScheduled(req.schedTime);
+            if (!startedSources.Contains(src))
+            {
+                startedSources.Add(src);
+            }
 
             if (playing.source != null)
             {
