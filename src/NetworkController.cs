@@ -155,6 +155,9 @@ public class NetworkController : Photon.PunBehaviour
         if (mainIndex==-1)
         {
             Brameren.Debug.LogError("Could not locate main scene in load request");
+            stopwatch.Stop();
+            AudioController.FindOrLoad().SetSfxFade(1f,1f);
+            PhotonNetwork.isMessageQueueRunning = true;
             yield break;
         }
 
