@@ -208,6 +208,7 @@ public class Party {
 				throw new Exception("UpdateEquipped: " + _pending);
 
 			_pending = PendingAction.UpdateEquipped;
+			oldPersona = currentPersona;
 			_partyData.Execute(
 				"update equip",
 				(Json json) => {
