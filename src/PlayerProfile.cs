@@ -1671,11 +1671,6 @@ public class PlayerProfile : MonoBehaviour {
 			},
 			(error, recv, changes) =>
 			{
-				// Local clan state is cleared before the result is checked, so it is cleared
-				// whether or not disbanding succeeded.
-				this.ClearClanMembers();
-				this.SetClanID(string.Empty);
-
 				if (null != error)
 				{
 					Brameren.Debug.LogError(error);
@@ -1695,6 +1690,10 @@ public class PlayerProfile : MonoBehaviour {
 
 				if (string.IsNullOrEmpty(error))
 				{
+					// Local clan state is cleared only when disbanding succeeded.
+					this.ClearClanMembers();
+					this.SetClanID(string.Empty);
+
 					MetaAnalytics.OnDisbandClan(id);
 				}
 
@@ -1863,6 +1862,10 @@ public class PlayerProfile : MonoBehaviour {
 				if (false == string.IsNullOrEmpty(error))
 				{
 					Brameren.Debug.LogError(error);
+					if (null != cb)
+					{
+						cb.Invoke(error, recv);
+					}
 				}
 				else
 				{
@@ -2086,7 +2089,7 @@ public class PlayerProfile : MonoBehaviour {
 				break;
 			case "c":
 				ChallengeMessage specialMessage = new ChallengeMessage(ds);
-				if (this.ChallengeMessages.ContainsKey(specialMessage.Id))
+				if (this.ChallengeMessages.ContainsKey(specialMessage.Id) || this.SpecialChallengeMessages.ContainsKey(specialMessage.Id))
 				{
 					// Challenge messages whose text starts with a digit go to ChallengeMessages.
 					// All other challenge messages go to SpecialChallengeMessages.
@@ -2892,7 +2895,10 @@ public class PlayerProfile : MonoBehaviour {
 		if (false == foundMask)
 		{
 			int foundMaskIndex = this.FindFirstInventoryItem(Constants.ProductType.Mask, out item);
-			this.SetThiefMask(item);
+			if (-1 != foundMaskIndex)
+			{
+				this.SetThiefMask(item);
+			}
 		}
 
 		if (this.inventory.TryGetValue(this._avatarIndex, out item))
@@ -3441,7 +3447,7 @@ public class PlayerProfile : MonoBehaviour {
 	/// <returns></returns>
 	public string GetFormattedNameAndTitle(bool singleLine)
 	{
-		return GetFormattedNameAndTitle(this.nick, this.currentTitle.style, singleLine);
+		return GetFormattedNameAndTitle(this.nick, (null == this.currentTitle) ? null : this.currentTitle.style, singleLine);
 	}
 
 	public static void WriteJournal(System.IO.StreamWriter w, GameRole r, Constants.Commodity c, int cnt)
