@@ -93,7 +93,8 @@ public class ScreenFader : MonoBehaviour
 
             if (null != old)
             {
-                old.DiscardContents();
+                old.Release();
+                Destroy(old);
             }
 
             InitialiseCommandBuffer();
@@ -115,7 +116,8 @@ public class ScreenFader : MonoBehaviour
             _overlay.targetTexture = null;
         if (null != _renderTo)
         {
-            _renderTo.DiscardContents();
+            _renderTo.Release();
+            Destroy(_renderTo);
             _renderTo = null;
         }
     }
@@ -130,7 +132,11 @@ public class ScreenFader : MonoBehaviour
             yield return null;
 
             if (null != _renderTo)
+            {
+                _renderTo.Release();
+                Destroy(_renderTo);
                 _renderTo = null;
+            }
             InitialiseTarget(TargetTexture);
         }
         yield break;

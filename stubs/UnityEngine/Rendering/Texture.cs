@@ -42,6 +42,10 @@ namespace UnityEngine
 		{
 		}
 
+		public void Release()
+		{
+		}
+
 		public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
 		{
 			return new RenderTexture(width, height, depthBuffer);
