@@ -1006,7 +1006,7 @@ public class Scriptable : GameAgent, Signals {
 					if (x.token == ParseToken.Int && y.token == ParseToken.Int) {
 						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = (long) x.value != (long) y.value ? kZero : kOne });
 					} else {
-						cx.stack.Push(new ParseNode { token = ParseToken.Float, value = (x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value != (long) y.value : (long) x.value != (double) y.value) : (y.token == ParseToken.Int ? (double) x.value != (long) y.value : (double) x.value != (double) y.value)) ? kZero : kOne });
+						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = (x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value != (long) y.value : (long) x.value != (double) y.value) : (y.token == ParseToken.Int ? (double) x.value != (long) y.value : (double) x.value != (double) y.value)) ? kZero : kOne });
 					}
 					break;
 				case "<=":
@@ -1017,7 +1017,7 @@ public class Scriptable : GameAgent, Signals {
 					if (x.token == ParseToken.Int && y.token == ParseToken.Int) {
 						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = (long) x.value > (long) y.value ? kZero : kOne });
 					} else {
-						cx.stack.Push(new ParseNode { token = ParseToken.Float, value = !(x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value <= (long) y.value : (long) x.value <= (double) y.value) : (y.token == ParseToken.Int ? (double) x.value <= (long) y.value : (double) x.value <= (double) y.value)) ? kZero : kOne });
+						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = !(x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value <= (long) y.value : (long) x.value <= (double) y.value) : (y.token == ParseToken.Int ? (double) x.value <= (long) y.value : (double) x.value <= (double) y.value)) ? kZero : kOne });
 					}
 					break;
 				case ">=":
@@ -1028,7 +1028,7 @@ public class Scriptable : GameAgent, Signals {
 					if (x.token == ParseToken.Int && y.token == ParseToken.Int) {
 						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = (long) x.value < (long) y.value ? kZero : kOne });
 					} else {
-						cx.stack.Push(new ParseNode { token = ParseToken.Float, value = !(x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value >= (long) y.value : (long) x.value >= (double) y.value) : (y.token == ParseToken.Int ? (double) x.value >= (long) y.value : (double) x.value >= (double) y.value)) ? kZero : kOne });
+						cx.stack.Push(new ParseNode { token = ParseToken.Int, value = !(x.token == ParseToken.Int ? (y.token == ParseToken.Int ? (long) x.value >= (long) y.value : (long) x.value >= (double) y.value) : (y.token == ParseToken.Int ? (double) x.value >= (long) y.value : (double) x.value >= (double) y.value)) ? kZero : kOne });
 					}
 					break;
 				default:
