@@ -20,6 +20,8 @@ public class Shiner : MonoBehaviour
     private GameController gameController;
 
     private float timer;
+    // Whether the last occlusion check found geometry between camera and sniper.
+    private bool occluded;
 
     /** Minimum view alignment of shine. */
     public float shineDotMin = 0.92f;
@@ -118,10 +120,12 @@ public class Shiner : MonoBehaviour
 
                     // If bullet-blocking geometry lies between camera and sniper the shine is
                     // hidden until the next check.
-                    if (Physics.Raycast (ray, out hit, aimRayDir.magnitude, gameController.bulletLayers))
-                    {
-                        HideShine();
-                    }
+                    occluded = Physics.Raycast (ray, out hit, aimRayDir.magnitude, gameController.bulletLayers);
+                }
+
+                if (occluded)
+                {
+                    HideShine();
                 }
             }
             else
