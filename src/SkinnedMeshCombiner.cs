@@ -47,10 +47,9 @@ public class SkinnedMeshCombiner : MonoBehaviour {
 				bones.Add(bone);
 			}
 
-			// Renderers without a main texture add no rect, so the rect index in the UV loop no
-			// longer matches the renderer index.
-			if(smr.material.mainTexture != null)
-				textures.Add(smr.GetComponent<Renderer>().material.mainTexture as Texture2D);
+			// Renderers without a main texture add a 1x1 placeholder, so the rect index in the UV
+			// loop matches the renderer index.
+			textures.Add((smr.GetComponent<Renderer>().material.mainTexture as Texture2D) ?? new Texture2D(1, 1));
 		
 			//Copy all combine instances into one list...
 			CombineInstance ci = new CombineInstance();
