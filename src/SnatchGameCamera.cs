@@ -66,6 +66,7 @@ public class SnatchGameCamera : MonoBehaviour
         // Does nothing if there is neither a local thief nor a local sniper, and _gameCamera then
         // stays null.
         TakeGameCamera();
+        if (null == _gameCamera) return;
 
         _gameCamera.transform.position = txOrigin.position;
         _gameCamera.transform.rotation = txOrigin.rotation;        
