@@ -75,15 +75,19 @@ internal class ThiefCompareLowRank : IComparer<Thief>
 		if(a.rank <= b.rank)
 		{
 		    // Returns 1 (a after b) only when b is strictly closer to an exit than a and within
-		    // DANGER_ESCAPE_SQR_DIST; otherwise a goes first, even when both arguments are the
-		    // same thief.
+		    // DANGER_ESCAPE_SQR_DIST; equal ranks with neither thief escaping compare as 0,
+		    // otherwise a goes first.
+		    if(a.rank == b.rank && !((closestA < closestB) && (closestA <= DANGER_ESCAPE_SQR_DIST)) && !((closestB < closestA) && (closestB <= DANGER_ESCAPE_SQR_DIST)))
+		    {
+		        return 0;
+		    }
 		    return (closestB < closestA) && (closestB <= DANGER_ESCAPE_SQR_DIST) ? 1 : -1;
 		}
 		else
 		{
-			// a outranks b here, so the result is negated and the lower rank moves toward the
-			// front.
-			return a.rank.CompareTo(b.rank) * -1;
+			// a outranks b here, so a goes after b unless a is strictly closer to an exit and
+			// within DANGER_ESCAPE_SQR_DIST.
+			return (closestA < closestB) && (closestA <= DANGER_ESCAPE_SQR_DIST) ? -1 : 1;
 		}
     }
 }
@@ -120,14 +124,19 @@ internal class ThiefCompareHighRank : IComparer<Thief>
         if(a.rank >= b.rank)
         {
             // This mirrors the low-rank comparer. A thief of equal or higher rank keeps its place
-            // unless the other thief is closer to an exit and within the danger distance.
+            // unless the other thief is closer to an exit and within the danger distance; equal
+            // ranks with neither thief escaping compare as 0.
+            if(a.rank == b.rank && !((closestA < closestB) && (closestA <= DANGER_ESCAPE_SQR_DIST)) && !((closestB < closestA) && (closestB <= DANGER_ESCAPE_SQR_DIST)))
+            {
+                return 0;
+            }
             return (closestB < closestA) && (closestB <= DANGER_ESCAPE_SQR_DIST) ? 1 : -1;
         }
         else
         {
-            // a ranks below b here, and the plain CompareTo puts a after b. The higher rank
-            // therefore comes first.
-            return a.rank.CompareTo(b.rank);
+            // a ranks below b here, so a goes after b unless a is strictly closer to an exit
+            // and within the danger distance. The higher rank therefore comes first.
+            return (closestA < closestB) && (closestA <= DANGER_ESCAPE_SQR_DIST) ? -1 : 1;
         }
     }
 }
