@@ -99,6 +99,7 @@ public class Spline : MonoBehaviour
 			current += dist;
 		}
 		total = current;
+		if (!looping && result.Length > 0) result[result.Length - 1] = current;
 		return result;
 	}
 
@@ -108,8 +109,8 @@ public class Spline : MonoBehaviour
 
 		// get the interval
 		int size = times.Length, next, prev;
-		t %= wrapt;
-		for (next = 0; next < size && times[next] < t; next++) {}
+		if (t > wrapt) t %= wrapt;
+		for (next = 1; next < size && times[next] < t; next++) {}
 		if (next > 0 && next < size)
 		{
 			prev = next - 1;
