@@ -57,7 +57,9 @@ class SubButtonToggleBtn : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
                 thief.HandleTouch(0, TouchPhase.Ended, eventData.position);
             }
         } else if (activeSubButton != null) {
-            activeSubButton.OnClick();
+            if (activeSubButton.interactable) {
+                activeSubButton.OnClick();
+            }
             activeSubButton = null;
         }
         // Closes the ring and clears the press on every release.
