@@ -145,7 +145,7 @@ public class TalkyText : Text {
 				} else {
 					_timeout += _rate;
 					// get the substring up to the word starting at [_wordIndex]
-					int i = _wordIndices[_wordIndex];
+					int i = _wordIndices[Math.Min(_wordIndex, MAX_WORDS - 1)];
 					string substring = _internalTextUnchanged.Substring(0, i);
 					String s = _internalTextUnchanged.Substring(i, _internalTextUnchanged.Length-i);
 					
