@@ -33,7 +33,9 @@ public class Targetable : MonoBehaviour
 	protected void Update()
 	{
 		// Requires gameController to be set; OnEnable reads GameController.instance, which may be
-		// null.
+		// null, so it is read again here until it is available.
+		if ( this.gameController == null ) this.gameController = GameController.instance;
+		if ( this.gameController == null ) return;
 		if ( this.gameController.localSniper != null )
 		{
 			var sqrDist = (this.gameController.gameCamera.mainCamera.transform.position - this.transform.position).sqrMagnitude;
