@@ -798,7 +798,7 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 
 					this.characterRenderer.SetPropertyBlock(this._materialProperties);
 					this._bagComponent._renderer.SetPropertyBlock(this._materialProperties);
-					this.maskRenderer.SetPropertyBlock(this._maskMaterialProperties);
+					if (this.maskRenderer != null) { this.maskRenderer.SetPropertyBlock(this._maskMaterialProperties); }
 				}
 			}
 
@@ -1614,14 +1614,14 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 				hideLowerBody = true;
 				this._concealmentMask.y = 1f;
 				this._bagComponent._renderer.enabled = false;
-				this.maskRenderer.enabled = false;
+				if (this.maskRenderer != null) { this.maskRenderer.enabled = false; }
 			}
 			else
 			{
 				showLowerBody = true;
 				this._concealmentMask.y = 0f;
 				this._bagComponent._renderer.enabled = true;
-				this.maskRenderer.enabled = true;
+				if (this.maskRenderer != null) { this.maskRenderer.enabled = true; }
 			}
 		}
 		
@@ -2375,7 +2375,7 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 			if(this.isLocal)
 			{
 				this.controller.CancelAllEffects(false); // Ignore animation control
-				this.detonator.ClearCharges();
+				if (this.detonator != null) { this.detonator.ClearCharges(); }
 				
 				for (int i = 0, iC = this.gadgetWheel.slots.Length; i < iC; ++i)
 				{
@@ -2398,7 +2398,7 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 
 			this.characterRenderer.enabled = false;
 			this._bagComponent._renderer.enabled = false;
-			this.maskRenderer.enabled = false;
+			if (this.maskRenderer != null) { this.maskRenderer.enabled = false; }
 			
 			this.animator.enabled = false;
 			
@@ -2533,7 +2533,10 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 		// Frozen Variant's material needed immediately, ensure all variable non-const materials are loaded
 		this._frozenMaterial = this.gameController.FetchFrozenMaterial(this.characterRenderer.sharedMaterial.mainTexture);
 		this._frozenBagMaterial = this.gameController.FetchFrozenMaterial(this._bagComponent._renderer.sharedMaterial.mainTexture);
-		this._frozenMaskMaterial = this.gameController.FetchFrozenMaterial(this.maskRenderer.sharedMaterial.mainTexture);
+		if(null != this.maskRenderer)
+		{
+			this._frozenMaskMaterial = this.gameController.FetchFrozenMaterial(this.maskRenderer.sharedMaterial.mainTexture);
+		}
 		
 		// All materials renderered on switch when change detected
 		// These materials may be material that's shared, due to proper material sharing
@@ -2544,7 +2547,10 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 			this._stdBagMaterial = this.PrepareRenderer(this._bagComponent._renderer, this._materialProperties);
 		}
 		
-		this._stdMaskMaterial = this.PrepareRenderer(this.maskRenderer, this._maskMaterialProperties);
+		if(null != this.maskRenderer)
+		{
+			this._stdMaskMaterial = this.PrepareRenderer(this.maskRenderer, this._maskMaterialProperties);
+		}
 	}
 	
 
@@ -2566,8 +2572,11 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 				r.material = this._stdBagMaterial;
 				r.gameObject.layer = defaultThiefLayer;
 			}
-			this.maskRenderer.material = this._stdMaskMaterial;
-			this.maskRenderer.gameObject.layer = defaultThiefLayer;
+			if(null != this.maskRenderer)
+			{
+				this.maskRenderer.material = this._stdMaskMaterial;
+				this.maskRenderer.gameObject.layer = defaultThiefLayer;
+			}
 			
 			this.UpdateCharacterRenderer();
 		}
@@ -2631,8 +2640,11 @@ public partial class Thief : Pawn, GadgetAgent, Signals, Movable
 			this._bagComponent._renderer.gameObject.layer = layer;
 		}
 		
-		this.SwitchMaskMaterial(maskShader);
-		this.maskRenderer.gameObject.layer = layer;
+		if(null != this.maskRenderer)
+		{
+			this.SwitchMaskMaterial(maskShader);
+			this.maskRenderer.gameObject.layer = layer;
+		}
 		
 		this.UpdateCharacterRenderer();
 	}
