@@ -248,8 +248,8 @@ public class ThiefBot : ThiefController
                 // second match it is 0.5 at 55 seconds of play.
                 timePressure = Mathf.Clamp01(GameController.instance.gamePlayTimer / (GameController.parameters.duration - TIME_PRESSURE_MIN_MARGIN));
 
-                // If no exit is active, closestExitDist stays at float.MaxValue, the walk time is
-                // huge and the distance term falls to 0, leaving only the clock-based pressure.
+                // If no exit is active, closestExitDist stays at float.MaxValue and the distance
+                // term is skipped, leaving only the clock-based pressure.
                 if (coverPoint != null)
                 {
                     // find the closest exit
@@ -278,7 +278,7 @@ public class ThiefBot : ThiefController
                     float distTimePressure = 1.0f - Mathf.Clamp01(timeLeft / timeToWalk);
                     // The larger of the clock-based and distance-based pressure wins, before both
                     // are shaped by the curve below.
-                    timePressure = Mathf.Max(distTimePressure, timePressure);
+                    if (closestExitDist < float.MaxValue) timePressure = Mathf.Max(distTimePressure, timePressure);
                 }
 
                 // The curve exponent is 1 / log10(1.4), about 6.84, so pressure stays near zero
@@ -657,7 +657,7 @@ public class ThiefBot : ThiefController
                         }
                     }
 
-                    if (thief.isInPanic)
+                    if (thief.isInPanic && closestDist != 0.0f)
                     {
                         // With no active exit closestDist stays at float.MaxValue and this term is
                         // almost zero.
@@ -1091,7 +1091,7 @@ public class ThiefBot : ThiefController
                         // Sprinting is damped when the bot is not facing its cover and when a trap
                         // lies straight ahead; a negative facing value makes the weight negative,
                         // so no sprint.
-                        shouldSprint *= facingCoverDOT * (1.0f - nearbyTrapDOT) * def.sprintAggression;
+                        shouldSprint *= facingCoverDOT * (1.0f - (nearbyTrap != null ? nearbyTrapDOT : 0.0f)) * def.sprintAggression;
                     }
 
                     // Dodging is possible only while moving and after its cooldown; the sniper's
