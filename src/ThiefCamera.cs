@@ -26,7 +26,7 @@ class ThiefCamera : MonoBehaviour
 	// mouse control
 	private Vector2 _lookRotation;
 	private readonly float lookAmountX = 30.0f;
-	private readonly float lookAmountY;
+	private float lookAmountY;
 	private float _currentTurningRate;
 	private const float _gameUnfaded = 1f;
 	private const float _gameFaded = 0f;
@@ -90,12 +90,13 @@ class ThiefCamera : MonoBehaviour
 	private CameraTweakVolume _spectatorTweakVolume;
 
 	/// <summary>
-	/// The vertical look scale is set from the screen aspect at construction, e.g. 30 * 1920/1080 ≈
+	/// The vertical look scale is set from the screen aspect in Start, e.g. 30 * 1920/1080 ≈
 	/// 53.3.
 	/// </summary>
-	private ThiefCamera() { lookAmountY = lookAmountX * Screen.width / Screen.height; }
+	private ThiefCamera() { }
 	void Start()
     {
+		lookAmountY = lookAmountX * Screen.width / Screen.height;
 		SetPitchLimits();
         _currentTurningRate = lookRate;
         targetFOV = FOV;
@@ -875,9 +876,10 @@ class ThiefCamera : MonoBehaviour
 			LookAtDir(_lookDirection, turningRate, 0.0f);
 		}
 
-		// The FOV eases toward its target at FOV_SPEED per second; this method only sets targetFOV
-		// and does not push it to the camera.
+		// The FOV eases toward its target at FOV_SPEED per second; this method sets targetFOV
+		// and pushes it to the camera.
 		targetFOV = Mathf.Lerp(targetFOV, targetFieldOfView, FOV_SPEED * Time.deltaTime);
+		UpdateFieldOfView();
 	}
 
 	private void FlattenRotation()
