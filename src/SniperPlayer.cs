@@ -550,7 +550,7 @@ public class SniperPlayer : Shooter, Touchable
 					}
 				}
 			}
-		} else if (touch == TouchPhase.Ended) {
+		} else if (touch == TouchPhase.Ended || touch == TouchPhase.Canceled) {
 			if (_zoomFinger == fingerID)
 			{
 				_zoomFinger = -1;

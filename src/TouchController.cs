@@ -55,6 +55,7 @@ public static class TouchController
                     }
                     break;
                 case TouchPhase.Ended:
+                case TouchPhase.Canceled:
                     {
                         if ((state.mask & (1 << t.fingerId)) != 0)
                         {
