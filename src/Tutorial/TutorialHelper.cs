@@ -214,7 +214,7 @@ namespace Tutorial
 				default: ret = true; break;
 			}
 			
-			if (takeTapAndIndicatorFromButton)
+			if (takeTapAndIndicatorFromButton && tapButton != null)
 			{
 				// Tap area and pointer both use the button's own rect and its nearest parent
 				// canvas.
