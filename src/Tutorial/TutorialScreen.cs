@@ -331,8 +331,9 @@ namespace Tutorial {
 		}
 
 		/// <summary>
-		/// Wraps the steps so the blockers, pointer and runningSequence reset on every exit of the
-		/// steps, including early yield breaks.
+		/// Wraps the steps so the blockers, pointer and runningSequence reset when the sequence that
+		/// holds the screen ends, including early yield breaks; a sequence that never held it only
+		/// lifts blockAll, and only when no other sequence runs.
 		/// </summary>
 		IEnumerator RunSequence(TutorialHelper helper)
 		{
@@ -341,6 +342,12 @@ namespace Tutorial {
 				yield return steps.Current;
 			}
 
+			if (!ReferenceEquals(runningSequence, helper)) {
+				if (runningSequence == null) {
+					BlockAll(false);
+				}
+				yield break;
+			}
 			UIHelpers.SetWidth(blockLeft, 0);
 			UIHelpers.SetWidth(blockRight, 0);
 			UIHelpers.SetHeight(blockBottom, 0);
