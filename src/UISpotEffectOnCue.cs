@@ -87,6 +87,10 @@ public class UISpotEffectOnCue : MonoBehaviour
 	{
 		if ((UnityEngine.Random.value <= chance) && (audio != null))
 		{
+			if (cookie != -1)
+			{
+				audio.Stop(cookie);
+			}
 			cookie = audio.PlayDub(foley);
 
 			// Only looping sounds keep the cookie, so OnDisable can stop them.
