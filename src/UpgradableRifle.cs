@@ -318,6 +318,7 @@ public class UpgradableRifle : Constants.Commodity, Constants.ConstantsDef
         // A base key that is absent leaves its slot index at 0, so that stat reads whatever value
         // sits in slot 0.
         ResetStats();
+        dirty = true;
     }
 
     public UpgradableRifle Clone()
@@ -392,7 +393,13 @@ public class UpgradableRifle : Constants.Commodity, Constants.ConstantsDef
 	public void RemoveMod(RifleMod mod)
 	{
 		// Removes only the first equal entry; a duplicate stays active.
-		activeMods.Remove(mod);
+		int index = activeMods.IndexOf(mod);
+		if (index >= 0) {
+			if (index >= activeMods.Count - numTransientMods) {
+				numTransientMods--;
+			}
+			activeMods.RemoveAt(index);
+		}
 		dirty = true;
 	}
 
