@@ -1495,12 +1495,12 @@ namespace DALBEVEL
 
 		public void ShowScoring()
 		{
-			// Sniper scoring is used unless this player holds the recorded sniper rewards. Missing
-			// sniper rewards also count as sniper.
-			bool useSniper = (lastRoundData.sniperRewards == null || lastRoundData.sniperRewards.playerId != PlayerProfile.instance.publicID);
+			// Thief scoring is shown unless this player holds the recorded sniper rewards. Missing
+			// sniper rewards also count as thief.
+			bool thiefView = (lastRoundData.sniperRewards == null || lastRoundData.sniperRewards.playerId != PlayerProfile.instance.publicID);
 			_animator.SetBool("showInfo", true);
 			_animator.SetBool("seasonDone", true);
-			seasonScoring.Show(useSniper, () => {
+			seasonScoring.Show(thiefView, () => {
 				_animator.SetBool("showInfo", false);
 			});
 		}
