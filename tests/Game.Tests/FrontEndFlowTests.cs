@@ -102,7 +102,10 @@ namespace Game.Tests {
 			Assert.True(cameraman.isMoving);
 			Host.Step();
 			Assert.InRange(cameraman.transform.position.x, 0.001f, 3.999f);
-			Until(() => !cameraman.isMoving);
+			// The move lasts its move time: still under way a few frames before it, done just after.
+			Host.Run(12);
+			Assert.True(cameraman.isMoving);
+			Until(() => !cameraman.isMoving, 3);
 			Assert.Equal(shot.transform.position, cameraman.transform.position);
 			Assert.Equal(40f, cameraman.ownedCamera.fieldOfView);
 
@@ -317,6 +320,21 @@ namespace Game.Tests {
 			Assert.Equal(40, Convert.ToInt32(claimed.Parameters["xpChange"]));
 		}
 
+		// After a thief round whose rewards hold no entry for the player's seat, the end of round
+		// still presents its results.
+		[Fact]
+		public void EndOfRoundPresentsAThiefRoundWithNoRewardForThePlayer() {
+			Start("", false);
+			server.held.Add("resolve eor");
+			GamePlayer.players = new List<GamePlayer> { new GamePlayer(MatchPersona.GetLocalPersona(GameRole.Thief), 0, GamePlayerWho.You) { endState = GamePlayerEndState.Escaped } };
+			var director = Boot(new Dictionary<string, Action<GameObject>> { { "end_of_round", Builds<EOR>(e => e._thieves = new[] { Wire(Child<EORThief>(e.transform, "thief")) }) } }, "", Noteable.PlayedThiefRound, true);
+			var eor = director.Reach<EOR>("_endOfRound");
+			Until(() => server.Last("resolve eor") != null, 20);
+			server.Answer("resolve eor", "{\"_custom\":{\"thiefRewards\":[{\"playerId\":\"1001\",\"index\":1}]}}");
+			Until(() => eor.GetComponent<Animator>().GetBool("loaded"));
+			Assert.True(Host.Exceptions.Count == 0, Trace());
+		}
+
 		/// <summary>
 		/// The tutorial overlay as the core scene holds it; it wakes once and is put away.
 		/// </summary>
@@ -439,6 +457,15 @@ namespace Game.Tests {
 			Host.Run(3);
 			Assert.True(cleared);
 			Assert.Null(server.Last("clear tutorial gate"));
+
+			// A helper shown while skipped (one meant to take its tap area from a button it has
+			// not got) is only switched on, and leaves no input blocked.
+			var screen = StartTutorialScreen();
+			var helper = Helper(new GameObject("inbox").transform, TutorialGate.InboxTutorialComplete, TutorialEvent.INBOX_READY, null);
+			helper.takeTapAndIndicatorFromButton = true;
+			TutorialScreen.Show(helper);
+			Assert.True(helper.gameObject.activeSelf);
+			Assert.False(screen.IsInputBlocked());
 		}
 
 		// Job 28: the Director is the front end's ad service; with no ad network an engagement

@@ -66,6 +66,15 @@ namespace Game.Tests {
 			var reward = screen.RewardContainer.transform.GetChild(0).GetComponent<RewardPanel>();
 			Assert.Same(screen.RewardPanelPrefab._cashSprite, reward._icon.sprite);
 
+			// Left and shown again, the screen has nothing selected and no claim button.
+			server.held.Clear();
+			director.OnClickBack();
+			director.Reach<UiScreen>("_enterVault");
+			director.currentScreen.eventListener.OnEvent(Noteable.Achievements);
+			Assert.Same(screen, director.Reach<Achievements>("_achievements"));
+			Assert.False(screen.ClaimButton.activeSelf);
+			played._button.onClick.Invoke();
+
 			screen.OnClaimClicked();
 			Until(() => server.Last("claim items") != null, 10);
 			Assert.Contains("\"messageId\":7", server.Last("claim items"));
@@ -415,6 +424,29 @@ namespace Game.Tests {
 			Assert.Contains("\"clanID\":\"c9\"", server.Last("check full"));
 		}
 
+		// The clan's leader: a disband the server refuses leaves the player in the clan and takes
+		// the spinner down; accepting changes with the minimum level field emptied still sends them.
+		[Fact]
+		public void ClanLeaderDisbandsAndEditsTheClan() {
+			var profile = Start(",\"clan\":{\"id\":\"c9\"}");
+			server.Push("{\"id\":\"gu3sync\",\"index\":-1,\"payload\":{\"uid\":\"c9\",\"profile\":{\"leader\":\"1001\"},\"member_1001\":{\"banned\":0}}}");
+			Until(() => profile.inClan);
+			var screen = Screen<ClanInspect>();
+			var spinner = Core.instance._spinner;
+			server.held.Add("disband clan");
+			screen.OnDisbandClan();
+			Core.instance._modalSmall._buttonAccept.onClick.Invoke();
+			Until(() => server.Last("disband clan") != null && spinner.isShowing);
+			server.Answer("disband clan", "{}", "not allowed");
+			Until(() => !spinner.isShowing);
+			Assert.Equal("c9", profile.clanID);
+
+			screen.OnManageClan();
+			screen.clanMinLevelInput.text = "";
+			screen.OnAcceptChanges();
+			Until(() => server.Last("change info") != null && !spinner.isShowing);
+		}
+
 		// Job 19: the clan chat joins the clan's channel on the switchboard; a message posted there
 		// comes back from the channel and shows in the chat's bubbles as the player's own. Once the
 		// chat is left, nothing more is posted or shown.
@@ -432,11 +464,14 @@ namespace Game.Tests {
 			chat.JoinChat();
 			Until(() => ChatView._chatChannel.Subscribed, 30);
 			Assert.Equal("clan_" + profile.clanID, ChatView._chatChannel.Channel);
+			// Joined again while in the channel (the clan room shown again), a post shows once.
+			chat.JoinChat();
 			chat.PostChatMessage("hello");
 			var last = chat._chatView.bubblePool[1];
 			Until(() => last.gameObject.activeSelf, 30);
 			Assert.True(last.RightSide.activeSelf);
 			Assert.Contains("hello", last.RightMessage.text);
+			Host.Run(5);
 			Assert.False(chat._chatView.bubblePool[0].gameObject.activeSelf);
 
 			chat.LeaveChat();

@@ -208,6 +208,12 @@ namespace Game.Tests {
 			Assert.Contains("\"tokenId\":\"token_bronze\"", server.Last("play gacha"));
 			Assert.True(director._gachaBriefcase._apparatus.activeSelf);
 
+			// A reply without prizes fails the spin: once the store's animation is back at idle the
+			// screen fades back in, and spin (tapped until the store takes it) reaches the server again.
+			server.Answer("play gacha", "{\"_custom\":{}}");
+			gacha.OnReturnToIdle();
+			Until(() => { gacha.OnClickPurchase(); return server.Count("play gacha") == 2; }, 150);
+
 			server.Answer("play gacha", "{\"_custom\":{\"rewards\":{\"b_mask_2\":{\"count\":2}}}}");
 			Until(() => DDNA.Instance.RecordedEvents.Exists(e => e.Name == "gachaDone"), 20);
 			var done = DDNA.Instance.RecordedEvents.FindLast(e => e.Name == "gachaDone");

@@ -249,18 +249,19 @@ namespace Game.Tests {
 				b.selfToggleGroup = buttons;
 		}
 
-		static string Persona(string uid, GameRole role, int idx, string gear, string aiDef, string gadgets = "") {
+		static string Persona(string uid, GameRole role, int idx, string gear, string aiDef, string gadgets = "", string mask = "mask_1") {
 			return "{\"uid\":\"" + uid + "\",\"name\":\"" + uid + "\",\"kuki\":0,\"role\":" + (int)role + ",\"ai\":1,\"aiDef\":\"" + aiDef +
-				"\",\"idx\":" + idx + ",\"avtr\":\"avatar_rook\",\"mask\":\"mask_1\",\"gear\":\"" + gear + "\",\"heal\":100,\"stam\":100," +
+				"\",\"idx\":" + idx + ",\"avtr\":\"avatar_rook\",\"mask\":\"" + mask + "\",\"gear\":\"" + gear + "\",\"heal\":100,\"stam\":100," +
 				"\"adln\":100,\"mony\":1000,\"tghns\":0.5" + gadgets + "}";
 		}
 
 		/// <summary>
 		/// The signed-in player asks for a match in this role; the server answers with the player
-		/// and bots in the other seats (sniperGadgets: the bot sniper's gadget fields); the match's
-		/// scenes load and the match controller plays the intro until play begins.
+		/// and bots in the other seats (sniperGadgets: the bot sniper's gadget fields, botMask: the
+		/// thief bots' mask); the match's scenes load and the match controller plays the intro until
+		/// play begins.
 		/// </summary>
-		internal static GameController Play(GameRole role, string sniperGadgets = "") {
+		internal static GameController Play(GameRole role, string sniperGadgets = "", string botMask = "mask_1") {
 			RegisterAssets();
 			foreach (var map in Constants.Maps)
 				Host.RegisterScene(map.SceneFile, BuildLevel);
@@ -280,7 +281,7 @@ namespace Game.Tests {
 			string me = request.Substring(request.IndexOf("\"payload\":{") + 11);
 			var personas = new List<string> { "{\"uid\":\"1001\",\"idx\":0," + me.Substring(0, me.Length - 1) };
 			for (int i = 1; i < 4; i++)
-				personas.Add(Persona("bot" + i, GameRole.Thief, role == GameRole.Thief ? i : i - 1, "bag_basic", "thief_pro"));
+				personas.Add(Persona("bot" + i, GameRole.Thief, role == GameRole.Thief ? i : i - 1, "bag_basic", "thief_pro", "", botMask));
 			if (role == GameRole.Thief)
 				personas.Add(Persona("bot4", GameRole.Sniper, -1, "rifle_basic", "sniper_pro", sniperGadgets));
 			else
@@ -409,11 +410,12 @@ namespace Game.Tests {
 
 		// Job 24: bots fill the other seats: the thief bots run from cover to cover to the exit
 		// and escape with their bags' money; the sniper bot, with no thief in its sights, looks
-		// over the covers and squeezes its scope, which puts the scope's mod on its rifle.
+		// over the covers and squeezes its scope, which puts the scope's mod on its rifle. The bots
+		// wear a mask this client's tables lack, so they go without one.
 		[Fact]
 		public void BotThievesRunToTheExitWhileTheSniperBotWatchesAndScopes() {
 			Services.SignIn();
-			var gc = Match.Play(GameRole.Thief, ",\"gid0\":\"gadget_scope\",\"gdc0\":2");
+			var gc = Match.Play(GameRole.Thief, ",\"gid0\":\"gadget_scope\",\"gdc0\":2", "mask_2");
 			var sniper = Assert.IsType<SniperBot>(gc.sniper);
 			var bots = gc.thieves.FindAll(t => t.controller is ThiefBot);
 			Assert.Equal(3, bots.Count);

@@ -104,9 +104,9 @@ namespace Game.Tests {
 			Assert.Equal("levelLoaded", DDNA.Instance.RecordedEvents[DDNA.Instance.RecordedEvents.Count - 1].Name);
 		}
 
-		// A party's request names the party. A reply with an error, or one that says to try again,
-		// sends the request again; a cancel is sent again until the server takes it, and a match
-		// found before the cancel went through is dropped.
+		// A party's request names the party. A reply with an error, one that says to try again, or
+		// one with any other error code sends the request again; a cancel is sent again until the
+		// server takes it, and a match found before the cancel went through is dropped.
 		[Fact]
 		public void FailedRequestsAreSentAgainAndACancelIsRetriedUntilTheServerTakesIt() {
 			var mm = StartMatchmaking(new List<string>());
@@ -120,6 +120,8 @@ namespace Game.Tests {
 			Services.Until(() => server.Count("mm") == 2, 5);
 			server.Answer("mm", "{\"mm\":{\"errCode\":\"EAGAIN\"}}");
 			Services.Until(() => server.Count("mm") == 3, 5);
+			server.Answer("mm", "{\"mm\":{\"errCode\":\"EVERSION\"}}");
+			Services.Until(() => server.Count("mm") == 4, 5);
 			Assert.Equal(MatchmakingStatus.WaitingForMatch, mm.status);
 
 			mm.Cancel();
@@ -436,6 +438,18 @@ namespace Game.Tests {
 
 			var reported = events.GetRange(before, events.Count - before).ConvertAll(e => e.Name + " " + e.Parameters["log"]);
 			Assert.Equal(new[] { "clientError boom", "clientError bang" }, reported);
+		}
+
+		// A script that compares fractions can count with the answer.
+		[Fact]
+		public void AScriptCountsWithTheAnswerOfComparingFractions() {
+			Host.Reset();
+			var go = new GameObject("script");
+			go.SetActive(false);
+			var script = go.AddComponent<Scriptable>();
+			script.script = "a: 1.5 <= 2.5 b: a + 1";
+			go.SetActive(true);
+			Assert.Equal(2L, script.vars["b"].value);
 		}
 	}
 }

@@ -70,6 +70,25 @@ namespace Game.Tests {
 			}
 		}
 
+		// A session the server refuses while the socket stays open is asked for again on a new
+		// connection, and a request queued meanwhile goes out once the session is given.
+		[Fact]
+		public void ARefusedSessionIsAskedForAgainOnANewConnection() {
+			Host.Reset();
+			var server = new TestServer();
+			var services = new GameObject("services");
+			services.SetActive(false);
+			var messenger = services.AddComponent<ServerMessenger>();
+			messenger.SetConnection(server);
+			services.SetActive(true);
+			messenger.Send("gu3echo", (Json)null, (e, p) => { });
+			Assert.True(RunUntil(() => server.Last("gu3session") != null));
+			server.Answer("gu3session", "{}", "busy");
+			Assert.True(RunUntil(() => server.Count("gu3session") == 2));
+			server.Answer("gu3session", "{}");
+			Assert.True(RunUntil(() => messenger.connected && server.Last("gu3echo") != null));
+		}
+
 		// The messenger hands a reply to the callback of the request with its index, with the
 		// reply's error and payload (escaped text and numbers read back as sent), and takes the
 		// server's clock from it; keys may come in any order.
