@@ -1,4 +1,4 @@
-// Stand-in for the Google Play Games plugin's data types that the first commit's interfaces and
+// Stand-in for the Google Play Games plugin's data types that the project's interfaces and
 // delegates name (players' stats, events, nearby endpoints, turn-based matches, invitations, the
 // native platform configuration). Nothing here reads them or hands one out, so they carry no members.
 namespace GooglePlayGames.BasicApi

@@ -25,7 +25,7 @@ namespace Game.Tests {
 			return lookup;
 		}
 
-		// Job 5: the game data object loads the text and the tables from the shipped CSVs: every
+		// The game data object loads the text and the tables from the shipped CSVs: every
 		// column is known and every id a row names is found (nothing logged); gadget rows become
 		// the class their row names; the tables link to each other; a label looks its text up,
 		// and a description is filled from the loaded stats.
@@ -101,7 +101,7 @@ namespace Game.Tests {
 			Assert.Equal(2500, stats.capacity);
 		}
 
-		// Job 6: the signed-in player's profile holds the level from its experience, the owned and
+		// The signed-in player's profile holds the level from its experience, the owned and
 		// equipped gear with the mods' stats combined over the base ones; equipping another bag or
 		// rifle from the store changes the match persona and tells the server and analytics; an
 		// item the server names but the tables don't know stays out of the inventory.

@@ -14,7 +14,7 @@ namespace Game.Tests {
 	/// <summary>The boot, the front end's flow, sign-in, round end, tutorial, ads, notifications, dev tools.</summary>
 	[Collection("Host")]
 	public class FrontEndFlowTests {
-		// Job 1: the boot, as the start runs it on the game-server stand-in and its data: it waits
+		// The boot, as the start runs it on the game-server stand-in and its data: it waits
 		// for storage, needs no expansion download off Android, goes on to the bank scene, and the
 		// Director finishes the boot in the title state, with the tuning in the tables and a new
 		// player's starting profile; the boot's next lines, a second on, raise nothing.
@@ -48,7 +48,7 @@ namespace Game.Tests {
 			}
 		}
 
-		// Job 2: a screen's note or an action moves the flow on; the states that can be returned
+		// A screen's note or an action moves the flow on; the states that can be returned
 		// to stack up (repeats and the ones between them do not), and back returns through them.
 		[Fact]
 		public void FlowStackAndBack() {
@@ -78,7 +78,7 @@ namespace Game.Tests {
 			Assert.Same(defs._enterVault, director.feState);
 		}
 
-		// Job 2: the video camera eases onto a shot over the definitions' move time, and fades
+		// The video camera eases onto a shot over the definitions' move time, and fades
 		// through its composition material.
 		[Fact]
 		public void CameramanMovesOntoTheShotAndFades() {
@@ -115,7 +115,7 @@ namespace Game.Tests {
 			Assert.False(cameraman.isFaded);
 		}
 
-		// Job 2: modal requests queue behind the dialog on show; a dismissed request never shows,
+		// Modal requests queue behind the dialog on show; a dismissed request never shows,
 		// and when the dialog frees the newest request still waiting comes up.
 		[Fact]
 		public void ModalRequestsWaitForTheDialog() {
@@ -143,7 +143,7 @@ namespace Game.Tests {
 			Assert.Equal("two", core._modal._message.text);
 		}
 
-		// Job 2: a modal that waits on the server brings the spinner up with it. The spinner
+		// A modal that waits on the server brings the spinner up with it. The spinner
 		// counts its holders: it stays while one is left and goes with the last.
 		[Fact]
 		public void WaitingModalHoldsTheSpinnerWithOtherHolders() {
@@ -170,7 +170,7 @@ namespace Game.Tests {
 			Assert.All(core._spinner._variations, v => Assert.False(v.activeSelf));
 		}
 
-		// Job 2: the core's sprite cache: a sprite is loaded from the resources once and handed out
+		// The core's sprite cache: a sprite is loaded from the resources once and handed out
 		// at once after; a sprite the resources lack is handed out as null and not kept.
 		[Fact]
 		public void SpritesAreLoadedOnceAndMissingOnesAreNotKept() {
@@ -195,7 +195,7 @@ namespace Game.Tests {
 			Assert.False(answered);
 		}
 
-		// Job 4: the nickname sign-in renames the player on the server. A refused name keeps the
+		// The nickname sign-in renames the player on the server. A refused name keeps the
 		// screen with the sign-in button back; once the server takes the name the screen hides and
 		// reports SignedIn to the Director.
 		[Fact]
@@ -229,7 +229,7 @@ namespace Game.Tests {
 			Assert.Contains(Noteable.SignedIn, notes);
 		}
 
-		// Job 4: after sign-in the player is prompted to open the vault door after a while idle,
+		// After sign-in the player is prompted to open the vault door after a while idle,
 		// then the door is forced open.
 		[Fact]
 		public void PostSignInPromptsThenForcesTheVaultDoor() {
@@ -246,7 +246,7 @@ namespace Game.Tests {
 			Assert.False(animator.GetBool("show"));
 		}
 
-		// Job 4: Facebook and Google Play sign-in find no account: the Facebook login ends
+		// Facebook and Google Play sign-in find no account: the Facebook login ends
 		// cancelled, reports its error and tells the server nothing; Google Play leaves the
 		// profile to sync under its own id and registers no account.
 		[Fact]
@@ -269,7 +269,7 @@ namespace Game.Tests {
 			Assert.Null(server.Last("gu3gpslogin"));
 		}
 
-		// Job 4: a disabled account boots into the disabled screen, whose links open the terms and
+		// A disabled account boots into the disabled screen, whose links open the terms and
 		// the privacy policy; its help button, with no mail app here, says so.
 		[Fact]
 		public void DisabledAccountBootsIntoItsScreen() {
@@ -288,7 +288,7 @@ namespace Game.Tests {
 			Assert.Equal(TextBible.instance.GetText("general_text", "EMAIL_NOT_ENABLED"), Core.instance._modal._message.text);
 		}
 
-		// Job 25: after a round the front end boots into the end of round, which resolves the
+		// After a round the front end boots into the end of round, which resolves the
 		// round's players with the server; a player who quit goes straight on to the vault with
 		// the round's results handed on.
 		[Fact]
@@ -361,7 +361,7 @@ namespace Game.Tests {
 			return helper;
 		}
 
-		// Job 26: a helper fires on its event, the overlay waits for the tap on the helper's
+		// A helper fires on its event, the overlay waits for the tap on the helper's
 		// button, and the tap clears the helper's gate on the server; the helper fires no more.
 		[Fact]
 		public void TutorialHelperRunsUntilItsButtonClearsTheGate() {
@@ -396,7 +396,7 @@ namespace Game.Tests {
 			Assert.False(TutorialScreen.IsRunningScreen());
 		}
 
-		// Job 26: a helper that waits for its popup's speech holds the tap until Mr Thumb has
+		// A helper that waits for its popup's speech holds the tap until Mr Thumb has
 		// said the text (the talky text's finish event wired to the popup, as the editor wires
 		// it); its object shows hilighted on the overlay, placed through the canvases' cameras;
 		// back while it runs offers the skip and leaves the screen where it is.
@@ -439,7 +439,7 @@ namespace Game.Tests {
 			Until(() => !TutorialScreen.IsRunningScreen(), 10);
 		}
 
-		// Job 26: the skip gate counts every step as cleared and switches the tutorial off, but an
+		// The skip gate counts every step as cleared and switches the tutorial off, but an
 		// always-trigger gate is never cleared, and clearing it asks nothing of the server.
 		[Fact]
 		public void SkippedTutorialClearsEveryGateButAlwaysTrigger() {
@@ -468,7 +468,7 @@ namespace Game.Tests {
 			Assert.False(screen.IsInputBlocked());
 		}
 
-		// Job 28: the Director is the front end's ad service; with no ad network an engagement
+		// The Director is the front end's ad service; with no ad network an engagement
 		// brings no ad, and showing one reports the failure to the listener.
 		[Fact]
 		public void RewardedAdWithoutANetworkFails() {
@@ -493,7 +493,7 @@ namespace Game.Tests {
 			Meta.AddTextureToCache(url, new Texture2D(width, 2), Meta.NeverExpireCache);
 		}
 
-		// Job 28: the main screen's promo banner takes the active house ads of its folder; a cached
+		// The main screen's promo banner takes the active house ads of its folder; a cached
 		// image shows at once, the carousel moves on after its time, and a click hands on the ad's
 		// screen action and counts the ad as seen.
 		[Fact]
@@ -527,7 +527,7 @@ namespace Game.Tests {
 			Until(() => core.promoBannerData.adIndex == 0, 5);
 		}
 
-		// Job 29: queued notifications come up one panel at a time; those without a panel (level
+		// Queued notifications come up one panel at a time; those without a panel (level
 		// and rank changes) only go to the chat ticker; a panel takes itself down after its time
 		// and the next one follows.
 		[Fact]
@@ -552,7 +552,7 @@ namespace Game.Tests {
 			Assert.Equal("Challenge", Assert.Single(panels).Title.text);
 		}
 
-		// Job 30: the dev options' test end of round opens the test screen, whose rows become the
+		// The dev options' test end of round opens the test screen, whose rows become the
 		// round's players for the end-of-round screen.
 		[Fact]
 		public void DevTestEndOfRoundHandsItsPlayersOn() {
@@ -577,7 +577,7 @@ namespace Game.Tests {
 			Until(() => director.feState == director._feDefinition._endOfRound);
 		}
 
-		// Job 30: the dev options skip the current challenge: the server completes it and sends
+		// The dev options skip the current challenge: the server completes it and sends
 		// its completion message, which is then claimed.
 		[Fact]
 		public void DevOptionsSkipAChallenge() {
@@ -595,7 +595,7 @@ namespace Game.Tests {
 			return new MatchPersona { publicID = id, name = name, role = role, ai = ai };
 		}
 
-		// Job 21 (kept here from the front end's tests): the lobby's seating plan seats party
+		// The lobby's seating plan seats party
 		// members as they join and the rest as matchmaking reports them: the local thief always in
 		// seat 1, others in seats 0, 3, 2, a bot by name, the sniper in none. A seat freed by a
 		// leaving member goes to the next arrival, and humans missing from the final list are

@@ -30,7 +30,7 @@ namespace Game.Tests {
 			return Wire(panel);
 		}
 
-		// Job 12: opening the achievements notifies the unlocks the server reports; a completed
+		// Opening the achievements notifies the unlocks the server reports; a completed
 		// achievement waits with its reward message; claiming it sends the message's claim and the
 		// claim button goes.
 		[Fact]
@@ -95,7 +95,7 @@ namespace Game.Tests {
 			return "{\"_custom\":{\"offset\":" + offset + ",\"users\":[" + string.Join(",", profiles) + "],\"rankings\":[" + string.Join(",", rows) + "]}}";
 		}
 
-		// Job 13: the leaderboards open on a table the server ranks: the table's rows show the
+		// The leaderboards open on a table the server ranks: the table's rows show the
 		// players by position; a table the server fails to send shows no rows.
 		[Fact]
 		public void LeaderboardShowsTheServersRanking() {
@@ -141,7 +141,7 @@ namespace Game.Tests {
 			Until(() => Constants.bets != null, 400);
 		}
 
-		// Job 13: the running event's info names the event and its rewards, and its leaderboard
+		// The running event's info names the event and its rewards, and its leaderboard
 		// lists the bookie's winners around the player.
 		[Fact]
 		public void EventInfoShowsTheEventAndItsWinners() {
@@ -168,7 +168,7 @@ namespace Game.Tests {
 			Assert.Equal("1", row.position.text);
 		}
 
-		// Job 13: the event's bookie lists the bets open to the role; placing one without the cash
+		// The event's bookie lists the bets open to the role; placing one without the cash
 		// for it opens the cash store, and once topped up there holds its ante in escrow, and the
 		// flow goes on to equip for that role and from there to the van.
 		[Fact]
@@ -207,7 +207,7 @@ namespace Game.Tests {
 			Until(() => director.feState == director._feDefinition._mmVan);
 		}
 
-		// Job 14: the rank season screen shows the running season with its reward tiers, the best
+		// The rank season screen shows the running season with its reward tiers, the best
 		// tier the player's rank reaches marked earned, and the season's end date.
 		[Fact]
 		public void RankSeasonShowsTheTiersThePlayerReaches() {
@@ -241,7 +241,7 @@ namespace Game.Tests {
 			});
 		}
 
-		// Job 14: a season's end message brings up the season's reward screen on the vault, with
+		// A season's end message brings up the season's reward screen on the vault, with
 		// the player's final rank; the message is used up, on the profile and the server.
 		[Fact]
 		public void SeasonEndShowsTheFinalRankOnTheVault() {
@@ -259,7 +259,7 @@ namespace Game.Tests {
 			Assert.False(PlayerProfile.instance.SeasonMessages.ContainsKey(9));
 		}
 
-		// Job 14: a new season's message fills the announcement from the season table and moves
+		// A new season's message fills the announcement from the season table and moves
 		// the nav bar's rank; its scoring panel opens on the sniper's numbers and switches to the
 		// thief's.
 		[Fact]
@@ -286,7 +286,7 @@ namespace Game.Tests {
 			Assert.False(scoring.sniperScoring.activeSelf);
 		}
 
-		// Job 15: the daily rewards popup lays out one panel per day of the rotation, each with the
+		// The daily rewards popup lays out one panel per day of the rotation, each with the
 		// rewards the server planned for that day; today is marked and past days are greyed. Closed,
 		// it marks the reward seen on the profile.
 		[Fact]
@@ -319,7 +319,7 @@ namespace Game.Tests {
 			Assert.False(profile.DailyReward.Flagged);
 		}
 
-		// Job 16: the inbox lists the player's messages; one with rewards can only be claimed:
+		// The inbox lists the player's messages; one with rewards can only be claimed:
 		// the claim goes to the server under the spinner, the row celebrates and goes. One without
 		// can only be deleted.
 		[Fact]
@@ -361,7 +361,7 @@ namespace Game.Tests {
 			Until(() => !hello, 5);
 		}
 
-		// Job 17: the friends screen sends a request for the id typed in, once, and answers a
+		// The friends screen sends a request for the id typed in, once, and answers a
 		// pending request from the list.
 		[Fact]
 		public void FriendRequestsGoOutAndAreAccepted() {
@@ -392,7 +392,7 @@ namespace Game.Tests {
 			Until(() => server.Last("accept friend") != null && server.Last("accept friend").Contains("\"friendID\":\"2002\""), 20);
 		}
 
-		// Job 18: the clan browser lists the server's page of clans; picking one the player may
+		// The clan browser lists the server's page of clans; picking one the player may
 		// join and joining it starts with the server's check that the clan has room.
 		[Fact]
 		public void ClanBrowserJoinsAPickedClan() {
@@ -447,7 +447,7 @@ namespace Game.Tests {
 			Until(() => server.Last("change info") != null && !spinner.isShowing);
 		}
 
-		// Job 19: the clan chat joins the clan's channel on the switchboard; a message posted there
+		// The clan chat joins the clan's channel on the switchboard; a message posted there
 		// comes back from the channel and shows in the chat's bubbles as the player's own. Once the
 		// chat is left, nothing more is posted or shown.
 		[Fact]
@@ -481,7 +481,7 @@ namespace Game.Tests {
 			Assert.Contains("hello", last.RightMessage.text);
 		}
 
-		// Job 20: the options screen turns music and vibration off in the profile's device
+		// The options screen turns music and vibration off in the profile's device
 		// settings, which go to the server; its purchase history lists the profile's purchases and
 		// its gold bought and earned; its help button, with no mail app here, says so.
 		[Fact]

@@ -28,7 +28,7 @@ namespace Game.Tests {
 			slot.OnDrop(new PointerEventData(EventSystem.current) { pointerDrag = product.gameObject });
 		}
 
-		// Job 7: the bag store lists the bags; a picked bag the player owns is equipped, on the
+		// The bag store lists the bags; a picked bag the player owns is equipped, on the
 		// profile and the server. Its mods show in mod mode, and a mod dragged onto the bag's slot
 		// is attached to it by the server.
 		[Fact]
@@ -74,7 +74,7 @@ namespace Game.Tests {
 			return slot;
 		}
 
-		// Job 7: a gadget dragged from one slot of the equip screen onto another is equipped there
+		// A gadget dragged from one slot of the equip screen onto another is equipped there
 		// at once; when the server refuses, the slot goes back to what it held.
 		[Fact]
 		public void GadgetSlotTakesADraggedGadgetUnlessTheServerRefuses() {
@@ -102,7 +102,7 @@ namespace Game.Tests {
 			Assert.Equal("gadget_stamina", PlayerProfile.instance._equippedThiefGadgets[1].commodity.productID);
 		}
 
-		// Job 8: the gold store lists the packs the app store prices; a pack bought is answered
+		// The gold store lists the packs the app store prices; a pack bought is answered
 		// unpaid by the app store: the store closes, the gold stays as it was and the server is
 		// asked to credit nothing.
 		[Fact]
@@ -127,7 +127,7 @@ namespace Game.Tests {
 			Assert.Contains(DDNA.Instance.RecordedEvents, e => e.Name == "purchasePrompt");
 		}
 
-		// Job 8: a pack the app store takes payment for is credited only once the server has
+		// A pack the app store takes payment for is credited only once the server has
 		// checked the receipt; a receipt the server refuses is reported as a failed purchase.
 		[Fact]
 		public void GoldPackWithARefusedReceiptIsAnError() {
@@ -148,7 +148,7 @@ namespace Game.Tests {
 			Assert.Equal(40, profile.gold);
 		}
 
-		// Job 8: the cash store lists the cash packs; buying one spends gold through the server,
+		// The cash store lists the cash packs; buying one spends gold through the server,
 		// flies the cash over and closes the store.
 		[Fact]
 		public void CashStoreBuysCashWithGold() {
@@ -172,7 +172,7 @@ namespace Game.Tests {
 			Assert.False(store.isShowing);
 		}
 
-		// Job 8: a cash pack that costs more gold than the player has sends the player to the gold
+		// A cash pack that costs more gold than the player has sends the player to the gold
 		// store instead, and back to the cash store after.
 		[Fact]
 		public void CashPackBeyondTheGoldOpensTheGoldStore() {
@@ -191,7 +191,7 @@ namespace Game.Tests {
 			Assert.Null(server.Last("buy bundle"));
 		}
 
-		// Job 9: a spin on a held token goes to the server with the briefcase brought up, and the
+		// A spin on a held token goes to the server with the briefcase brought up, and the
 		// prizes the server reports are tallied and reported as a free spin.
 		[Fact]
 		public void GachaSpinsOnAHeldToken() {
@@ -240,7 +240,7 @@ namespace Game.Tests {
 			return market;
 		}
 
-		// Job 9: the black market shows the server's stock of each offer; an offer picked is bought
+		// The black market shows the server's stock of each offer; an offer picked is bought
 		// from the market's stock through the server.
 		[Fact]
 		public void BlackMarketSellsFromItsStock() {
@@ -262,7 +262,7 @@ namespace Game.Tests {
 			Assert.Contains("\"black_market\":true", server.Last("buy bundle"));
 		}
 
-		// Job 9: a black market whose stock the server fails to send stays closed: no offers show;
+		// A black market whose stock the server fails to send stays closed: no offers show;
 		// it asks again on the next update.
 		[Fact]
 		public void BlackMarketWithoutItsStockStaysClosed() {
@@ -289,7 +289,7 @@ namespace Game.Tests {
 			return page;
 		}
 
-		// Job 10: the mask book opens on the collection the player owns masks from: its stamps in
+		// The mask book opens on the collection the player owns masks from: its stamps in
 		// their slots, owned and equipped ones marked. A tapped owned stamp shows its description;
 		// the collection's achievement reward is claimed from its page, and then shows completed.
 		[Fact]
@@ -344,7 +344,7 @@ namespace Game.Tests {
 			return Shown<ProfileStatRow>(block.fields).ConvertAll(r => r._rating.text).ToArray();
 		}
 
-		// Job 11: the profile screen opens on the player's stats; its titles view lists the earned
+		// The profile screen opens on the player's stats; its titles view lists the earned
 		// titles first, then the known ones still to earn; an earned title is selected and assigned
 		// to the profile, and pressed again unassigned.
 		[Fact]

@@ -298,7 +298,7 @@ namespace Game.Tests {
 		/// <summary>A finger on a HUD button (the event that its pointer-down handler gets).</summary>
 		static readonly PointerEventData press = new PointerEventData(null);
 
-		// Job 22: in a match as a thief, the player's thief runs from its start to the first
+		// In a match as a thief, the player's thief runs from its start to the first
 		// cover, drinks a stamina potion from the HUD's gadget button, and taps the marker of the
 		// exit to run out with the bag's money.
 		[Fact]
@@ -333,7 +333,7 @@ namespace Game.Tests {
 			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
 		}
 
-		// Job 22: a disguise from the HUD is worn for its row's duration, then ends by itself.
+		// A disguise from the HUD is worn for its row's duration, then ends by itself.
 		[Fact]
 		public void ADisguiseLastsItsDurationThenEnds() {
 			Services.Connect();
@@ -356,7 +356,7 @@ namespace Game.Tests {
 			sniper.HandleTouch(state, 0);
 		}
 
-		// Job 23: in a match as the sniper, the HUD is handed to the player's sniper; a drag turns
+		// In a match as the sniper, the HUD is handed to the player's sniper; a drag turns
 		// the scope, the fire button fires round after round until the clip is empty and the rifle
 		// reloads, and the HUD's scope gadget puts its mod on the rifle and the thermal view on
 		// for its time.
@@ -408,7 +408,7 @@ namespace Game.Tests {
 			Assert.True(Host.Exceptions.Count == 0, Services.Trace());
 		}
 
-		// Job 24: bots fill the other seats: the thief bots run from cover to cover to the exit
+		// Bots fill the other seats: the thief bots run from cover to cover to the exit
 		// and escape with their bags' money; the sniper bot, with no thief in its sights, looks
 		// over the covers and squeezes its scope, which puts the scope's mod on its rifle. The bots
 		// wear a mask this client's tables lack, so they go without one.

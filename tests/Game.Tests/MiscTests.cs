@@ -65,9 +65,9 @@ namespace Game.Tests {
 			return (long)TestServer.Field(Services.server.Last(id), "payload.kuki");
 		}
 
-		// ---- job 21: matchmaking ----
+		// ---- matchmaking ----
 
-		// Job 21: the player asks for a match; the server's answer with four bots opens an offline
+		// The player asks for a match; the server's answer with four bots opens an offline
 		// room on this machine named after the match, locked on a map, with the players doled
 		// out one by one, and the match's scenes load.
 		[Fact]
@@ -198,7 +198,7 @@ namespace Game.Tests {
 			Assert.Equal(4, handler.seen.Count);
 		}
 
-		// ---- job 27: audio and music ----
+		// ---- audio and music ----
 
 		static AudioClip Clip(float seconds) {
 			var clip = new AudioClip();
@@ -238,7 +238,7 @@ namespace Game.Tests {
 			return found;
 		}
 
-		// Job 27: the menu music plays its intro, then its loop on the other source without a gap;
+		// The menu music plays its intro, then its loop on the other source without a gap;
 		// the store shares the menu track; another track waits for the menu's outro to end.
 		[Fact]
 		public void MenuMusicPlaysItsIntroThenLoopsAndAnotherTrackWaitsForTheOutro() {
@@ -393,9 +393,9 @@ namespace Game.Tests {
 			Assert.Equal(0f, ac.GetVolume(old));
 		}
 
-		// ---- job 30: debug overlay and logger ----
+		// ---- debug overlay and logger ----
 
-		// Job 30: the debug overlay shows the build and, every half second, the frame rate and
+		// The debug overlay shows the build and, every half second, the frame rate and
 		// whether the messenger is connected; a player whose profile does not want it loses it.
 		[Fact]
 		public void TheDebugOverlayShowsFrameRateAndConnectionUnlessTheProfileHidesIt() {

@@ -24,7 +24,7 @@ namespace Game.Tests {
 			return done();
 		}
 
-		// Job 3: the services object connects to the game server over the socket, gets a session
+		// The services object connects to the game server over the socket, gets a session
 		// and a new id for the player's data with a new player's sections, sends a changed section
 		// back, and on signing in again with the same id is filled from the server's store.
 		[Fact]

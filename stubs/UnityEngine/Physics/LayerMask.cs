@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's LayerMask: a bit mask of layers that converts to and from int, and the
 // lookup of layers by name. The engine's built-in layers keep their numbers. The project's own layer names
-// live in its settings, which are not in the first commit: here each other name takes the next free user
+// live in its settings, which are not among these scripts: here each other name takes the next free user
 // layer (8 to 31) the first time it is asked for, and keeps it; with all of them taken a new name has no
 // layer (-1), as an unknown name has in the engine.
 using System.Collections.Generic;
