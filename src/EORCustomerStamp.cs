@@ -156,10 +156,8 @@ public class EORCustomerStamp : MonoBehaviour
 				}
 				accumulatedTime += Time.deltaTime * easeSpeed;
 			}
-			if (!mainAnimator.GetBool("stamp"))
-			{
-				mainAnimator.SetBool("stamp", true);
-			}
+			// A short hop or a slow frame can skip the last 0.1s, so the flag is set here at the latest.
+			mainAnimator.SetBool("stamp", true);
 			EORCustomer lastCustomer = nextStampCustomer;
 			// Holds here until OnStamped swaps in the next customer or clears it.
 			while (lastCustomer == nextStampCustomer)
