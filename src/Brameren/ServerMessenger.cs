@@ -103,6 +103,7 @@ namespace Brameren
 			connection.OnClose += OnDisconnect;
 
 			StartCoroutine (FetchPublicIp ());
+			lastReconnectTime = TimeHelper.timeSinceStartup;
 			Connect ();
 		}
 		
