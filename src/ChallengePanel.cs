@@ -290,11 +290,10 @@ public class ChallengePanel : MonoBehaviour
             {
                 claimAnimator.SetTrigger("update");
             }
-        }
 
-        // Set even when no trigger fired, so a later call is blocked until UpdateChallenge or
-        // CompleteChallenge runs.
-        updating = true;
+            // A later call is blocked until the animation calls UpdateChallenge or CompleteChallenge.
+            updating = true;
+        }
     }
 
     public void UpdateChallenge()

@@ -83,6 +83,24 @@ namespace Game.Tests {
 			Assert.Contains(DDNA.Instance.RecordedEvents, e => e.Name == "claimReward");
 		}
 
+		// The vault's post-it shows the standard challenge's progress: each step fires its update
+		// animation, also after a refresh that found no new progress.
+		[Fact]
+		public void ChallengePostItAnimatesEachStepOfProgress() {
+			Boot(new Dictionary<string, Action<GameObject>> { { "enter_vault", Vault() } }, ",\"tempStats\":{\"stnd\":{}}");
+			var vault = (EnterVault)Director.instance.currentScreen;
+			var note = vault.StandardChallenge;
+			for (int played = 1; played <= 2; played++) {
+				note.claimAnimator.ResetTrigger("update");
+				PlayerProfile.instance.TempStatsStandard["played"] = played;
+				vault.UpdateText();
+				Assert.True(note.claimAnimator.GetBool("update"));
+				note.UpdateChallenge();
+				vault.UpdateText();
+			}
+			Assert.Equal("67%", note.progress.text);
+		}
+
 		/// <summary>The server's answer to a ranking table: the users listed and their rows.</summary>
 		static string Rankings(int offset, params string[] users) {
 			var profiles = new List<string>();
