@@ -55,7 +55,8 @@ namespace DALBEVEL
             }
 
             var board = Core.instance.Switchboard;
-            _chatChannel = board.Subscribe(channel, OnChatJoined, OnChatReceived, messagesFromHistory);
+            if (board != null)
+                _chatChannel = board.Subscribe(channel, OnChatJoined, OnChatReceived, messagesFromHistory);
         }
 
         void OnChatJoined(IChatChannel channel)

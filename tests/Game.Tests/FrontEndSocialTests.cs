@@ -497,6 +497,11 @@ namespace Game.Tests {
 			Host.Run(10);
 			Assert.False(chat._chatView.bubblePool[0].gameObject.activeSelf);
 			Assert.Contains("hello", last.RightMessage.text);
+
+			// A core without a switchboard: the chat joins no channel.
+			typeof(Core).GetProperty("Switchboard").SetValue(Core.instance, null);
+			chat.JoinChat();
+			Assert.Null(ChatView._chatChannel);
 		}
 
 		// The options screen turns music and vibration off in the profile's device
