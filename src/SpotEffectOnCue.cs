@@ -19,6 +19,8 @@ public class SpotEffectOnCue : GameAgent
     public bool attached, dub;
 
     protected int cookie;
+    // Layer slots held by one-shots that are still playing.
+    int oneShots;
 
     /// <summary>
     /// Shared by all instances. A layer missing from this table reads as cap zero and never plays.
@@ -49,6 +51,9 @@ public class SpotEffectOnCue : GameAgent
             ReleaseLayer();
         }
         cookie = -1;
+        // Deactivation stops the coroutines that would give the one-shots' slots back.
+        for (; oneShots > 0; --oneShots)
+            ReleaseLayer();
     }
 
     // Releases the layer slot that PlayFoley took.
@@ -63,14 +68,20 @@ public class SpotEffectOnCue : GameAgent
         }
     }
 
-    // A one-shot's cookie goes stale when its sound ends; its layer slot is given back then.
+    // A one-shot's cookie goes stale when its sound ends; its layer slot is given back then,
+    // unless OnDisable gave it back first.
     IEnumerator ReleaseLayerWhenDone(AudioController ac, int oneShot)
     {
+        ++oneShots;
         while (ac.GetSource(oneShot) != null)
         {
             yield return null;
         }
-        ReleaseLayer();
+        if (oneShots > 0)
+        {
+            --oneShots;
+            ReleaseLayer();
+        }
     }
 
     public void Cue()

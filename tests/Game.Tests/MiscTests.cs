@@ -364,6 +364,12 @@ namespace Game.Tests {
 			birds[3].Cue();
 			birds[4].Cue();
 			Assert.Equal(2, Playing(chirp.audioClips[0]).Count);
+			// So does one whose object goes while it plays.
+			birds[3].gameObject.SetActive(false);
+			birds[4].gameObject.SetActive(false);
+			Host.Run(40);
+			birds.GetRange(0, 3).ForEach(b => b.Cue());
+			Assert.Equal(3, Playing(chirp.audioClips[0]).Count);
 		}
 
 		// A sound's cookie goes stale once it stops, and a full set of voices playing loops turns a
